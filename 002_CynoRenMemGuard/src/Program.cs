@@ -447,7 +447,7 @@ internal static class MemGuardLauncher {
         // A trial that confirmed itself after the wait loop gave up counts as success; the child
         // is then left running rather than stopped.
         if (store.ResolveUnconfirmedTrial(trial.Token, trial.Pending, trial.PendingDigest)
-                == UpdateStore.ConfirmedTrialOutcome.ConfirmedAbandoned) return 0;
+                == TrialDisposition.Confirmed) return 0;
         if (child != null) {
             // A child object with no usable handle gives no way to prove exit, so no rollback or
             // restart is attempted.
