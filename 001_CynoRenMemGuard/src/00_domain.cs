@@ -103,7 +103,7 @@ sealed class ResourceState {
         CauseReading cause) {
         // Keys must lie in the RAM..Temperature range, which is the range the six canonical slots
         // cover.
-        if (key < ResourceKey.RAM || key > ResourceKey.Temperature)
+        if (key < ResourceKey.Memory || key > ResourceKey.Temperature)
             throw new ArgumentOutOfRangeException("key");
         Key = key; Quality = quality; Level = level; Primary = primary;
         Counters = SnapshotValues.Freeze(counters);
@@ -234,7 +234,7 @@ sealed class DashboardSnapshot { private bool membersReady, projectionReady; pub
         return snapshot;
     }
     public ResourceState Get(ResourceKey key) {
-        if (key < ResourceKey.RAM || key > ResourceKey.Temperature)
+        if (key < ResourceKey.Memory || key > ResourceKey.Temperature)
             throw new ArgumentOutOfRangeException("key");
         return Resources[(int)key];
     }

@@ -14,7 +14,7 @@ namespace CynoRen.MemGuard {
         private static MetricReading Value(double? value,
             DataQuality quality) {
             return new MetricReading("cpu_load_pct", value, quality, Epoch, 1,
-                "fixture", "fixture");
+                "fixture", "fixture", "");
         }
 
         private static ResourceState State(ResourceKey key,

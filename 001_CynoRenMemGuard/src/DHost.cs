@@ -483,11 +483,11 @@ namespace CynoRen.MemGuard
    {
     // Pages without their own ResourceKey (anything other than RAM, CPU, disk or the two GPUs)
     // fall back to the last key.
-    ResourceKey key=id==MetricPageId.Ram?ResourceKey.Ram:id==MetricPageId.Cpu?ResourceKey.Cpu:id==MetricPageId.Disk?ResourceKey.Disk:(id==MetricPageId.Gpu1 || id==MetricPageId.Gpu2)?ResourceKey.Gpu:ResourceKey.Вентиляторы;
+    ResourceKey key=id==MetricPageId.Ram?ResourceKey.Memory:id==MetricPageId.Cpu?ResourceKey.Cpu:id==MetricPageId.Disk?ResourceKey.Disk:(id==MetricPageId.Gpu1 || id==MetricPageId.Gpu2)?ResourceKey.Graphics:ResourceKey.Temperature;
     indicatorExternal=false; ExplainOpen=false; Open=SectionId.None; CurrentMetric=MetricPageId.None; Indicator.RestoreResource(key); Relayout(cause); return;
    }
    // Ids outside the defined metric range are ignored instead of indexing tileButtons.
-   if (id<0 || id>MetricPageId.Вентиляторы) return;
+   if (id<0 || id>MetricPageId.Disk) return;
    bool restoreFocus=ContainsFocus;
    // The origin is captured only when coming from the dashboard. Switching from one metric to
    // another still returns to the original section, scroll position, focus and explanation state.
@@ -966,7 +966,7 @@ namespace CynoRen.MemGuard
   string IndicatorCleanupText()
   {
    if (Details==null || Details.Purge==null) return UiText.T("Нет данных о плановой очистке","No scheduled cleanup data");
-   if (Details.Purge.State==PurgeView.On) return UiText.T("Очистка по расписанию: включена","Scheduled cleanup: on");
+   if (Details.Purge.State==PurgeView.Scheduled) return UiText.T("Очистка по расписанию: включена","Scheduled cleanup: on");
    if (Details.Purge.State==PurgeView.Off) return UiText.T("Очистка по расписанию: выключена","Scheduled cleanup: off");
    return Details.Purge.Text();
   }
@@ -1143,8 +1143,8 @@ namespace CynoRen.MemGuard
     if (dialog.ShowDialog(dialogOwner ?? FindForm())!=DialogResult.OK) { Indicator.SetActionState(false,"",false); return; }
    }
    Indicator.SetActionState(true,UiText.T("Проверяем, чем закончилось действие","Checking the result of your action"),false);
-   // Run is chosen by plan kind. Anything other than Free and Force takes the soft close path.
-   if (plan.Kind==ManualKind.Free) indicatorManual.RunFree(plan);
+   // Run is chosen by plan kind. Anything other than Trim (free memory) and Force takes the soft close path.
+   if (plan.Kind==ManualKind.Trim) indicatorManual.RunFree(plan);
    else if (plan.Kind==ManualKind.Force) indicatorManual.RunEnd(plan);
    else indicatorManual.RunClose(plan);
   }

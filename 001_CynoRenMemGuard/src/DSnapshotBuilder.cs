@@ -43,7 +43,7 @@ namespace CynoRen.MemGuard
         /// <summary>
         /// Returns the reason an item must not be closed, or null if it may be. The two out flags
         /// record when a user mark or a stale owner reason was discarded, which still blocks the
-        /// SafeClose verdict in Rows.
+        /// AllowedSoft verdict in Rows.
         /// </summary>
         private static string CurrentReason(KillItem item, FamilyReport report, out bool rightsUnknown, out bool ownerBlocked) {
             rightsUnknown = false; ownerBlocked = false; if (item == null) return "время запуска неизвестно";
@@ -220,7 +220,7 @@ namespace CynoRen.MemGuard
                 // Eligibility precedence is admin, then protected, then closable with a window,
                 // then no visible window.
                 rows.Add(new WhoRow("family:" + group.Key, group.Key, group.Key, identities, rowMetrics, quality, at, s.CollectorGeneration,
-                    admin ? ActionEligibility.NeedsAdmin : richReason != null ? ActionEligibility.Protected : closable ? ActionEligibility.SafeClose : ActionEligibility.NoVisibleWindow,
+                    admin ? ActionEligibility.NeedsAdmin : richReason != null ? ActionEligibility.Protected : closable ? ActionEligibility.AllowedSoft : ActionEligibility.NoVisibleWindow,
                     userKept, builtin, ownerBlocked, closable, richReason, richReason == null && !rightsUnknown && !chartSource && !admin && items.Any(x => x != null && x.Skip == null)));
             }
             // Rows with no value sort last because they use double.MinValue.
@@ -242,7 +242,7 @@ namespace CynoRen.MemGuard
                 s.Memory.Smooth = mem.Smooth; s.Memory.CommitAlarm = mem.Lv;
                 // The alarm counts as known only when the signal is Valid and every part is in
                 // range. Otherwise Project ignores it and uses -1.
-                s.Memory.CommitAlarmKnown = s.Memory.CommitSignal.State == MetricState.Valid && mem.S.Pct >= 0 && mem.S.Pct <= 100 && mem.S.CommitGiB >= 0 && mem.S.CommitGiB <= mem.S.LimitGiB && !double.IsNaN(mem.Smooth) && !double.IsInfinity(mem.Smooth) && mem.Lv >= 0 && mem.Lv <= Status.Critical;
+                s.Memory.CommitAlarmKnown = s.Memory.CommitSignal.State == MetricState.Valid && mem.S.Pct >= 0 && mem.S.Pct <= 100 && mem.S.CommitGiB >= 0 && mem.S.CommitGiB <= mem.S.LimitGiB && !double.IsNaN(mem.Smooth) && !double.IsInfinity(mem.Smooth) && mem.Lv >= 0 && mem.Lv <= Level.Critical;
             }
             if (m != null) {
                 s.Cpu = Fast(m.CpuPct, m.Fresh.LastOk("cpu"), activeSince, now, "pdh:cpu", 8);
@@ -367,8 +367,8 @@ namespace CynoRen.MemGuard
                 // Disk and network have no process list, and CPU shows Collecting until the first
                 // deltas exist.
                 WhoListState whoState = rows.Count > 0 ? (rows.Any(x => x.Quality == DataQuality.Stale) ? WhoListState.Stale : whoReady ? WhoListState.Ready : WhoListState.Partial) :
-                    key == ResourceKey.Disk || key == ResourceKey.Network ? WhoListState.NotForThisResource : m != null && m.WhoReport != null && m.WhoReport.All.Count == 0 && whoReady ? WhoListState.Empty :
-                    (key == ResourceKey.Cpu || key == ResourceKey.Temperature) && (m != null && m.WhoReport != null && processCpu.Count == 0) ? WhoListState.Collecting : WhoListState.NotForThisResource;
+                    key == ResourceKey.Disk || key == ResourceKey.Network ? WhoListState.Unavailable : m != null && m.WhoReport != null && m.WhoReport.All.Count == 0 && whoReady ? WhoListState.Empty :
+                    (key == ResourceKey.Cpu || key == ResourceKey.Temperature) && (m != null && m.WhoReport != null && processCpu.Count == 0) ? WhoListState.Collecting : WhoListState.Unavailable;
                 return new ResourceState(key, primary.Quality, LevelOf(level), primary, counters, series, whoState, whoMetric, rows, whoReady, "", cause);
             };
             var memoryRead = ReadMetric("physical_used_pct", s.Memory.UsedPct, gen, "physical");
@@ -530,7 +530,7 @@ namespace CynoRen.MemGuard
 
         private void BuildGpus(DashboardSnapshot s, MonitorReading m, DateTime now, DateTime since) {
             if (m == null || !m.InventoryKnown) { s.Inventory = InventoryState.Collecting; s.Gpu1 = Placeholder(0); s.Gpu2 = Placeholder(1); return; }
-            s.Inventory = m.InventoryOk ? InventoryState.Ready : InventoryState.Unavailable;
+            s.Inventory = m.InventoryOk ? InventoryState.Valid : InventoryState.Unavailable;
             var devices = Order(m.Inventory);
             foreach (var x in devices) known[x.Luid] = x;
             // First successful modern enumeration wins. Later order changes are ignored.

@@ -69,7 +69,7 @@ internal static class DTiles {
     static void State(DTile t, MetricValue v) {
         // One shared Invalid-as-absence rule for every tile: NaN / infinite / outside 0..100
         // is "no device", exactly like Unavailable.
-        if (v == null || v.State == MetricState.Idle) { t.Text = UiText.T("Проверяем", "Checking"); return; }
+        if (v == null || v.State == MetricState.Collecting) { t.Text = UiText.T("Проверяем", "Checking"); return; }
         // Text is left null only for a usable reading; callers test Text == null to decide whether
         // to fill the number.
         if (v.State == MetricState.Unavailable || double.IsNaN(v.Value) || double.IsInfinity(v.Value) || v.Value < 0 || v.Value > 100) { t.Text = UiText.T("Нет данных", "No data"); return; }
@@ -157,7 +157,7 @@ internal static class DTiles {
             return t;
         }
         // An absent adapter with no key is still "checking" until the inventory is marked Valid.
-        if (s == null || s.Inventory == InventoryState.Idle || (g != null && !g.Present && g.AdapterKey.Length == 0 && s.Inventory != InventoryState.Valid)) {
+        if (s == null || s.Inventory == InventoryState.Collecting || (g != null && !g.Present && g.AdapterKey.Length == 0 && s.Inventory != InventoryState.Valid)) {
             t.Text = s != null && s.Inventory == InventoryState.Unavailable ? UiText.T("Нет данных о видеокарте", "Graphics card data unavailable") : UiText.T("Проверяем видеокарты", "Checking graphics cards"); return t;
         }
         if (g == null) {
@@ -167,7 +167,7 @@ internal static class DTiles {
         }
         t.Sub = g.DisplayName; t.ForeignSub = true;
         MetricValue v = g.Load;
-        if (v.State == MetricState.Idle) { t.Text = UiText.T("Проверяем", "Checking"); return t; }
+        if (v.State == MetricState.Collecting) { t.Text = UiText.T("Проверяем", "Checking"); return t; }
         if (v.State == MetricState.Unavailable || double.IsNaN(v.Value) || double.IsInfinity(v.Value) || v.Value < 0 || v.Value > 100) { t.Text = UiText.T("Нет данных", "No data"); return t; }
         t.Stale = v.State == MetricState.Stale; t.ObservedUtc = v.ObservedUtc;
         // A Stale load keeps its number but no severity or reason, so the tile cannot pass as
@@ -207,7 +207,7 @@ internal static class DTiles {
     static DTile Disk(DashboardSnapshot s) {
         var t = new DTile { Id = "disk", Caption = UiText.T("Диск", "Drive"), Section = SectionId.Why };
         DiskMetric m = s == null ? null : s.SystemDisk;
-        if (m == null || m.State == MetricState.Idle) { t.Text = UiText.T("Проверяем", "Checking"); return t; }
+        if (m == null || m.State == MetricState.Collecting) { t.Text = UiText.T("Проверяем", "Checking"); return t; }
         // Readings are rejected when total is not positive (the negated test also catches NaN), or
         // free is negative or larger than total.
         if (m.State == MetricState.Unavailable || !(m.TotalBytes > 0) || double.IsInfinity(m.TotalBytes) || double.IsNaN(m.FreeBytes) || double.IsInfinity(m.FreeBytes) || m.FreeBytes < 0 || m.FreeBytes > m.TotalBytes) { t.Text = UiText.T("Нет данных", "No data"); return t; }

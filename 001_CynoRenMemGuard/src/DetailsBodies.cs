@@ -37,7 +37,7 @@ internal sealed class TemperatureBody : BodyPanel {
         v.ObservedUtc.ToLocalTime().ToString("HH:mm:ss") +
         (v.State == MetricState.Stale
           ? " · " + UiText.T("Данные устарели", "Data is out of date") : "");
-    return v.State == MetricState.Pending
+    return v.State == MetricState.Collecting
       ? sensor + " — " + UiText.T("Проверяем", "Checking")
       : sensor + " — " + UiText.T("Датчик температуры недоступен", "Temperature sensor unavailable");
   }

@@ -23,7 +23,7 @@ namespace CynoRen.MemGuard
 
         internal LaunchIntent(LaunchKind kind, string mode,
                               string instance, bool valid, string error,
-                              ResumeSurface? resume)
+                              ResumeSurface? resume = null)
         {
             Kind = kind;
             // Nulls become empty strings so callers can compare without null checks.

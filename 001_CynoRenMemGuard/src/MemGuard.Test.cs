@@ -267,7 +267,7 @@ namespace CynoRen.MemGuard {
                     "MEMGUARD-STATE-1","confirmed","0.9.0.0",manifest.Digest,"","","","","","1",""}));
                 string legacyPath=Path.Combine(legacyBaseline,"update-state.txt");
                 UpdateFiles.WriteNew(legacyPath,legacy);
-                UpdateState legacyState=UpdateJournal.Read(legacyBaseline);
+                UpdateJournal legacyState=UpdateJournal.Read(legacyBaseline);
                 check(legacyState.Current=="0.9.0.0"&&legacyState.Reason==""&&UpdateFiles.Equal(legacy,File.ReadAllBytes(legacyPath)),"legacy_v1_journal_read_without_reset_or_rewrite");
                 // A corrupt journal must make Read throw, and it must not be repaired or replaced
                 // behind the caller's back.

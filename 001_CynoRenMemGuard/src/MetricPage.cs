@@ -35,8 +35,8 @@ internal sealed class MetricPage : BodyPanel {
         history = new MetricHistory(host); Controls.Add(history);
     }
     public void Open(MetricPageId id) {
-        // Ids outside Memory to Temp are ignored, and the previous page stays open.
-        if (id < MetricPageId.Memory || id > MetricPageId.Temp) return;
+        // Ids outside Cpu to Disk are ignored, and the previous page stays open.
+        if (id < MetricPageId.Cpu || id > MetricPageId.Disk) return;
         Id = id; Update(host.Snap, host.Details);
     }
     public void FocusBack() {

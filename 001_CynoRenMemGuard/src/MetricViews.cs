@@ -63,7 +63,7 @@ namespace CynoRen.MemGuard
                 return No + " · " + Time(v.ObservedUtc);
             return (v.State == MetricState.Valid ? T("Измерено", "Measured")
                 : v.State == MetricState.Stale ? T("Данные устарели", "Data is out of date")
-                : v.State == MetricState.Unknown ? T("Проверяем", "Checking") : No)
+                : v.State == MetricState.Collecting ? T("Проверяем", "Checking") : No)
                 + " · " + Time(v.ObservedUtc);
         }
         // Freshness comes ONLY from a marker ticked by a real OK reading. A

@@ -132,6 +132,7 @@ namespace CynoRen.MemGuard
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct TOKEN_PRIVILEGES { public uint Count; public LUID Luid; public uint Attributes; }
+        public const uint SE_PRIVILEGE_ENABLED = 0x00000002;
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool OpenProcessToken(IntPtr process, uint access, out IntPtr token);
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]

@@ -254,7 +254,7 @@ namespace CynoRen.MemGuard {
           if (i < fields.Count && open) {
             var f = fields[i];
             l.Text = PcText.Line(f);
-            l.ColorOf = f.Outcome == FieldOutcome.PresentAndCaptured ? (Func<Theme, Color>)(t => t.Text) : (t => t.Muted);
+            l.ColorOf = f.Outcome == PcOutcome.PresentAndCaptured ? (Func<Theme, Color>)(t => t.Text) : (t => t.Muted);
           } else l.Text = "";
         }
       }

@@ -436,7 +436,7 @@ namespace CynoRen.MemGuard
             Sample s = Probe.Take();
             FamilyReport f = Probe.Families(s);
             Snapshot snap = new Snapshot { S = s, R = f,
-                Lv = s.Pct >= cfg.CritPct ? Level.Critical : s.Pct >= cfg.WarnPct ? Level.Warn : Level.Good,
+                Lv = s.Pct >= cfg.CritPct ? Level.Critical : s.Pct >= cfg.WarnPct ? Level.Warn : Level.Normal,
                 Smooth = s.Pct, At = s.Utc, Close = CloseAdvisor.Candidates(f, cfg),
                 AutoUnload = string.Format(CultureInfo.GetCultureInfo("ru-RU"),
                     "Разгрузка фона: вкл · срабатывает, когда свободной RAM меньше {0:0.#} ГиБ; " +
@@ -522,7 +522,7 @@ namespace CynoRen.MemGuard
             Sample s = Probe.Take();
             FamilyReport f = Probe.Families(s);
             Snapshot snap = new Snapshot { S = s, R = f,
-                Lv = s.Pct >= cfg.CritPct ? Level.Critical : s.Pct >= cfg.WarnPct ? Level.Warn : Level.Good,
+                Lv = s.Pct >= cfg.CritPct ? Level.Critical : s.Pct >= cfg.WarnPct ? Level.Warn : Level.Normal,
                 Smooth = s.Pct, At = s.Utc };
             Control host = new Control();
             try

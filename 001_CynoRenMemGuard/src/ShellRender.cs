@@ -40,7 +40,7 @@ static class ShellRender
         var families = Probe.Families(sample);
         var snap = new Snapshot { S = sample, R = families, At = sample.Utc, Smooth = sample.Pct };
         // Crit is tested first, so a value at or above both thresholds shows as Critical.
-        snap.Lv = sample.Pct >= cfg.CritPct ? Level.Critical : sample.Pct >= cfg.WarnPct ? Level.Warning : Level.Healthy;
+        snap.Lv = sample.Pct >= cfg.CritPct ? Level.Critical : sample.Pct >= cfg.WarnPct ? Level.Warn : Level.Normal;
         Snapshot Take() => snap;
         using var dash = new Dashboard(Take, cfg, () => { }, () => { });
         dash.Prepare(snap, Theme.Make(dark), scale);

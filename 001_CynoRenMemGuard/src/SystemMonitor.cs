@@ -677,7 +677,7 @@ namespace CynoRen.MemGuard
                 {
                     m.WhoMembers = ImmutableWhoMembers.FromReport(rep);
                 }
-                m.WhoIdentityQuality = complete ? DataQuality.KnownGood : DataQuality.Disputed;
+                m.WhoIdentityQuality = complete ? DataQuality.Known : DataQuality.Partial;
                 m.WhoReport = rep;
                 m.WhoPlan = wp;
                 m.WhoObservedUtc = DateTime.UtcNow;

@@ -227,7 +227,7 @@ internal sealed class TrayApp : ApplicationContext {
         } else {
             if (section >= 0) {
                 ShowSection(section);
-            } else if (intent != null && intent.Kind == IntentKind.UserOpen) {
+            } else if (intent != null && intent.Kind == LaunchKind.UserOpen) {
                 ShowUserOpen(false);
             } else if (UserState.ReadQuality != UserStateReadQuality.ReadError &&
                        UserState.Get("ReleaseTrayCueAttempted", "") != Program.Version) {
@@ -248,7 +248,7 @@ internal sealed class TrayApp : ApplicationContext {
             RegisterHotkey();
             dash.CompleteTrialRecovery();
             if (section >= 0) ShowSection(section);
-            else if (intent != null && intent.Kind == IntentKind.UserOpen) ShowUserOpen(false);
+            else if (intent != null && intent.Kind == LaunchKind.UserOpen) ShowUserOpen(false);
             RestoreBarMode();
         };
         // The health attempt runs on the UI thread.
@@ -810,8 +810,8 @@ internal sealed class TrayApp : ApplicationContext {
                 // A report taken in this pass is reused. Otherwise a fresh census is taken,
                 // because lastReport may be several minutes old.
                 FamilyReport r = (need && lastReport != null) ? lastReport : Probe.Families(s);
-                bool reported;
-                UnloadResult lr = unloader.Scan(cfg, r, s.Utc, out reported);
+                bool reported = !Unloader.CoolingDown(unloader.LastAct, s.Utc, cfg.UnloadCooldownMinutes);
+                UnloadResult lr = unloader.Scan(cfg, r, s.Utc, reported);
                 if (reported && (lr.Trimmed > 0 || lr.Denied > 0 || lr.Skipped > 0))
                     log.Write("{\"t\":" + Json.T(s.Utc) + ",\"k\":\"unload\",\"n\":" + lr.Trimmed + ",\"denied\":" + lr.Denied +
                         ",\"skipped\":" + lr.Skipped + ",\"trimmed_gib\":" + Json.N(lr.TrimmedGiB) +

@@ -246,7 +246,7 @@ namespace CynoRen.MemGuard
                 check("1104: temperature cause is worse state then value " + pair[0] + "/" + pair[1],
                     gs.Get(ResourceKey.Temperature).Cause != null && gs.Get(ResourceKey.Temperature).Cause.LiveValue.Value == pair[1]);
                 check("1102: known GPU heat raises Graphics " + pair[1],
-                    gs.Get(ResourceKey.Graphics).Level >= DisplayLevel.Warning && gs.Get(ResourceKey.Graphics).Cause.CauseKey == "gpu_hot");
+                    gs.Get(ResourceKey.Graphics).Level >= DisplayLevel.Attention && gs.Get(ResourceKey.Graphics).Cause.CauseKey == "gpu_hot");
             }
 
             var rows = new List<TaskRow> { new TaskRow { Pid = 11, Created = 100, Name = "alpha.exe" } };
