@@ -212,7 +212,7 @@ namespace CynoRen.MemGuard
             // The saver and drain lines are built only when the snapshot reports a system battery.
             // Otherwise they are blank and drop out of layout.
             string power = battery == null || !battery.SystemHasBattery ? null :
-                BatterySaver.Line(BatterySaver.Known, BatterySaver.HasBattery, !BatterySaver.Active,
+                BatterySaver.Line(BatterySaver.Known, BatterySaver.HasBattery, BatterySaver.OnAc,
                     BatterySaver.SampleSeconds, BatterySaver.Factor);
             if (power != null && saverFailed) power += " · " + UiText.T(
                 "не удалось открыть настройки питания Windows",

@@ -126,7 +126,7 @@ namespace CynoRen.MemGuard {
             base.OnHandleCreated(e);
             var work = (Owner != null ? Screen.FromControl(Owner) : Screen.FromControl(this)).WorkingArea;
             using (var g = CreateGraphics()) {
-                var frame = Height - ClientSize.Height, outer = Width - ClientSize.Width;
+                int frame = Height - ClientSize.Height, outer = Width - ClientSize.Width;
                 var width = Math.Min(D(WidthDip), work.Width - outer - D(32F));
                 ClientSize = new Size(width, FitHeight(g, width, work.Height - frame - D(48F)));
             }

@@ -861,6 +861,7 @@ namespace CynoRen.MemGuard
    // A control without a handle cannot be drawn, so it is made visible and created first.
    if (!IsHandleCreated) { Visible = true; CreateControl(); }
    DrawToBitmap(bitmap, new Rectangle(0, 0, Width, Height));
+   if (ChildPainter.Needed) ChildPainter.Draw(this, bitmap, Point.Empty, new Rectangle(0, 0, Width, Height));
   }
 
   void InitIndicator()

@@ -107,8 +107,8 @@ internal sealed class Fixture {
         d.UsageDays = I(O(root, "uiState"), "usageDays", -1);
         d.UsageKnown = d.UsageDays >= 0;
         string us = S(O(root, "uiState"), "usageState", "ok");
-        d.UsageHealth = us == "saveError" ? UsageDays.Health.SaveError : us == "recovery" ? UsageDays.Health.Recovery :
-            us == "clock" ? UsageDays.Health.ClockChange : us == "unreadable" ? UsageDays.Health.Unreadable : UsageDays.Health.Ok;
+        d.UsageHealth = us == "saveError" ? UsageDays.Health.SaveError : us == "recovery" ? UsageDays.Health.Recovered :
+            us == "clock" ? UsageDays.Health.ClockBack : us == "unreadable" ? UsageDays.Health.Unreadable : UsageDays.Health.Ok;
         return d;
     }
 

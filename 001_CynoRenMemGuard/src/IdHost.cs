@@ -75,7 +75,7 @@ namespace CynoRen.MemGuard {
 
         public bool SetTheme(string mode) {
             bool ok = UserState.TrySet("ThemeMode", mode);
-            dash.SetTheme(Theme.Resolve());
+            dash.FollowThemeForPage();
             if (dash.ThemeChanged != null)
                 dash.ThemeChanged();
             return ok;
@@ -159,7 +159,7 @@ namespace CynoRen.MemGuard {
 
         public bool SetSimple(bool simple) {
             Attempts.Add("simple:" + simple);
-            return UserState.TrySet("ShellMode", simple ? "simple" : "expert");
+            return UserState.TrySet("WindowViewV2", simple ? "compact" : "full");
         }
 
         public bool ToggleMini() {

@@ -163,7 +163,7 @@ namespace CynoRen.MemGuard {
             check("Insight SMART: нечитаемая прежняя тревога остаётся неизвестной", !unreadable2.Known);
             var busy = SmartLive(Now, SmartDisk("warning",1,false)); busy.DiskBusyMax=100;
             var space = SmartLive(Now, SmartDisk("warning",1,false)); space.Disks[0].FreeGiB=2;
-            var busyScore=SmartScore(busy), spaceScore=SmartScore(space);
+            HealthScore busyScore=SmartScore(busy), spaceScore=SmartScore(space);
             check("Insight SMART: предупреждение не затирает худшие активность и место", busyScore.Known && spaceScore.Known && busyScore.Parts[2].Points==0 && spaceScore.Parts[2].Points==0);
         }
 

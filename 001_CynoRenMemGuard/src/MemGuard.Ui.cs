@@ -110,7 +110,7 @@ namespace CynoRen.MemGuard
             Trimming = StringTrimming.EllipsisCharacter
         };
 
-        public enum Kind { Primary, Secondary, Link, Choice }
+        public enum Kind { Primary, Secondary, Link, Choice, Standard, Quiet, Tertiary, Ghost }
 
         public Kind Style;
         public bool Selected;
@@ -241,9 +241,9 @@ namespace CynoRen.MemGuard
                     g.FillPath(b, p);
                 ink = Enabled ? th.OnPrimary : th.Muted;
             }
-            else if ((Style == Kind.Secondary || Style == Kind.Choice) && !Borderless)
+            else if ((Style == Kind.Secondary || Style == Kind.Standard || Style == Kind.Choice || (Style == Kind.Ghost && Selected)) && !Borderless)
             {
-                bool on = Style == Kind.Choice && Selected;
+                bool on = (Style == Kind.Choice || Style == Kind.Ghost) && Selected;
                 using (GraphicsPath p = PaintedForm.Round(r, rad))
                 using (SolidBrush b = new SolidBrush(on ? th.Select : (Hot ? th.Hover : th.Card)))
                     g.FillPath(b, p);

@@ -61,8 +61,8 @@ namespace CynoRen.MemGuard
             AutoScaleMode = AutoScaleMode.None; DoubleBuffered = true;
             BackColor = th.Bg; Opacity = BarOpacity;
             SetStyle(ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            Text = "MemGuard " + SystemMonitor.AppVersion;
-            AccessibleName = UiText.T("Открыть MemGuard ", "Open MemGuard ") + SystemMonitor.AppVersion;
+            Text = "MemGuard " + Program.Version;
+            AccessibleName = UiText.T("Открыть MemGuard ", "Open MemGuard ") + Program.Version;
             InitScale(1f);
             hoverTimer.Interval = Math.Max(1, SystemInformation.MouseHoverTime);
             hoverTimer.Tick += HoverTick;

@@ -264,7 +264,7 @@ namespace CynoRen.MemGuard
             {
                 var bits = new List<string>();
                 bool connected = Number(a, "MediaConnectState") == 1;
-                string speed = connected ? PcText.Speed((ulong)Number(a, "Speed")) : null;
+                string speed = connected ? PcText.Speed(Convert.ToUInt64(a["Speed"] ?? 0UL, CultureInfo.InvariantCulture)) : null;
                 bits.Add(connected ? T("подключён", "connected") : T("не подключён", "not connected"));
                 if (speed != null) bits.Add(speed);
                 g.Add(PcField.Win(Text(a, "InterfaceDescription").Trim(), string.Join(" · ", bits)));

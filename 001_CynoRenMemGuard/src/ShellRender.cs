@@ -43,7 +43,7 @@ static class ShellRender
         snap.Lv = sample.Pct >= cfg.CritPct ? Level.Critical : sample.Pct >= cfg.WarnPct ? Level.Warn : Level.Normal;
         Snapshot Take() => snap;
         using var dash = new Dashboard(Take, cfg, () => { }, () => { });
-        dash.Prepare(snap, Theme.Make(dark), scale);
+        dash.Prepare(snap, Theme.Make(dark), scale, 0, -1);
         using (var proc = new SystemMonitor())
         {
             proc.Open();
@@ -54,7 +54,7 @@ static class ShellRender
         }
         dash.SetSimple(!expert);
         // Раздел и модули оболочки готовятся до снимка.
-        dash.PrepareSection(Dashboard.Sec.App);
+        dash.PrepareSection(3, 0, null, false);
         dash.PrepareShellModulesForRender();
         var panel = dash.DView.Page;
         panel.Dock = DockStyle.None;
@@ -93,6 +93,7 @@ static class ShellRender
             // bitmap.
             using var bmp = new System.Drawing.Bitmap(Math.Max(1, panel.Width), Math.Max(1, panel.Height));
             panel.DrawToBitmap(bmp, panel.ClientRectangle);
+            if (ChildPainter.Needed) ChildPainter.Draw(panel, bmp, System.Drawing.Point.Empty, panel.ClientRectangle);
             g.DrawImageUnscaled(bmp, at);
         }
         finally

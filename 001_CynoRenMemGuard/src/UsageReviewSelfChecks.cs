@@ -249,8 +249,8 @@ namespace CynoRen.MemGuard
                     DateTimeKind.Utc)) && !u.Observe(new DateTime(2026, 10, 4,
                     10, 0, 0, DateTimeKind.Utc));
                 UsageDays.Health want2 = mode == "id-unknown"
-                    ? UsageDays.Health.NoId
-                    : UsageDays.Health.Unbound;
+                    ? UsageDays.Health.IdentityUnknown
+                    : UsageDays.Health.IdentityMismatch;
                 // Any failing mode is recorded with the state it reached, so the message shows
                 // which binding rule broke.
                 if (!grw || u.State != want2 || Sha(f) != fa

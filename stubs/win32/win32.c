@@ -22,6 +22,7 @@
 #include <string.h>
 #include <strings.h>
 #include <sys/mman.h>
+#include <sys/resource.h>
 #include <sys/stat.h>
 #include <sys/statvfs.h>
 #include <sys/syscall.h>
@@ -304,13 +305,14 @@ static int image_path(unsigned pid, const struct pstat *ps, char *out, size_t ca
 
 /* ---- handles of our own: a small table guarded by a mutex, since calls come from several threads ---- */
 
-enum kind { FREE, TOKEN, PROCESS, SNAPSHOT, DC, FONTMEM, QUERY };
+enum kind { FREE, TOKEN, PROCESS, SNAPSHOT, DC, FONTMEM, QUERY, DEVSET };
 struct snap_entry { unsigned pid, ppid, threads; WCHAR name[260]; };
 struct entry {
     enum kind kind;
     unsigned pid;
     unsigned long long start;       /* PROCESS: the identity captured at OpenProcess */
-    DWORD access;
+    unsigned uid, euid;             /* TOKEN: the user the process runs as */
+    DWORD access;                   /* PROCESS: the rights asked for; DEVSET: 1 for the battery class */
     unsigned long utime, stime;     /* PROCESS: the last times read, kept after the process ends */
     int64_t exit_time;              /* PROCESS: when it was first seen gone */
     struct snap_entry *snap;        /* SNAPSHOT */
@@ -388,9 +390,17 @@ static int alive(const struct entry *p, struct pstat *ps)
 
 HANDLE GetCurrentProcess(void) { return CURRENT_PROCESS; }
 
+/*
+ * A battery's device handle (CreateFileW) holds no state: its value is a base plus the battery's place
+ * in the list. Mono closes what CreateFileW returns with its own close, which never reaches this
+ * library, so a handle that needs no freeing is the only kind that cannot leak.
+ */
+#define BATTERY_HANDLES 0x7FFF0000
+#define IS_BATTERY(h) ((intptr_t)(h) >= BATTERY_HANDLES && (intptr_t)(h) < BATTERY_HANDLES + 16)
+
 BOOL CloseHandle(HANDLE h)
 {
-    if (h == CURRENT_PROCESS) return ok();
+    if (h == CURRENT_PROCESS || IS_BATTERY(h)) return ok(); /* battery handles hold nothing to free */
     return free_handle(h, FREE);
 }
 
@@ -509,10 +519,14 @@ BOOL K32EmptyWorkingSet(HANDLE h)
             iov[n].iov_base = (void *)lo;
             iov[n++].iov_len = hi - lo;
         }
-        if (n && (n == 512 || !more)) {
-            if (syscall(SYS_process_madvise, pidfd, iov, n, MADV_PAGEOUT, 0) < 0) error = errno;
-            n = 0;
+        /* A mapping that cannot be paged out (locked, or device memory like [vvar]) ends a call
+           early: carry on after it. */
+        for (int i = 0; n && (n == 512 || !more) && i < n && !error; i++) {
+            long done = syscall(SYS_process_madvise, pidfd, iov + i, n - i, MADV_PAGEOUT, 0);
+            if (done < 0 && errno != EINVAL) error = errno;
+            for (; done > 0 && i < n && (size_t)done >= iov[i].iov_len; i++) done -= iov[i].iov_len;
         }
+        if (n == 512 || !more) n = 0;
     }
     fclose(maps);
     close(pidfd);
@@ -521,6 +535,30 @@ BOOL K32EmptyWorkingSet(HANDLE h)
     (void)h;
     return fail(ERROR_NOT_SUPPORTED);
 #endif
+}
+
+/* The nice value of each priority class, set on every thread (Linux keeps nice per thread). */
+BOOL SetPriorityClass(HANDLE h, DWORD priority_class)
+{
+    static const struct { DWORD cls; int nice; } classes[] = {
+        { 0x40, 19 }, { 0x4000, 10 }, { 0x20, 0 }, { 0x8000, -5 }, { 0x80, -10 }, { 0x100, -20 } };
+    struct entry p;
+    struct pstat ps;
+    char path[64];
+    int nice = 100;
+    for (size_t i = 0; i < sizeof classes / sizeof *classes; i++)
+        if (classes[i].cls == priority_class) nice = classes[i].nice;
+    if (process_of(h, &p)) return fail(ERROR_INVALID_HANDLE);
+    if (nice == 100) return fail(ERROR_INVALID_PARAMETER);
+    if (!(p.access & 0x0200) || !alive(&p, &ps)) return fail(ERROR_ACCESS_DENIED); /* PROCESS_SET_INFORMATION */
+    snprintf(path, sizeof path, "/proc/%u/task", p.pid);
+    DIR *d = opendir(path);
+    struct dirent *t;
+    int error = d ? 0 : errno;
+    while (d && (t = readdir(d)))
+        if (isdigit((unsigned char)t->d_name[0]) && setpriority(PRIO_PROCESS, atoi(t->d_name), nice) && errno != ESRCH && !error) error = errno;
+    if (d) closedir(d);
+    return error ? fail(win_error(error, ERROR_INVALID_PARAMETER)) : ok();
 }
 
 struct process_entry32w {
@@ -762,6 +800,42 @@ int32_t NtQuerySystemInformation(int32_t cls, void *buf, int32_t len, int32_t *r
     return STATUS_INVALID_INFO_CLASS;
 }
 
+#define STATUS_INVALID_HANDLE ((int32_t)0xC0000008)
+#define STATUS_PROCESS_IS_TERMINATING ((int32_t)0xC000010A)
+
+/* Class 60 (ProcessCommandLineInformation): a UNICODE_STRING and its text, the arguments of
+   /proc/<pid>/cmdline joined as Windows writes a command line (quoted where they hold a blank). */
+int32_t NtQueryInformationProcess(HANDLE h, int32_t cls, void *info, int32_t len, int32_t *returned)
+{
+    struct entry p;
+    struct pstat ps;
+    char path[64], args[16384], line[sizeof args * 2 + 2];
+    if (process_of(h, &p)) return STATUS_INVALID_HANDLE;
+    if (cls != 60) return STATUS_INVALID_INFO_CLASS;
+    if (!alive(&p, &ps)) return STATUS_PROCESS_IS_TERMINATING;
+    snprintf(path, sizeof path, "/proc/%u/cmdline", p.pid);
+    size_t n = read_file(path, args, sizeof args), k = 0;
+    for (size_t i = 0; i < n; i += strlen(args + i) + 1) {
+        const char *a = args + i;
+        int quote = !*a || strpbrk(a, " \t");
+        if (k) line[k++] = ' ';
+        if (quote) line[k++] = '"';
+        for (; *a; a++) { if (*a == '"') line[k++] = '\\'; line[k++] = *a; }
+        if (quote) line[k++] = '"';
+    }
+    line[k] = 0;
+    size_t units = to_utf16(line, NULL, 0);
+    struct { uint16_t length, max; WCHAR *buffer; } *text = info;
+    size_t need = sizeof *text + (units + 1) * 2;
+    if (returned) *returned = (int32_t)need;
+    if ((size_t)len < need) return STATUS_INFO_LENGTH_MISMATCH;
+    text->buffer = (WCHAR *)(text + 1);
+    to_utf16(line, text->buffer, units + 1);
+    text->length = (uint16_t)(units * 2 > 0xFFFC ? 0xFFFC : units * 2);
+    text->max = text->length + 2;
+    return 0;
+}
+
 /* Set by AdjustTokenPrivileges: the profile-single-process privilege, which purging needs. */
 static int profile_privilege;
 
@@ -778,24 +852,42 @@ int32_t NtSetSystemInformation(int32_t cls, void *buf, int32_t len)
     return done ? 0 : STATUS_ACCESS_DENIED;
 }
 
-/* ---- advapi32: the token of an ordinary interactive user (TokenElevationTypeDefault, not SYSTEM) ---- */
+/* ---- advapi32: tokens. Each answers for an ordinary interactive user (TokenElevationTypeDefault,
+   not SYSTEM) with the process's uid; root counts as elevated, as an administrator without UAC. ---- */
 
+/* A process's real and effective uid, from /proc/<pid>/status. */
+static int read_uids(unsigned pid, unsigned *uid, unsigned *euid)
+{
+    char path[64], buf[4096];
+    snprintf(path, sizeof path, "/proc/%u/status", pid);
+    const char *line = read_file(path, buf, sizeof buf) ? strstr(buf, "\nUid:") : NULL;
+    return line && sscanf(line + 5, "%u %u", uid, euid) == 2 ? 0 : -1;
+}
+
+/* Another user's process token opens only for root, as only an administrator opens it on Windows. */
 BOOL OpenProcessToken(HANDLE process, DWORD access, HANDLE *token)
 {
     (void)access;
-    if (process != CURRENT_PROCESS) return fail(ERROR_INVALID_HANDLE);
-    struct entry e = { .kind = TOKEN };
+    struct entry p, e = { .kind = TOKEN };
+    struct pstat ps;
+    if (process_of(process, &p)) return fail(ERROR_INVALID_HANDLE);
+    if (process == CURRENT_PROCESS) { e.uid = getuid(); e.euid = geteuid(); }
+    else if (!alive(&p, &ps) || read_uids(p.pid, &e.uid, &e.euid)) return fail(ERROR_INVALID_PARAMETER); /* gone */
+    else if (geteuid() != 0 && e.euid != geteuid()) return fail(ERROR_ACCESS_DENIED);
     *token = put(e);
     return *token ? ok() : fail(ERROR_NOT_ENOUGH_MEMORY);
 }
 
 BOOL GetTokenInformation(HANDLE token, int cls, void *info, DWORD length, DWORD *returned)
 {
-    if (!is_kind(token, TOKEN)) return fail(ERROR_INVALID_HANDLE);
-    if (cls == 18) { /* TokenElevationType */
+    pthread_mutex_lock(&lock);
+    struct entry *found = get(token), e = found && found->kind == TOKEN ? *found : (struct entry){ 0 };
+    pthread_mutex_unlock(&lock);
+    if (e.kind != TOKEN) return fail(ERROR_INVALID_HANDLE);
+    if (cls == 18 || cls == 20) { /* TokenElevationType: TokenElevationTypeDefault; TokenElevation */
         *returned = 4;
         if (length < 4) return fail(ERROR_INSUFFICIENT_BUFFER);
-        *(int32_t *)info = 1;
+        *(int32_t *)info = cls == 18 ? 1 : e.euid == 0;
         return ok();
     }
     if (cls == 1) { /* TokenUser: SID_AND_ATTRIBUTES, then the SID S-1-5-21-0-0-0-<1000 + uid> */
@@ -803,7 +895,7 @@ BOOL GetTokenInformation(HANDLE token, int cls, void *info, DWORD length, DWORD 
         *returned = need;
         if (length < need) return fail(ERROR_INSUFFICIENT_BUFFER);
         uint8_t *sid = (uint8_t *)info + 2 * sizeof(void *);
-        uint32_t sub[5] = { 21, 0, 0, 0, 1000 + (uint32_t)getuid() };
+        uint32_t sub[5] = { 21, 0, 0, 0, 1000 + e.uid };
         memset(info, 0, need);
         sid[0] = 1; sid[1] = 5; sid[7] = 5;
         memcpy(sid + 8, sub, sizeof sub);
@@ -855,7 +947,7 @@ BOOL AdjustTokenPrivileges(HANDLE token, BOOL disable_all, struct token_privileg
     int enable = !disable_all && state;
     for (DWORD i = 0; enable && i < state->count; i++)
         if (state->item[i].luid.high || state->item[i].luid.low >= (uint32_t)PRIVILEGE_COUNT) return fail(ERROR_NO_SUCH_PRIVILEGE);
-    if (enable && geteuid() != 0) return errno = ERROR_NOT_ALL_ASSIGNED, 1;
+    if (enable && geteuid() != 0) { errno = ERROR_NOT_ALL_ASSIGNED; return 1; }
     for (DWORD i = 0; i < (disable_all ? 1 : state ? state->count : 0); i++)
         if (disable_all || state->item[i].luid.low == SE_PROFILE_SINGLE_PROCESS)
             profile_privilege = !disable_all && (state->item[i].attributes & 2); /* SE_PRIVILEGE_ENABLED */
@@ -877,6 +969,23 @@ BOOL GetSystemTimes(int64_t *idle, int64_t *kernel, int64_t *user)
     if (idle) *idle = ticks_to_100ns(idle_ticks);
     if (kernel) *kernel = ticks_to_100ns(t[2] + t[5] + t[6] + t[7] + idle_ticks);
     if (user) *user = ticks_to_100ns(t[0] + t[1]);
+    return ok();
+}
+
+/* The memory the machine has: every memory block Linux manages (/sys/devices/system/memory), which
+   counts the RAM the firmware and kernel keep for themselves as well, unlike MemTotal. */
+BOOL GetPhysicallyInstalledSystemMemory(uint64_t *kb)
+{
+    char buf[64];
+    DIR *d = opendir("/sys/devices/system/memory");
+    if (!d || !read_file("/sys/devices/system/memory/block_size_bytes", buf, sizeof buf)) { if (d) closedir(d); return fail(ERROR_NOT_SUPPORTED); }
+    uint64_t block = strtoull(buf, NULL, 16), blocks = 0;
+    struct dirent *e;
+    while ((e = readdir(d)))
+        if (!strncmp(e->d_name, "memory", 6) && isdigit((unsigned char)e->d_name[6])) blocks++;
+    closedir(d);
+    if (!blocks) return fail(ERROR_NOT_SUPPORTED);
+    *kb = blocks * block / 1024;
     return ok();
 }
 
@@ -943,20 +1052,267 @@ BOOL GetFileInformationByHandle(intptr_t fd, struct by_handle_file_information *
     return ok();
 }
 
-/* Linux has no drive letters, so no volume and no disk is reachable by a Windows device name. The
-   stand-in opens no files either: a handle it returned would be closed by Mono's own close. */
+/* ---- batteries, from /sys/class/power_supply: the system's batteries (type Battery, present, not a
+   peripheral's) and its mains supplies. ---- */
+
+#define SUPPLY "/sys/class/power_supply/"
+
+static int supply_text(const char *name, const char *file, char *out, size_t cap)
+{
+    char path[320];
+    snprintf(path, sizeof path, SUPPLY "%s/%s", name, file);
+    if (!read_file(path, out, cap)) return -1;
+    out[strcspn(out, "\n")] = 0;
+    return 0;
+}
+
+/* A number from the supply's file; -1 when there is none. */
+static long long supply_num(const char *name, const char *file)
+{
+    char buf[64];
+    return supply_text(name, file, buf, sizeof buf) ? -1 : llabs(strtoll(buf, NULL, 10));
+}
+
+static int by_name(const void *a, const void *b) { return strcmp(a, b); }
+
+/* The batteries, sorted by name; their index is their place in this list. */
+static int batteries(char names[][64], int max)
+{
+    DIR *d = opendir(SUPPLY);
+    struct dirent *e;
+    char buf[64];
+    int n = 0;
+    while (d && n < max && (e = readdir(d))) {
+        if (e->d_name[0] == '.' || strlen(e->d_name) >= 64) continue;
+        if (supply_text(e->d_name, "type", buf, sizeof buf) || strcmp(buf, "Battery")) continue;
+        if (!supply_text(e->d_name, "scope", buf, sizeof buf) && !strcmp(buf, "Device")) continue;
+        if (!supply_text(e->d_name, "present", buf, sizeof buf) && !strcmp(buf, "0")) continue;
+        strcpy(names[n++], e->d_name);
+    }
+    if (d) closedir(d);
+    qsort(names, n, sizeof *names, by_name);
+    return n;
+}
+
+/* 1 when a mains (or USB) supply is online, 0 when there are such supplies and none is, -1 when there are none. */
+static int mains(void)
+{
+    DIR *d = opendir(SUPPLY);
+    struct dirent *e;
+    char buf[64];
+    int state = -1;
+    while (d && (e = readdir(d))) {
+        if (e->d_name[0] == '.' || supply_text(e->d_name, "type", buf, sizeof buf) || !strcmp(buf, "Battery")) continue;
+        if (!supply_text(e->d_name, "scope", buf, sizeof buf) && !strcmp(buf, "Device")) continue;
+        long long online = supply_num(e->d_name, "online");
+        if (online >= 0 && state < 1) state = online > 0;
+    }
+    if (d) closedir(d);
+    return state;
+}
+
+/* One battery in Windows' units: mWh (or the battery's own relative units), mW, mV; -1 when unknown. */
+struct battery {
+    long long now, full, design, alarm, power, voltage, cycles;
+    int relative, percent, charging, discharging, critical;
+    char technology[32];
+};
+
+static void read_battery(const char *name, struct battery *b)
+{
+    char buf[64];
+    long long volts = supply_num(name, "voltage_now"), design_volts = supply_num(name, "voltage_min_design");
+    if (design_volts <= 0) design_volts = volts;
+    memset(b, 0, sizeof *b);
+    if (supply_num(name, "energy_full") >= 0) { /* µWh */
+        b->now = supply_num(name, "energy_now");
+        b->full = supply_num(name, "energy_full");
+        b->design = supply_num(name, "energy_full_design");
+        b->alarm = supply_num(name, "alarm");
+        long long *v[] = { &b->now, &b->full, &b->design, &b->alarm };
+        for (int i = 0; i < 4; i++) if (*v[i] >= 0) *v[i] /= 1000;
+    } else { /* µAh: to mWh through the design voltage, else relative */
+        const char *files[] = { "charge_now", "charge_full", "charge_full_design", "alarm" };
+        long long *v[] = { &b->now, &b->full, &b->design, &b->alarm };
+        b->relative = design_volts <= 0;
+        for (int i = 0; i < 4; i++) {
+            *v[i] = supply_num(name, files[i]);
+            if (*v[i] >= 0) *v[i] = b->relative ? *v[i] / 1000 : *v[i] * design_volts / 1000000000LL;
+        }
+    }
+    b->power = supply_num(name, "power_now");
+    if (b->power >= 0) b->power /= 1000;
+    else if (supply_num(name, "current_now") >= 0 && volts > 0) b->power = supply_num(name, "current_now") * volts / 1000000000LL;
+    b->voltage = volts >= 0 ? volts / 1000 : -1;
+    b->cycles = supply_num(name, "cycle_count");
+    b->percent = (int)supply_num(name, "capacity");
+    if (b->percent < 0 && b->now >= 0 && b->full > 0) b->percent = (int)(b->now * 100 / b->full);
+    if (!supply_text(name, "status", buf, sizeof buf)) { b->charging = !strcmp(buf, "Charging"); b->discharging = !strcmp(buf, "Discharging"); }
+    b->critical = (!supply_text(name, "capacity_level", buf, sizeof buf) && !strcmp(buf, "Critical")) || (b->percent >= 0 && b->percent <= 5);
+    if (supply_text(name, "technology", b->technology, sizeof b->technology)) b->technology[0] = 0;
+}
+
+struct system_power_status { uint8_t ac_line, battery_flag, battery_percent, system_status; int32_t life_time, full_life_time; };
+
+BOOL GetSystemPowerStatus(struct system_power_status *s)
+{
+    char names[16][64];
+    int n = batteries(names, 16), ac = mains(), discharging = 0, charging = 0, critical = 0, percent = -1;
+    long long now = 0, full = 0, power = 0;
+    for (int i = 0; i < n; i++) {
+        struct battery b;
+        read_battery(names[i], &b);
+        discharging |= b.discharging; charging |= b.charging; critical |= b.critical;
+        if (b.now >= 0 && b.full > 0 && now >= 0) { now += b.now; full += b.full; } else now = -1;
+        if (b.power > 0) power += b.power;
+        if (percent < 0) percent = b.percent;
+    }
+    if (now >= 0 && full > 0) percent = (int)(now * 100 / full);
+    memset(s, 0, sizeof *s);
+    s->ac_line = ac >= 0 ? ac : !discharging;
+    s->battery_flag = !n ? 128 : (charging ? 8 : 0) | (critical ? 4 : 0) | (percent > 66 ? 1 : percent >= 0 && percent < 33 ? 2 : 0);
+    s->battery_percent = n && percent >= 0 && percent <= 100 ? percent : 255;
+    s->life_time = n && !s->ac_line && discharging && power > 0 && now > 0 ? (int32_t)(now * 3600 / power) : -1;
+    s->full_life_time = -1;
+    return ok();
+}
+
+/* setupapi: a device set answers the battery class only; each interface is a battery of the list. */
+static const uint8_t battery_class[16] = { 0x54, 0x1E, 0x63, 0x72, 0xA4, 0x78, 0xD0, 0x11, 0xBC, 0xF7, 0x00, 0xAA, 0x00, 0xB7, 0xB3, 0x2A };
+#define ERROR_NO_MORE_ITEMS 259
+#define ERROR_INVALID_USER_BUFFER 1784
+#define DEVICE_PATH "\\\\?\\power_supply#"
+
+struct device_interface_data { DWORD size; uint8_t class_guid[16]; DWORD flags; uintptr_t reserved; };
+
+HANDLE SetupDiGetClassDevsW(const uint8_t *class_guid, const WCHAR *enumerator, HANDLE parent, DWORD flags)
+{
+    (void)enumerator; (void)parent; (void)flags;
+    struct entry e = { .kind = DEVSET, .access = class_guid && !memcmp(class_guid, battery_class, 16) };
+    HANDLE h = put(e);
+    if (!h) { errno = ERROR_NOT_ENOUGH_MEMORY; return INVALID_HANDLE; }
+    errno = 0;
+    return h;
+}
+
+BOOL SetupDiEnumDeviceInterfaces(HANDLE set, void *devinfo, const uint8_t *class_guid, DWORD index, struct device_interface_data *data)
+{
+    (void)devinfo;
+    char names[16][64];
+    pthread_mutex_lock(&lock);
+    struct entry *e = get(set);
+    int valid = e && e->kind == DEVSET, battery_set = valid && e->access;
+    pthread_mutex_unlock(&lock);
+    if (!valid) return fail(ERROR_INVALID_HANDLE);
+    if (!data || data->size != sizeof *data) return fail(ERROR_INVALID_USER_BUFFER);
+    if (!battery_set || !class_guid || memcmp(class_guid, battery_class, 16) || index >= (DWORD)batteries(names, 16)) return fail(ERROR_NO_MORE_ITEMS);
+    memcpy(data->class_guid, battery_class, 16);
+    data->flags = 1; /* SPINT_ACTIVE */
+    data->reserved = index;
+    return ok();
+}
+
+BOOL SetupDiGetDeviceInterfaceDetailW(HANDLE set, const struct device_interface_data *data, uint8_t *detail, DWORD size, DWORD *required, void *devinfo)
+{
+    (void)devinfo;
+    char names[16][64], path[128];
+    if (!is_kind(set, DEVSET)) return fail(ERROR_INVALID_HANDLE);
+    if (!data || data->reserved >= (uintptr_t)batteries(names, 16)) return fail(ERROR_NO_MORE_ITEMS);
+    snprintf(path, sizeof path, DEVICE_PATH "%s", names[data->reserved]);
+    DWORD need = 4 + 2 * (DWORD)(strlen(path) + 1);
+    if (required) *required = need;
+    if (!detail || size < need) return fail(ERROR_INSUFFICIENT_BUFFER);
+    if (*(DWORD *)detail != (sizeof(void *) == 8 ? 8 : 6)) return fail(ERROR_INVALID_USER_BUFFER); /* its cbSize */
+    to_utf16(path, (WCHAR *)(detail + 4), strlen(path) + 1);
+    return ok();
+}
+
+BOOL SetupDiDestroyDeviceInfoList(HANDLE set) { return free_handle(set, DEVSET); }
+
+/* Opens a battery by the path SetupDiGetDeviceInterfaceDetailW gave. Linux has no drive letters, so no
+   volume and no disk is reachable by a Windows device name, and other files are not opened here. */
 HANDLE CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *sa, DWORD disposition, DWORD flags, HANDLE template_file)
 {
-    (void)name; (void)access; (void)share; (void)sa; (void)disposition; (void)flags; (void)template_file;
+    (void)access; (void)share; (void)sa; (void)disposition; (void)flags; (void)template_file;
+    char path[PATH_MAX], names[16][64];
+    int n = batteries(names, 16);
+    size_t prefix = strlen(DEVICE_PATH);
+    if (name && !strncmp(to_utf8(name, path, sizeof path), DEVICE_PATH, prefix))
+        for (int i = 0; i < n; i++)
+            if (!strcmp(path + prefix, names[i])) { errno = 0; return (HANDLE)(intptr_t)(BATTERY_HANDLES + i); }
     errno = ERROR_FILE_NOT_FOUND;
     return INVALID_HANDLE;
 }
 
+#define ERROR_INVALID_FUNCTION 1
+#define IOCTL_BATTERY_QUERY_TAG 0x294040
+#define IOCTL_BATTERY_QUERY_INFORMATION 0x294044
+#define IOCTL_BATTERY_QUERY_STATUS 0x29404C
+
+struct battery_information {
+    DWORD capabilities;
+    uint8_t technology, reserved[3];
+    char chemistry[4];
+    DWORD designed, full_charged, alert1, alert2, critical_bias, cycles;
+};
+
+static DWORD capacity(long long v) { return v >= 0 ? (DWORD)v : 0xFFFFFFFFu; }
+
+/* The battery IOCTLs; the tag of a battery is its place in the list plus one. */
 BOOL DeviceIoControl(HANDLE h, DWORD code, void *in, DWORD in_len, void *out, DWORD out_len, DWORD *returned, void *overlapped)
 {
-    (void)h; (void)code; (void)in; (void)in_len; (void)out; (void)out_len; (void)overlapped;
+    (void)overlapped;
+    char names[16][64], text[128];
+    int index = (int)((intptr_t)h - BATTERY_HANDLES);
     if (returned) *returned = 0;
-    return fail(ERROR_INVALID_HANDLE);
+    if (!IS_BATTERY(h) || index >= batteries(names, 16)) return fail(ERROR_INVALID_HANDLE);
+    if (code == IOCTL_BATTERY_QUERY_TAG) {
+        if (out_len < 4) return fail(ERROR_INSUFFICIENT_BUFFER);
+        *(DWORD *)out = index + 1;
+        if (returned) *returned = 4;
+        return ok();
+    }
+    if (code != IOCTL_BATTERY_QUERY_INFORMATION && code != IOCTL_BATTERY_QUERY_STATUS) return fail(ERROR_INVALID_FUNCTION);
+    if (in_len < (code == IOCTL_BATTERY_QUERY_STATUS ? 20u : 12u)) return fail(ERROR_INVALID_PARAMETER);
+    if (((DWORD *)in)[0] != (DWORD)index + 1) return fail(ERROR_FILE_NOT_FOUND); /* a stale tag */
+    struct battery b;
+    read_battery(names[index], &b);
+    if (code == IOCTL_BATTERY_QUERY_STATUS) {
+        DWORD status[4];
+        int ac = mains();
+        if (out_len < sizeof status) return fail(ERROR_INSUFFICIENT_BUFFER);
+        status[0] = (ac > 0 ? 1 : 0) | (b.discharging ? 2 : 0) | (b.charging ? 4 : 0) | (b.critical ? 8 : 0);
+        status[1] = capacity(b.now);
+        status[2] = capacity(b.voltage);
+        status[3] = b.power < 0 ? 0x80000000u : (DWORD)(int32_t)(b.discharging ? -b.power : b.charging ? b.power : 0);
+        memcpy(out, status, sizeof status);
+        if (returned) *returned = sizeof status;
+        return ok();
+    }
+    int level = ((int32_t *)in)[1];
+    if (level == 0) { /* BatteryInformation */
+        struct battery_information info = { .capabilities = 0x80000000u | (b.relative ? 0x40000000u : 0), .technology = 1 };
+        static const char *const chemistry[][2] = { { "Li-ion", "LION" }, { "Li-poly", "LiP" }, { "NiMH", "NiMH" }, { "NiCd", "NiCd" } };
+        if (out_len < sizeof info) return fail(ERROR_INSUFFICIENT_BUFFER);
+        for (size_t i = 0; i < sizeof chemistry / sizeof *chemistry; i++)
+            if (!strcmp(b.technology, chemistry[i][0])) memcpy(info.chemistry, chemistry[i][1], strlen(chemistry[i][1]));
+        info.designed = b.design > 0 ? (DWORD)b.design : 0;
+        info.full_charged = b.full > 0 ? (DWORD)b.full : 0;
+        info.alert1 = b.alarm > 0 ? (DWORD)b.alarm : 0;
+        info.cycles = b.cycles > 0 ? (DWORD)b.cycles : 0;
+        memcpy(out, &info, sizeof info);
+        if (returned) *returned = sizeof info;
+        return ok();
+    }
+    if (level == 4 || level == 6) { /* BatteryDeviceName, BatteryManufactureName */
+        if (supply_text(names[index], level == 4 ? "model_name" : "manufacturer", text, sizeof text)) return fail(ERROR_INVALID_FUNCTION);
+        size_t units = to_utf16(text, NULL, 0);
+        if (out_len < (units + 1) * 2) return fail(ERROR_INSUFFICIENT_BUFFER);
+        to_utf16(text, out, units + 1);
+        if (returned) *returned = (DWORD)(units + 1) * 2;
+        return ok();
+    }
+    return fail(ERROR_INVALID_FUNCTION);
 }
 
 DWORD GetLogicalDrives(void) { errno = 0; return 0; }
@@ -1012,7 +1368,8 @@ BOOL DestroyIcon(HANDLE icon) { (void)icon; return fail(ERROR_INVALID_HANDLE); }
 /* No focus rules to lift: any running process (or ASFW_ANY, -1) is allowed. */
 BOOL AllowSetForegroundWindow(int32_t pid)
 {
-    return pid == -1 || (pid > 0 && kill(pid, 0) == 0) || errno == EPERM ? ok() : fail(ERROR_INVALID_PARAMETER);
+    if (pid == -1 || (pid > 0 && (kill(pid, 0) == 0 || errno == EPERM))) return ok();
+    return fail(ERROR_INVALID_PARAMETER);
 }
 
 /* The metrics of a 96-DPI desktop, the scale Mono's Windows Forms draws at. */
@@ -1026,6 +1383,21 @@ int32_t GetSystemMetrics(int index)
 }
 
 BOOL SetProcessDPIAware(void) { return ok(); }
+
+/* Display configuration belongs to WDDM display drivers, which Linux has none of. */
+int32_t GetDisplayConfigBufferSizes(DWORD flags, DWORD *paths, DWORD *modes)
+{
+    (void)flags;
+    if (paths) *paths = 0;
+    if (modes) *modes = 0;
+    return ERROR_NOT_SUPPORTED;
+}
+int32_t QueryDisplayConfig(DWORD flags, DWORD *paths, void *path_array, DWORD *modes, void *mode_array, void *topology)
+{
+    (void)flags; (void)paths; (void)path_array; (void)modes; (void)mode_array; (void)topology;
+    return ERROR_NOT_SUPPORTED;
+}
+int32_t DisplayConfigGetDeviceInfo(void *packet) { (void)packet; return ERROR_NOT_SUPPORTED; }
 
 /* A hotkey registered here could never reach a Mono window (there is no WM_HOTKEY), so every
    combination answers as already taken, the refusal the program already explains to the user. */
@@ -1145,3 +1517,25 @@ int32_t PdhGetFormattedCounterArrayW(HANDLE counter, DWORD format, DWORD *size, 
 }
 
 int32_t PdhCloseQuery(HANDLE query) { return free_handle(query, QUERY) ? 0 : PDH_INVALID_HANDLE; }
+
+/* ---- wlanapi: the WLAN AutoConfig service of Windows is not running here, so no client handle opens. ---- */
+
+#define ERROR_SERVICE_NOT_ACTIVE 1062
+
+DWORD WlanOpenHandle(DWORD version, void *reserved, DWORD *negotiated, HANDLE *client)
+{
+    (void)version; (void)reserved;
+    if (negotiated) *negotiated = 0;
+    if (client) *client = NULL;
+    return ERROR_SERVICE_NOT_ACTIVE;
+}
+DWORD WlanCloseHandle(HANDLE client, void *reserved) { (void)client; (void)reserved; return ERROR_INVALID_HANDLE; }
+DWORD WlanEnumInterfaces(HANDLE client, void *reserved, void **list) { (void)client; (void)reserved; if (list) *list = NULL; return ERROR_INVALID_HANDLE; }
+DWORD WlanQueryInterface(HANDLE client, const void *iface, int opcode, void *reserved, DWORD *size, void **data, void *type)
+{
+    (void)client; (void)iface; (void)opcode; (void)reserved; (void)type;
+    if (size) *size = 0;
+    if (data) *data = NULL;
+    return ERROR_INVALID_HANDLE;
+}
+void WlanFreeMemory(void *memory) { (void)memory; } /* nothing is ever handed out to free */
