@@ -166,9 +166,11 @@ internal static class ToolProfile
             // Bound only after every check has passed, so a rejected call leaves nothing
             // half-bound.
             working = work; installed = ins; boundScope = bound; Root = root;
-            // Points temp files from this process into the isolated root.
+            // Points temp files from this process into the isolated root (TMPDIR is what Mono
+            // reads off Windows).
             Environment.SetEnvironmentVariable("TMP", Root);
             Environment.SetEnvironmentVariable("TEMP", Root);
+            Environment.SetEnvironmentVariable("TMPDIR", Root);
         }
         FixtureRoot = state;
         // Installed before Load, so that the load is already checked against this scope.
