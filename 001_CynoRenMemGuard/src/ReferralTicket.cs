@@ -116,7 +116,7 @@ namespace CynoRen.MemGuard
                 FromFileName("MemGuard-ref-AbC12345.exe") == "AbC12345" &&
                 FromFileName("memguard-ref-AbC12345 (1).exe") == "AbC12345" &&
                 FromFileName("MemGuard-ref-AbC12345(2).exe") == "AbC12345" &&
-                FromFileName("MemGuard-ref-AbK123.exe") == null &&
+                FromFileName("MemGuard-ref-Ab\u212A123.exe") == null &&
                 FromFileName("MemGuard.exe") == null &&
                 FromFileName("MemGuard-site.exe") == null &&
                 FromFileName("MemGuard-ref-a.exe") == null &&

@@ -18,7 +18,7 @@ namespace CynoRen.MemGuard
             w = t;
             int limited = 0;
             Action<string, bool> check = (name, ok) => w.WriteLine((ok ? "PASS " : "FAIL ") + name);
-            CultureInfo ui = Thread.CurrentThread.CurrentUICulture;
+            CultureInfo ui = Thread.CurrentThread.CurrentUICulture, fmt = Thread.CurrentThread.CurrentCulture;
             Action<string, Action<string>> suite = (name, body) =>
             {
                 // Each suite gets its own folder under the tool profile; they run one after another
@@ -27,7 +27,9 @@ namespace CynoRen.MemGuard
                 try
                 {
                     Directory.CreateDirectory(dir);
+                    // The checks expect a Russian Windows: Russian texts and the decimal comma.
                     Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("ru-RU");
+                    Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("ru-RU");
                     body(dir);
                 }
                 catch (Exception e) when (HostLimit(e))
@@ -39,7 +41,7 @@ namespace CynoRen.MemGuard
                 {
                     w.WriteLine("FAIL " + name + ": " + e.GetType().Name + ": " + e.Message);
                 }
-                finally { Thread.CurrentThread.CurrentUICulture = ui; }
+                finally { Thread.CurrentThread.CurrentUICulture = ui; Thread.CurrentThread.CurrentCulture = fmt; }
             };
             // The suites that return their failure count print their own PASS/FAIL lines; a count
             // above the FAIL lines they printed (a suite that stops at its first failure) is added.
