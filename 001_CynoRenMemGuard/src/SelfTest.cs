@@ -16,7 +16,10 @@ namespace CynoRen.MemGuard
         {
             Tally t = new Tally(w);
             w = t;
-            int limited = 0;
+            // A suite that prints its own SKIP lines to the console (GlanceSelfChecks) reaches the
+            // output and the count too.
+            TextWriter console = Console.Out;
+            Console.SetOut(t);
             Action<string, bool> check = (name, ok) => w.WriteLine((ok ? "PASS " : "FAIL ") + name);
             CultureInfo ui = Thread.CurrentThread.CurrentUICulture, fmt = Thread.CurrentThread.CurrentCulture;
             Action<string, Action<string>> suite = (name, body) =>
@@ -34,7 +37,6 @@ namespace CynoRen.MemGuard
                 }
                 catch (Exception e) when (HostLimit(e))
                 {
-                    limited++;
                     w.WriteLine("LIMIT " + name + ": " + e.GetType().Name + ": " + e.Message);
                 }
                 catch (Exception e)
@@ -63,7 +65,7 @@ namespace CynoRen.MemGuard
             suite("DataSource", d => DataSourceSelfChecks.Run(check, d));
             suite("Guard", d => Guard.SelfChecks(check));
             suite("DiskHealth", d => DiskHealthReader.SelfChecks(check));
-            suite("Nvidia", d => NvidiaGpu.SelfChecks(check, name => { limited++; w.WriteLine("SKIP " + name); }));
+            suite("Nvidia", d => NvidiaGpu.SelfChecks(check, name => w.WriteLine("SKIP " + name)));
             suite("Referral", d => ReferralTicket.SelfCheck(check));
             suite("SelfInstall", d => SelfInstallSelfChecks.Run((ok, name) => check(name, ok), d));
             // The updater suite needs a scratch folder that does not exist yet.
@@ -72,7 +74,8 @@ namespace CynoRen.MemGuard
             suite("TimelineUpdateEvents", d => counted(() => TimelineModule.CheckUpdateEvents(w, d)));
             suite("ManualBatch", d => counted(() => ManualBatchSelfChecks.Run(w, d)));
             suite("Contract010", d => counted(() => Contract010SelfChecks.Run(w)));
-            w.WriteLine("selftest: " + t.Passed + " passed, " + t.Failed + " failed, " + limited +
+            Console.SetOut(console);
+            w.WriteLine("selftest: " + t.Passed + " passed, " + t.Failed + " failed, " + t.Limited +
                 " stopped by this host (LIMIT/SKIP)");
             w.Flush();
             return t.Failed == 0 ? 0 : 1;
@@ -82,7 +85,7 @@ namespace CynoRen.MemGuard
         private sealed class Tally : TextWriter
         {
             private readonly TextWriter inner;
-            internal int Passed, Failed;
+            internal int Passed, Failed, Limited;
             internal Tally(TextWriter inner) { this.inner = inner; }
             public override System.Text.Encoding Encoding { get { return inner.Encoding; } }
             public override void Write(char value) { inner.Write(value); }
@@ -91,6 +94,7 @@ namespace CynoRen.MemGuard
             {
                 if (value != null && value.StartsWith("PASS ", StringComparison.Ordinal)) Passed++;
                 if (value != null && value.StartsWith("FAIL ", StringComparison.Ordinal)) Failed++;
+                if (value != null && (value.StartsWith("LIMIT ", StringComparison.Ordinal) || value.StartsWith("SKIP ", StringComparison.Ordinal))) Limited++;
                 inner.WriteLine(value);
             }
             public override void Flush() { inner.Flush(); }
