@@ -212,7 +212,7 @@ namespace CynoRen.MemGuard
             // Снимок раздела «Задачи» с выделенной пустышкой.
             if (renderOut != null && hungApi)
             {
-                string state = Path.Combine(Path.GetTempPath(), "memguard-render-state");
+                string state = Path.Combine(ToolProfile.Root, "memguard-render-state");
                 Directory.CreateDirectory(state); UserState.Load(state);
                 const float Scale = 2.5f;
                 Dashboard dash = new Dashboard(() => null, cfg, delegate { }, delegate { });

@@ -430,7 +430,7 @@ namespace CynoRen.MemGuard
 
             // The render mode uses its own temp state folder, so rendering never reads or changes
             // the user's real state.
-            String sleepingState = Path.Combine(Path.GetTempPath(), "memguard-render-state");
+            String sleepingState = Path.Combine(ToolProfile.Root, "memguard-render-state");
             Directory.CreateDirectory(sleepingState);
             UserState.Load(sleepingState);
             Sample s = Probe.Take();
@@ -516,7 +516,7 @@ namespace CynoRen.MemGuard
 
         private static int RenderMini(Config cfg, bool dark, float scale, string outPath,
             bool expanded, int sample) {
-            String state = Path.Combine(Path.GetTempPath(), "memguard-render-state");
+            String state = Path.Combine(ToolProfile.Root, "memguard-render-state");
             Directory.CreateDirectory(state);
             UserState.Load(state);
             Sample s = Probe.Take();

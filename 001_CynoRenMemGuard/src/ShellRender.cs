@@ -31,7 +31,7 @@ static class ShellRender
                 UiText.T("; минимальный размер 480×400 DIP.", "; minimum size is 480×400 DIP."));
             return 2;
         }
-        var probeDir = Path.Combine(Path.GetTempPath(), "memguard-render-state");
+        var probeDir = Path.Combine(ToolProfile.Root, "memguard-render-state");
         Directory.CreateDirectory(probeDir);
         // State is loaded from a temp folder so the render does not read or change the user's real
         // state.

@@ -166,8 +166,9 @@ internal static class ToolProfile
             // Bound only after every check has passed, so a rejected call leaves nothing
             // half-bound.
             working = work; installed = ins; boundScope = bound; Root = root;
-            // Points temp files from this process into the isolated root (TMPDIR is what Mono
-            // reads off Windows).
+            // Points temp files from this process and its children into the isolated root (TMPDIR
+            // is what Mono reads off Windows, once, at its first temp lookup, which the checks
+            // above already made; so the tool modes take their state folder from Root).
             Environment.SetEnvironmentVariable("TMP", Root);
             Environment.SetEnvironmentVariable("TEMP", Root);
             Environment.SetEnvironmentVariable("TMPDIR", Root);
