@@ -248,10 +248,10 @@ namespace CynoRen.MemGuard {
             // being sorted by size.
             DFamily[] topFamilies = families.Take(3).ToArray();
             // The accessible description uses plain names, while the visible text uses the shown
-            // form of the brand-font runs.
+            // form of the brand-font runs when the brand fonts are loaded (as TilePainter does).
             top.AccessibleDescription = string.Join("\r\n", topFamilies.Select(f => f.Name + " · " + Units.WithUnit(f.Bytes)));
             string desired = topFamilies.Length == 0 ? UiText.T("Нет данных о программах", "No app data") :
-                string.Join("\r\n", topFamilies.Select(f => string.Concat(BrandFonts.Runs(f.Name, "memory-top").Select(run => run.Shown)) + " · " + Units.WithUnit(f.Bytes)));
+                string.Join("\r\n", topFamilies.Select(f => (BrandFonts.Ready ? string.Concat(BrandFonts.Runs(f.Name, "memory-top").Select(run => run.Shown)) : f.Name) + " · " + Units.WithUnit(f.Bytes)));
             // Text is replaced only when it differs, and the caret and selection are clamped to
             // the new length so a reader's selection survives refreshes.
             if (top.Text != desired) { int selectionStart = top.SelectionStart, selectionLength = top.SelectionLength; top.Text = desired; top.Select(Math.Min(selectionStart, top.TextLength), Math.Min(selectionLength, Math.Max(0, top.TextLength - selectionStart))); }
