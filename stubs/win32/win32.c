@@ -163,12 +163,16 @@ static unsigned long long field(const char *text, const char *key)
 
 static void init(void)
 {
-    char buf[16384];
+    char *line = NULL;
+    size_t cap = 0;
+    FILE *proc_stat = fopen("/proc/stat", "re");
     hz = sysconf(_SC_CLK_TCK);
     page_size = sysconf(_SC_PAGESIZE);
-    read_file("/proc/stat", buf, sizeof buf);
-    /* Read once per process: every creation time this process hands out rests on the same boot time. */
-    boot_seconds = (long long)field(buf, "btime");
+    /* Read once per process: every creation time this process hands out rests on the same boot time.
+       The btime line may lie past long interrupt lines, so the file is read line by line. */
+    while (proc_stat && getline(&line, &cap, proc_stat) > 0 && sscanf(line, "btime %lld", &boot_seconds) != 1) {}
+    free(line);
+    if (proc_stat) fclose(proc_stat);
 }
 
 struct pstat {
@@ -809,7 +813,7 @@ int32_t NtQueryInformationProcess(HANDLE h, int32_t cls, void *info, int32_t len
 {
     struct entry p;
     struct pstat ps;
-    char path[64], args[16384], line[sizeof args * 2 + 2];
+    char path[64], args[16384], line[sizeof args * 3 + 1]; /* an empty argument becomes a blank and two quotes */
     if (process_of(h, &p)) return STATUS_INVALID_HANDLE;
     if (cls != 60) return STATUS_INVALID_INFO_CLASS;
     if (!alive(&p, &ps)) return STATUS_PROCESS_IS_TERMINATING;
