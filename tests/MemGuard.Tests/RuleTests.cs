@@ -112,6 +112,19 @@ namespace MemGuard.Tests
             Assert.NotEqual("Invalid trial entry", later.Message);
         }
 
+        // The scheduled-cleanup card lets the install begin only for this exact release: the built
+        // exe's file version must be the program's, and the installer must ship beside it.
+        [Fact]
+        public void CleanupInstallQualifiesTheBuiltExeWithTheInstallerBesideIt()
+        {
+            string script = Path.Combine(Path.GetDirectoryName(ProgramRun.Exe), "register-purge-task.ps1");
+            PurgeInstallRead read = new PurgeInstallRuntime(ProgramRun.Exe, Path.Combine(Path.GetTempPath(), "none", "MemGuard.exe"),
+                Program.Version, new[] { script }).Read(false);
+            Assert.True(read.HasQualifiedTarget(read.Source.Sha256, Program.Version));
+            Assert.Equal(PurgeScriptQuality.Readable, read.Script);
+            Assert.True(read.InstallerSourceMatches);
+        }
+
         [Fact]
         public void ToolRunsStayInsideTheirQualifiedRoot()
         {
