@@ -101,7 +101,7 @@ sealed class ResourceState {
         IEnumerable<GraphSeries> series, WhoListState whoState, string whoMetricKey,
         IEnumerable<WhoRow> whoRows, bool coverageComplete, string coverageReason,
         CauseReading cause) {
-        // Keys must lie in the RAM..Temperature range, which is the range the six canonical slots
+        // Keys must lie in the Memory..Temperature range, which is the range the six canonical slots
         // cover.
         if (key < ResourceKey.Memory || key > ResourceKey.Temperature)
             throw new ArgumentOutOfRangeException("key");

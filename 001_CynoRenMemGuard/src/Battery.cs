@@ -1,4 +1,3 @@
-// Battery model: fields that tell "not provided" from "could not read", units, snapshots, history points, fixture parsing.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

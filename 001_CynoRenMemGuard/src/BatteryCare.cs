@@ -1,4 +1,3 @@
-// Battery care: MemGuard's battery-saving cadence, low-charge and wear alerts, the charge-limit advice and the drain audit.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,4 +1,3 @@
-// Chart of the battery charge over a day or a week, 0-100 %, broken across gaps in the history.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

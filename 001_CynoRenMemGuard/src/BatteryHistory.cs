@@ -1,4 +1,3 @@
-// Durable battery history: one JSON line per 10 minutes beside the exe, kept 90 days and under 2 MiB, and its summary.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,3 @@
-// Battery wording: the section lines, the tile hint and level, and the history lines.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

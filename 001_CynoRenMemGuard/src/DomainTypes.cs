@@ -1,4 +1,3 @@
-// Domain states shared by the shell, the tray and the builder, plus the memory sample and snapshot.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// What the home page (DHost) may ask of the program around it: settings, the manual memory flow, cleanup.
 namespace CynoRen.MemGuard
 {
     /// <summary>Every bool result means "the setting was saved".</summary>

@@ -1,4 +1,3 @@
-// The global hotkey setting: "Ctrl+Alt+Shift+M" parsed into Win32 modifier bits and a virtual key.
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;

@@ -75,7 +75,7 @@ namespace CynoRen.MemGuard {
 
         public bool SetTheme(string mode) {
             bool ok = UserState.TrySet("ThemeMode", mode);
-            dash.FollowThemeForPage();
+            dash.SetTheme(Theme.Resolve());
             if (dash.ThemeChanged != null)
                 dash.ThemeChanged();
             return ok;

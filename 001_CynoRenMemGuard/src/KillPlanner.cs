@@ -1,4 +1,3 @@
-// План снятия: процессы семьи или один процесс, причины пропуска и строки окна подтверждения.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,3 @@
-// Вид запуска программы (LaunchIntent) и сохранённый вид окна при возобновлении после обновления.
 namespace CynoRen.MemGuard
 {
     /// <summary>

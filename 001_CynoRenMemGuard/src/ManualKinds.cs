@@ -1,4 +1,3 @@
-// Ручные действия над семьёй и пакетом процессов: виды, этапы и швы к процессам (LiveProcs, BlockedProcs).
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// Автозагрузка: источники и состояния, хранилище (реестр, папка, планировщик), чтение списка, журнал и тексты раздела.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

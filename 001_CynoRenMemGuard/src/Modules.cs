@@ -1,4 +1,3 @@
-// The optional modules (insight, timeline, receipts, updater) and what their callers call on them.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-// One SystemMonitor reading (cards, disks, per-process GPU use), the GPU process sampler and the background tier worker.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,3 @@
-// The render fixture with list rows: six calm resources, each with a ready "who" list, for self-checks and /render --rows.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-// The Computer page's read-only facts: field and group outcomes and the Windows reader behind each group.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,3 @@
-// A thin wrapper over one pdh.dll query: counters by English path, values per instance.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

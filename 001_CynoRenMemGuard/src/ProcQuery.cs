@@ -1,4 +1,3 @@
-// Process facts read from Windows: command line, elevation, service hosts and image names.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,3 @@
-// Russian texts for the platform (frequency, throttling) and the memory alarm.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

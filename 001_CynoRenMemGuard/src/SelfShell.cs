@@ -1,4 +1,3 @@
-// What self-install asks of the Windows shell, the installer's choice, and the shell link COM class.
 using System.Runtime.InteropServices;
 
 namespace CynoRen.MemGuard

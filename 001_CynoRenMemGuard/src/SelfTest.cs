@@ -7,8 +7,8 @@ namespace CynoRen.MemGuard
 {
     /// <summary>
     /// /selftest: runs every built-in self-check suite in turn, one PASS/FAIL line per check and a
-    /// closing count; the exit code is 0 only when nothing failed. A suite stopped by a facility this
-    /// host lacks (Windows CNG, WMI, COM, drive-letter paths off Windows) shows what it met as LIMIT.
+    /// closing count; the exit code is 0 only when nothing failed. A suite that stops on an exception
+    /// shows it as FAIL.
     /// </summary>
     internal static class SelfTest
     {
@@ -34,10 +34,6 @@ namespace CynoRen.MemGuard
                     Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("ru-RU");
                     Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("ru-RU");
                     body(dir);
-                }
-                catch (Exception e) when (HostLimit(e))
-                {
-                    w.WriteLine("LIMIT " + name + ": " + e.GetType().Name + ": " + e.Message);
                 }
                 catch (Exception e)
                 {
@@ -75,8 +71,7 @@ namespace CynoRen.MemGuard
             suite("ManualBatch", d => counted(() => ManualBatchSelfChecks.Run(w, d)));
             suite("Contract010", d => counted(() => Contract010SelfChecks.Run(w)));
             Console.SetOut(console);
-            w.WriteLine("selftest: " + t.Passed + " passed, " + t.Failed + " failed, " + t.Limited +
-                " stopped by this host (LIMIT/SKIP)");
+            w.WriteLine("selftest: " + t.Passed + " passed, " + t.Failed + " failed, " + t.Skipped + " skipped");
             w.Flush();
             return t.Failed == 0 ? 0 : 1;
         }
@@ -85,7 +80,7 @@ namespace CynoRen.MemGuard
         private sealed class Tally : TextWriter
         {
             private readonly TextWriter inner;
-            internal int Passed, Failed, Limited;
+            internal int Passed, Failed, Skipped;
             internal Tally(TextWriter inner) { this.inner = inner; }
             public override System.Text.Encoding Encoding { get { return inner.Encoding; } }
             public override void Write(char value) { inner.Write(value); }
@@ -94,19 +89,10 @@ namespace CynoRen.MemGuard
             {
                 if (value != null && value.StartsWith("PASS ", StringComparison.Ordinal)) Passed++;
                 if (value != null && value.StartsWith("FAIL ", StringComparison.Ordinal)) Failed++;
-                if (value != null && (value.StartsWith("LIMIT ", StringComparison.Ordinal) || value.StartsWith("SKIP ", StringComparison.Ordinal))) Limited++;
+                if (value != null && value.StartsWith("SKIP ", StringComparison.Ordinal)) Skipped++;
                 inner.WriteLine(value);
             }
             public override void Flush() { inner.Flush(); }
-        }
-
-        /// <summary>The facilities GUIDE-listed as missing under Mono on Linux.</summary>
-        private static bool HostLimit(Exception e)
-        {
-            if (Environment.OSVersion.Platform != PlatformID.Unix) return false;
-            return e is NotImplementedException || e is DllNotFoundException || e is EntryPointNotFoundException
-                || e is PlatformNotSupportedException
-                || (e is InvalidDataException && e.Message.Contains("Local absolute path required"));
         }
     }
 }

@@ -1,4 +1,3 @@
-// The "Tasks" section of the main window: every process, search, sorting, and close / end with confirmation.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,4 +1,3 @@
-// Downloading a signed release from the public update channel into a folder under the update root.
 using System;
 using System.IO;
 using System.Threading;

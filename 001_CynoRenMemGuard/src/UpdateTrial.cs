@@ -1,4 +1,3 @@
-// The update trial a launcher starts (MEMGUARD_UPDATE_TRIAL) and the write permission it gates.
 using System;
 using System.IO;
 using System.Threading;

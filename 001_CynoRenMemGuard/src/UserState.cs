@@ -1,4 +1,3 @@
-// The per-user state file memguard-user.ini: one key=value per line, read once, written whole on every change.
 using System;
 using System.Collections.Generic;
 using System.IO;

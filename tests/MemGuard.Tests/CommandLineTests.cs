@@ -38,7 +38,7 @@ namespace MemGuard.Tests
         public void SelftestRunsEverySuiteAndClosesWithItsCount()
         {
             ProgramRun r = ProgramRun.Start(info => { }, 600000, "/selftest");
-            Match m = Regex.Match(r.Out, @"selftest: (\d+) passed, (\d+) failed, (\d+) stopped");
+            Match m = Regex.Match(r.Out, @"selftest: (\d+) passed, (\d+) failed, (\d+) skipped");
             Assert.True(m.Success, r.Out + r.Err);
             Assert.True(int.Parse(m.Groups[1].Value) > 500);
             Assert.Equal(int.Parse(m.Groups[2].Value) == 0 ? 0 : 1, r.Code);
