@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using CynoRen.MemGuard;
 using Xunit;
 
@@ -86,22 +88,23 @@ namespace MemGuard.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        // Off Windows the scenario stops at its first step (no cmd.exe to start the dummy); either way
-        // the verdict is the last line of --out and the exit code follows it.
+        // Off Windows the scenario stops at its first step: there is no cmd.exe to start the dummy.
         [Fact]
-        public void ScenarioHungEndsWithItsVerdictInOut()
+        public void ScenarioHungStopsWhereItStartsTheDummyThroughCmd()
         {
             string root = NewDir();
             try
             {
                 string file = Path.Combine(root, "scenario.txt");
                 ProgramRun r = ProgramRun.Start(info => info.EnvironmentVariables["MEMGUARD_TOOL_ROOT"] = root,
-                    600000, "/scenario-hung", "--out", file);
+                    120000, "/scenario-hung", "--out", file);
                 byte[] bytes = File.ReadAllBytes(file);
                 Assert.NotEqual(0xEF, bytes[0]);
-                string last = Encoding.UTF8.GetString(bytes).TrimEnd('\n').Split('\n').Last();
-                Assert.Equal(last == "SCENARIO PASS" ? 0 : 1, r.Code);
-                Assert.Contains(last, new[] { "SCENARIO PASS", "SCENARIO FAIL" });
+                string[] lines = Encoding.UTF8.GetString(bytes).TrimEnd('\n').Split('\n');
+                Assert.Equal(1, r.Code);
+                Assert.Equal(2, lines.Length);
+                Assert.StartsWith("ошибка сценария: Win32Exception: ApplicationName='cmd.exe', CommandLine='/c start", lines[0]);
+                Assert.Equal("SCENARIO FAIL", lines[1]);
             }
             finally { Directory.Delete(root, true); }
         }
@@ -134,6 +137,36 @@ namespace MemGuard.Tests
                 Assert.False(Directory.Exists(empty));
             }
             finally { Directory.Delete(dir, true); }
+        }
+
+        // The dialog's "Uninstall" is refused before any side effect: the root here is no
+        // ...\CynoRen\MemGuard path. The dialog is driven from a timer on its own thread and closed.
+        [Fact]
+        public void UninstallRefusesARootThatIsNoCynoRenMemGuardFolder()
+        {
+            int code = -1;
+            InstallForm.Phase seen = InstallForm.Phase.Ready;
+            var thread = new Thread(() =>
+            {
+                using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    timer.Tick += delegate
+                    {
+                        InstallForm form = Application.OpenForms.OfType<InstallForm>().FirstOrDefault();
+                        if (form == null || form.Now == InstallForm.Phase.Working) return;
+                        if (form.Started == 0) { form.Begin(); return; }   // as a click on "Uninstall"
+                        seen = form.Now;
+                        form.Close();
+                    };
+                    timer.Start();
+                    code = Program.Main(new[] { "/uninstall" });
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(60000));
+            Assert.Equal(0, code);
+            Assert.Equal(InstallForm.Phase.Refused, seen);
         }
 
         [Fact]

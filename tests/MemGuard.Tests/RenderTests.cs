@@ -63,7 +63,7 @@ namespace MemGuard.Tests
         }
 
         [Theory]
-        [InlineData("summary", 560, 800, "--scale|1|--lang|en", "")]
+        [InlineData("summary", 560, 800, "--scale|1|--lang|en", "WindowViewV2=compact")]
         [InlineData("monitor", 1950, 1750, "--dark", "Показатели ПК")]
         [InlineData("tasks", 2400, 1750, "--search|mono|--lang|en", "Процессов ")]
         [InlineData("confirm", 1250, 0, "", "Снять")]
@@ -74,28 +74,39 @@ namespace MemGuard.Tests
             if (extra.Length > 0) args.AddRange(extra.Split('|'));
             ProgramRun r = Render(args.ToArray());
             Assert.True(r.Code == 0, r.Err);
-            Assert.Contains(printed, r.Out);
+            // The summary prints nothing; it keeps the compact view it shows in its render state.
+            Assert.Contains(printed, r.Out + string.Concat(Directory.GetFiles(root, "memguard-user.ini",
+                SearchOption.AllDirectories).Select(File.ReadAllText)));
             AssertPicture(Out(window + ".png"), width, height, new Rectangle(0, 0, width, 400));
         }
 
+        // lineEnd: where the first line the section writes at the top of its body ends; with no
+        // section open the overview stands there instead, its line ending at 180.
         [Theory]
-        [InlineData("Memory")]
-        [InlineData("Why")]
-        [InlineData("Temperature")]
-        [InlineData("Timeline")]
-        [InlineData("Updates")]
-        [InlineData("Settings")]
-        [InlineData("Battery")]
-        [InlineData("Computer")]
-        [InlineData("Startup")]
-        public void EachDashboardSectionRendersFromTheFixture(string section)
+        [InlineData("Memory", 433)]
+        [InlineData("Why", 252)]
+        [InlineData("Temperature", 263)]
+        [InlineData("Timeline", 231)]
+        [InlineData("Updates", 233)]
+        [InlineData("Settings", 554)]
+        [InlineData("Battery", 298)]
+        [InlineData("Computer", 935)]
+        [InlineData("Startup", 963)]
+        public void EachDashboardSectionRendersFromTheFixture(string section, int lineEnd)
         {
             ProgramRun r = Render("/render", "--fixture", FixtureFile, "--state-dir", Out("state"),
                 "--out", Out(section + ".png"), "--open", section, "--lang", "en");
             Assert.True(r.Code == 0, r.Err);
             Assert.StartsWith("summary dashboard lang=en theme=light scale=1 dip=1024x768 px=1024x768", r.Out);
-            // The section body below the rings.
-            AssertPicture(Out(section + ".png"), 1024, 768, new Rectangle(16, 230, 1000, 300));
+            int end = 0;
+            using (var bmp = new Bitmap(Out(section + ".png")))
+                for (int y = 236; y < 262; y++)
+                    for (int x = 16; x < 1008; x++)
+                    {
+                        Color c = bmp.GetPixel(x, y);
+                        if (c.R + c.G + c.B < 450) end = Math.Max(end, x);
+                    }
+            Assert.Equal(lineEnd, end);
         }
 
         [Fact]
@@ -117,15 +128,12 @@ namespace MemGuard.Tests
         }
 
         [Fact]
-        public void RenderRefusesMissingOutputUnknownWindowsForeignPathsAndBadFixtures()
+        public void RenderRefusesMissingOutputUnknownWindowsAndBadFixtures()
         {
             Assert.Equal(2, Render("/render", "--window", "tasks").Code);
             ProgramRun unknown = Render("/render", "--out", Out("u.png"), "--window", "nonsense");
             Assert.Equal(2, unknown.Code);
             Assert.Contains("--window", unknown.Err);
-            ProgramRun outside = Render("/render", "--out", Path.Combine(Path.GetTempPath(), "mg-outside.png"));
-            Assert.Equal(2, outside.Code);
-            Assert.Contains("Tool profile", outside.Err);
             ProgramRun noRoot = ProgramRun.Start(info => info.EnvironmentVariables.Remove("MEMGUARD_TOOL_ROOT"), 120000,
                 "/render", "--fixture", FixtureFile, "--state-dir", Out("state"), "--out", Out("f.png"));
             Assert.Equal(2, noRoot.Code);

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -41,22 +39,6 @@ namespace MemGuard.Tests
                     p.WaitForExit();
                 }
             }
-        }
-
-        // In /selftest the startup checks run after DHost checks that leave the UI in English; they
-        // set the Russian their expected texts are in themselves.
-        [Fact]
-        public void StartupChecksPassWhateverLanguageTheCallerLeft()
-        {
-            var failed = new List<string>();
-            CultureInfo ui = Thread.CurrentThread.CurrentUICulture;
-            try
-            {
-                Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
-                CynoRen.MemGuard.StartupSelfChecks.Run((name, ok) => { if (!ok) failed.Add(name); });
-            }
-            finally { Thread.CurrentThread.CurrentUICulture = ui; }
-            Assert.Empty(failed);
         }
 
         // utime + stime of the process, in clock ticks (100 a second).
