@@ -1013,13 +1013,13 @@ namespace CynoRen.MemGuard
     region.BringToFront();
    }
    else region.Visible=false;
+   indicatorFold.Text=UiText.T("Свернуть в плашку","Collapse to bar"); indicatorFold.Visible=indicatorClose.Visible=true;
    using (Graphics g=Measure())
    {
     int closeSize=D(32), foldWidth=Math.Max(D(32),indicatorFold.Preferred(g)-D(8));
     indicatorClose.Bounds=new Rectangle(Math.Max(0,w-D(8)-closeSize),D(6),closeSize,D(32));
     indicatorFold.Bounds=new Rectangle(Math.Max(0,indicatorClose.Left-D(4)-foldWidth),D(4),foldWidth,D(36));
    }
-   indicatorFold.Text=UiText.T("Свернуть в плашку","Collapse to bar"); indicatorFold.Visible=indicatorClose.Visible=true;
    indicatorFold.BringToFront(); indicatorClose.BringToFront(); SupportedLayoutFits=true;
   }
   void ArrangeIndicatorExternal(Graphics graphics)

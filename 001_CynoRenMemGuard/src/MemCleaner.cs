@@ -124,6 +124,7 @@ namespace CynoRen.MemGuard {
             // not vanish mid-operation when CanForce changes.
             force.Visible = flow.CanForce || (flow.Busy && force.Visible);
             warning.Visible = close.Visible || force.Visible;
+            if (!picking) trim.Visible = close.Visible = force.Visible = warning.Visible = false;
             warning.Text = UiText.Unsaved;
             // All actions are disabled while one runs, so a second action cannot start on top of
             // it.

@@ -125,6 +125,33 @@ namespace MemGuard.Tests
             });
         }
 
+        // Back to the overview, the next snapshot must not bring the buttons back for a target it
+        // no longer shows.
+        [Fact]
+        public void MemorySectionOffersNoActionOnceBackToTheOverview()
+        {
+            OnSta(cfg =>
+            {
+                using (Dashboard dash = NewDashboard(cfg))
+                {
+                    dash.Show();
+                    dash.ShowSection(3);
+                    DHost page = dash.DView.Page;
+                    page.OpenMemoryOffer();
+                    var memory = (MemoryBody)page.Controls.Find("body-memory", true)[0];
+                    var plan = new KillPlan();
+                    plan.Items.Add(new KillItem { Name = "x.exe" });
+                    page.Actions.Manual.Target = new ManualTarget { Family = "x.exe", Plan = plan };
+                    page.ApplyDetails(new DHostDetails());
+                    Assert.True(Field<DButton>(memory, "trim").Visible);
+                    memory.Escape();
+                    page.ApplyDetails(new DHostDetails());
+                    Assert.False(Field<DButton>(memory, "trim").Visible);
+                    Assert.False(Field<DButton>(memory, "force").Visible);
+                }
+            });
+        }
+
         [Fact]
         public void TrayTooltipNamesTheVersionOnceAndKeepsWithinTheTrayLimit()
         {
