@@ -44,9 +44,6 @@ sealed class WhoRow {
         bool ownerProtected, bool canSoft, string protectionReason,
         bool? canEnd = null) {
         if (string.IsNullOrEmpty(rowKey)) throw new ArgumentException("rowKey");
-        // When canEnd is not given it follows the caller's canSoft, not the identity-checked
-        // CanSoft computed below.
-        CanEnd = canEnd ?? canSoft;
         RowKey = rowKey; FamilyKey = familyKey ?? ""; FullName = fullName ?? "";
         // Duplicate keys are removed first, so only distinct keys sharing one pid remain. Such a
         // pid is collapsed to a single key built with null, and the row is marked Partial.
@@ -64,6 +61,9 @@ sealed class WhoRow {
         bool stableIdentity = !userProtected && !hardProtected && !ownerProtected
             && Members.Count > 0 && Members.All(p => p.IsVerified);
         CanSoft = stableIdentity && canSoft && eligibility == ActionEligibility.AllowedSoft;
+        // When canEnd is not given it follows the identity-checked CanSoft, not the caller's
+        // canSoft.
+        CanEnd = canEnd ?? CanSoft;
         // An AllowedSoft eligibility without stable identity is reported as Unknown rather than
         // allowed; other eligibilities pass through.
         Eligibility = !stableIdentity && eligibility == ActionEligibility.AllowedSoft
