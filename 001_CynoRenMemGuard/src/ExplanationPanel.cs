@@ -78,10 +78,10 @@ string fl=BrandFonts.OflText.Replace("\r\n","\n").Replace("\n","\r\n");if(ofl.Te
 /// </summary>
 protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);if(!Release||News||markAttempted||markQueued||FindForm()==null||!FindForm().Visible)return;painted=true;markQueued=true;BeginInvoke(new Action(()=>{markQueued=false;MarkShown();}));}
 /// <summary>
-/// Base height adds 104 for the two button rows of a first release page, or 52 for one row; for
+/// Base height adds 104 for the two button rows of a first release page or the rewards preview, or 52 for one row; for
 /// example, at scale 1 that is 132 or 80 plus the measured blocks.
 /// </summary>
-internal override int PreferredHeight(Graphics g,int width){int h=D(28+(Release&&!News?104:52));foreach(var b in blocks)h+=string.IsNullOrEmpty(b.Text)?0:(int)Math.Ceiling(g.MeasureString(b.Text,host.Fk.Body,Math.Max(D(80),width)).Height)+D(8);return h;}
+internal override int PreferredHeight(Graphics g,int width){int h=D(28+((Release&&!News)||Promo?104:52));foreach(var b in blocks)h+=string.IsNullOrEmpty(b.Text)?0:(int)Math.Ceiling(g.MeasureString(b.Text,host.Fk.Body,Math.Max(D(80),width)).Height)+D(8);return h;}
 internal TextBox LicenseBox{get{return ofl;}}
 }
 }
