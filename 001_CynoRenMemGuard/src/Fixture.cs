@@ -93,8 +93,9 @@ internal sealed class Fixture {
             if (B(c, "readFailed")) d.Cooling = new CoolingView { ReadFailed = true, AtUtc = now, Frozen = true };
             else {
                 // The sample time is set back from the pinned clock by ageSec; a missing age gives
-                // NaN and so an unusable time.
-                var s = new CoolingSample { AtUtc = now.AddSeconds(-N(c, "ageSec")), TempState = S(c, "temp_state", "none") };
+                // DateTime.MinValue and so an unusable time.
+                double ageSec = N(c, "ageSec");
+                var s = new CoolingSample { AtUtc = double.IsNaN(ageSec) ? DateTime.MinValue : now.AddSeconds(-ageSec), TempState = S(c, "temp_state", "none") };
                 double t = N(c, "temp_c");
                 // A numeric temperature forces the state to "ok" whatever temp_state says.
                 if (!double.IsNaN(t)) { s.TempC = t; s.TempState = "ok"; }
