@@ -86,8 +86,8 @@ namespace CynoRen.MemGuard
 
         static bool Exited(Ownership own, uint ms)
         {
-            // SYNCHRONIZE | PROCESS_TERMINATE
-            int lastError; IntPtr h = ProcApi.Real.Open(0x00100001u, own.Pid, out lastError);
+            // SYNCHRONIZE | PROCESS_QUERY_LIMITED_INFORMATION | PROCESS_TERMINATE
+            int lastError; IntPtr h = ProcApi.Real.Open(0x00101001u, own.Pid, out lastError);
             // ERROR_INVALID_PARAMETER: процесса с таким PID больше нет.
             if (h == IntPtr.Zero) return lastError == 87;
             try
