@@ -407,7 +407,7 @@ namespace CynoRen.MemGuard
             if (!pinned) hoverTimer.Start();
         }
 
-        protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); }
+        protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); if (!expanded && !dragging) hoverTimer.Start(); }
 
         protected override void OnMouseLeave(EventArgs e)
         {
@@ -458,8 +458,9 @@ namespace CynoRen.MemGuard
             if (dragging) { FinishDrag(); return; }
             // Collapse runs before opening a resource, so the hover block is set while the cursor
             // is still on the bar.
+            var zone = ZoneAt(e.Location);
             if (expanded) Collapse();
-            OpenAt(ZoneAt(e.Location));
+            OpenAt(zone);
         }
 
         private void FinishDrag()
