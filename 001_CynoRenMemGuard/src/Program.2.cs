@@ -440,10 +440,12 @@ namespace CynoRen.MemGuard
                     e.BeforeAt = Stamp(before);
                     e.View.BeforeCommitGiB = before.S.CommitGiB;
                 }
-                // Another receipt counts as overlapping while it is still running or its 5-minute
-                // window (300 s plus tolerance) has not closed. Both receipts become unknown
-                // because the commit change can no longer be attributed to one action.
-                Func<Entry, bool> overlap = x => !Complete(x) && (!x.Ended ||
+                // Another receipt counts as overlapping while it is still running (up to the 330 s
+                // give-up limit used by Sweep) or its 5-minute window (300 s plus tolerance) has
+                // not closed. Both receipts become unknown because the commit change can no longer
+                // be attributed to one action.
+                Func<Entry, bool> overlap = x => !Complete(x) && (!x.Ended ?
+                    (at - x.View.StartedUtc).TotalSeconds <= 330.0 :
                     (at - x.Finished).TotalSeconds <= 300.0 + tolerance);
                 foreach (Entry other in entries.Values.Where(overlap))
                 {
