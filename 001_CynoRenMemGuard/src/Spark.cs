@@ -270,7 +270,7 @@ namespace CynoRen.MemGuard
                 try { made.Open(); }
                 catch (Exception) { }   // the first read retries
                 try { ui.BeginInvoke(new Action<SystemMonitor>(Adopt), (object)made); }
-                catch (Exception) { made.Dispose(); }
+                catch (Exception) { made.Dispose(); opening = false; }
             });
         }
 
@@ -339,9 +339,13 @@ namespace CynoRen.MemGuard
                     }
                     catch (Exception) { posted = false; }   // UI gone: release below
                 }
-                // When no completion was posted, Complete will never run, so the worker disposes
-                // the monitor itself. reading is not reset on this path.
-                if (!posted) m.Dispose();
+                // When no completion was posted, Complete will never run, so the worker clears
+                // reading itself and disposes the monitor unless it is still the current one.
+                if (!posted)
+                {
+                    reading = false;
+                    if (!object.ReferenceEquals(m, mon)) m.Dispose();
+                }
             });
         }
 
