@@ -200,6 +200,13 @@ namespace MemGuard.Tests
         }
 
         [Fact]
+        public void FixtureCoolingWithNoAgeLoadsWithAnUnusableSampleTime()
+        {
+            File.WriteAllText(Out("cooling.json"), "{\"schemaVersion\":1,\"clockUtc\":\"2026-11-02T09:00:00Z\",\"cooling\":{\"temp_c\":54}}");
+            Assert.Equal(DateTime.MinValue, Fixture.Load(Out("cooling.json")).Details.Cooling.Sample.AtUtc);
+        }
+
+        [Fact]
         public void TheLanguageFollowsTheUiCultureAndBilingualTextsSplitAtTheSlash()
         {
             CultureInfo saved = Thread.CurrentThread.CurrentUICulture;

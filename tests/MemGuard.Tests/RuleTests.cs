@@ -112,6 +112,24 @@ namespace MemGuard.Tests
             Assert.NotEqual("Invalid trial entry", later.Message);
         }
 
+        // A receipt overlaps the next action while its own is running; one that never got its end
+        // stops overlapping once it is given up, 330 s after it began.
+        [Fact]
+        public void AReceiptWithNoEndOverlapsTheNextActionOnlyUntilItIsGivenUp()
+        {
+            DateTime now = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+            var receipts = new ReceiptModule(null, () => now, 15);
+            Func<double, Snapshot> before = commit => new Snapshot { At = now, S = new Sample { Utc = now, CommitGiB = commit, LimitGiB = 64 } };
+            Func<string, string> state = id => receipts.Recent(10).Find(x => x.ActionId == id).State;
+            receipts.Begin("a", "Chrome", before(20));
+            now = now.AddSeconds(60);
+            receipts.Begin("b", "Telegram", before(19));
+            Assert.Equal("unknown", state("b"));
+            now = now.AddMinutes(10);
+            receipts.Begin("c", "Explorer", before(18));
+            Assert.Equal("measuring", state("c"));
+        }
+
         // The scheduled-cleanup card lets the install begin only for this exact release: the built
         // exe's file version must be the program's, and the installer must ship beside it.
         [Fact]
