@@ -273,7 +273,7 @@ static const char *mono_exe(unsigned pid, const char *comm, char *cmdline, size_
 
 /*
  * A process's name. Windows names a process by its image file ("chrome.exe"), and the program's own
- * rules match such names (the family tables in MemGuard.3.cs, TaskGuard, Guard's "memguard.exe"). The
+ * rules match such names (the family tables in MemGuard.Probe.cs, TaskGuard, Guard's "memguard.exe"). The
  * plainest Linux answer that lets those rules work is the kernel's name for the process (comm, as ps
  * shows it) with ".exe" appended: "chrome" -> "chrome.exe", "node" -> "node.exe". Two exceptions:
  * a kernel thread keeps its bare name, as the kernel's own processes on Windows ("System",
