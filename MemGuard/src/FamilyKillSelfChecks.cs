@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace CynoRen.MemGuard
 {
-    // Самопроверки снятия семьи и дерева процессов (пункт 14): пометки «Не трогать», план, журнал и окно
+    // Самопроверки снятия семьи и дерева процессов: пометки «Не трогать», план, журнал и окно
     // подтверждения. Процессы выдуманные — в проверках не снимается ни один настоящий процесс.
     internal static class FamilyKillSelfChecks
     {
@@ -112,7 +112,7 @@ namespace CynoRen.MemGuard
         {
             // The state is loaded first, so the marks below start from what is stored in stateDir.
             UserState.Load(stateDir);
-            // 0.10: Steam и редакторы покинули встроенный список защит; поведение автоматики не меняется.
+            // Steam и редакторы покинули встроенный список защит; поведение автоматики не меняется.
             bool steam = !FamilyMarks.Set("Defender", false) && FamilyMarks.Keep("Defender");
             check("0.10.0.4: Steam и редакторы снимаются вручную, автоматика их по-прежнему не трогает",
                 new[] { "Steam", "VS Code", "Docker", "Cursor", "Android Studio", "node", "Python", "Java" }
