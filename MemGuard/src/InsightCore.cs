@@ -25,7 +25,7 @@ internal sealed class ProgramFacts
     internal static ProgramFacts Read(uint pid)
     {
         // The query-limited right is enough to read the image path; a failed open yields Empty.
-        IntPtr h = Native.OpenProcess(0x1000, false, pid); // query limited
+        IntPtr h = Native.OpenProcess(Native.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
         if (h == IntPtr.Zero) return Empty;
         string path;
         try
