@@ -507,7 +507,7 @@ namespace CynoRen.MemGuard
             double cpu = double.NaN;
             foreach (var v in pdh.Values("thermalHp").Values)
             {
-                double c = SystemMonitor.TenthsKelvinToC((double)v);
+                double c = SystemMonitor.TenthsKelvinToC(v);
                 if (!double.IsNaN(c) && (double.IsNaN(cpu) || c > cpu)) cpu = c;
             }
             if (double.IsNaN(cpu))
@@ -516,13 +516,13 @@ namespace CynoRen.MemGuard
                     // The plain counter reads in whole kelvin, so it is scaled by 10 into the
                     // tenths-of-kelvin form the shared converter expects. It is tried only when no
                     // high-precision zone gave a value.
-                    double c = SystemMonitor.TenthsKelvinToC((double)v * 10.0);
+                    double c = SystemMonitor.TenthsKelvinToC(v * 10.0);
                     if (!double.IsNaN(c) && (double.IsNaN(cpu) || c > cpu)) cpu = c;
                 }
 
             var p = new PlatformReading { CpuCounters = true, ZoneCounters = true };
-            foreach (var v in pdh.Values("perf").Values) { p.PerfPct = (double)v; break; }
-            foreach (var v in pdh.Values("limit").Values) { p.LimitPct = (double)v; break; }
+            foreach (var v in pdh.Values("perf").Values) { p.PerfPct = v; break; }
+            foreach (var v in pdh.Values("limit").Values) { p.LimitPct = v; break; }
             var pass = pdh.Values("passive");
             // Takes the lowest passive limit across zones, the most restricted one; several
             // reasons codes are OR-ed into one bit set.
