@@ -544,10 +544,10 @@ namespace CynoRen.MemGuard
             int max = Math.Max(0, page.DisplayRectangle.Height - page.ClientSize.Height);
             int y = -page.AutoScrollPosition.Y;
             // One page step is the visible height minus 40 dp, but at least 48 dp.
-            int page32 = Math.Max(D(48F), page.ClientSize.Height - D(40F));
+            int pageStep = Math.Max(D(48F), page.ClientSize.Height - D(40F));
             int target;
-            if (e.KeyCode == Keys.Next) target = y + page32;
-            else if (e.KeyCode == Keys.Prior) target = y - page32;
+            if (e.KeyCode == Keys.Next) target = y + pageStep;
+            else if (e.KeyCode == Keys.Prior) target = y - pageStep;
             else if (e.KeyCode == Keys.Home) target = 0;
             else if (e.KeyCode == Keys.End) target = max;
             else return false;
