@@ -185,12 +185,12 @@ namespace CynoRen.MemGuard
                 && UiText.StatusReason("FUTURE_REASON") == "FUTURE_REASON");
             // Замер памяти старше на 40 секунд и на три минуты: статус «застыло»
             // с возрастом в понятных единицах.
-            int[] staleRmaAges = { 40, 180 };
+            int[] staleRamAges = { 40, 180 };
             // The snapshot is 40 s and then 180 s older than clockNow with a 2-second sample
             // period, so memory counts as stale; the ages are expected as "40 s" and "3 min".
-            for (int si = 0; si < staleRmaAges.Length; si++)
+            for (int si = 0; si < staleRamAges.Length; si++)
             {
-                DateTime staleNow = clockNow.AddSeconds(-staleRmaAges[si]);
+                DateTime staleNow = clockNow.AddSeconds(-staleRamAges[si]);
                 Snapshot staleSnap = new Snapshot
                 {
                     At = staleNow, S = bExact, R = new FamilyReport(),
@@ -205,16 +205,16 @@ namespace CynoRen.MemGuard
                 staleLive.Fresh.Ok("cpu", 2, clockNow);
                 staleLive.Fresh.Ok("cputemp", 2, clockNow);
                 staleLive.Fresh.Ok("mem", 2, clockNow);
-                int rmaLevel = MiniForm.StatusOf(staleLive, staleSnap,
+                int ramLevel = MiniForm.StatusOf(staleLive, staleSnap,
                     new Config { SampleSeconds = 2 }, clockNow,
-                    out string rmaText, out string rmaDet);
-                string age = staleRmaAges[si] == 40 ? "40 s" : "3 min";
-                string rmaReason = "memory stale · " + age;
+                    out string ramText, out string ramDet);
+                string age = staleRamAges[si] == 40 ? "40 s" : "3 min";
+                string ramReason = "memory stale · " + age;
                 // Level -1 marks stale data; the detail is built with Tiers.StaleLabel, so the
                 // check follows whatever units that label uses.
-                check.Invoke("Сводка: застывшая память из StatusOf сохраняет возраст и единицы/" + staleRmaAges[si] + "/" + culture,
-                    rmaLevel == -1 && rmaDet == "память " + Tiers.StaleLabel(staleRmaAges[si])
-                    && UiText.StatusReason(rmaDet) == UiText.T(rmaDet, rmaReason));
+                check.Invoke("Сводка: застывшая память из StatusOf сохраняет возраст и единицы/" + staleRamAges[si] + "/" + culture,
+                    ramLevel == -1 && ramDet == "память " + Tiers.StaleLabel(staleRamAges[si])
+                    && UiText.StatusReason(ramDet) == UiText.T(ramDet, ramReason));
             }
             // Исторический момент показывает процент, возраст и семьи;
             // при Known=false нулевой замер не подставляется.
