@@ -22,12 +22,12 @@ namespace CynoRen.MemGuard
         // Модули на время проверок снимаются и в конце возвращаются вместе с языком интерфейса.
         public static void Run(Action<string, bool> check, Config cfg, string directory)
         {
-            IInsight subInsight = Modules.Insight;
-            ITimeline subTimeline = Modules.Timeline;
-            IReceipts subReceipts = Modules.Receipts;
-            IUpdater subUpdater = Modules.Updater;
+            IInsight savedInsight = Modules.Insight;
+            ITimeline savedTimeline = Modules.Timeline;
+            IReceipts savedReceipts = Modules.Receipts;
+            IUpdater savedUpdater = Modules.Updater;
             // Проверки переключают язык интерфейса; сбой не должен оставить процесс на чужом языке.
-            System.Globalization.CultureInfo subUi = System.Globalization.CultureInfo.CurrentUICulture;
+            System.Globalization.CultureInfo savedUi = System.Globalization.CultureInfo.CurrentUICulture;
             try
             {
             // With the modules cleared, the dashboard and the formatters run without live insight,
@@ -277,9 +277,9 @@ namespace CynoRen.MemGuard
             Modules.Insight = null;
             }
             }
-            } finally { Modules.Insight = subInsight; Modules.Timeline = subTimeline;
-                Modules.Receipts = subReceipts; Modules.Updater = subUpdater;
-                System.Globalization.CultureInfo.CurrentUICulture = subUi; }
+            } finally { Modules.Insight = savedInsight; Modules.Timeline = savedTimeline;
+                Modules.Receipts = savedReceipts; Modules.Updater = savedUpdater;
+                System.Globalization.CultureInfo.CurrentUICulture = savedUi; }
         }
 
         // Модуль без данных, который при этом пытается выглядеть спокойным.
