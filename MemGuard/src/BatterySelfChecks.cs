@@ -109,7 +109,7 @@ namespace CynoRen.MemGuard
                 Thread.CurrentThread.CurrentCulture = savedCulture;
             }
         }
-        // ── 0.23: плитка в строке состояния ───────────────────────────────
+        // ── плитка в строке состояния ─────────────────────────────────────
         private static void Tile(Action<string, bool> check)
         {
             // A snapshot with no known charge, and a missing snapshot, must both give level -1,
@@ -145,7 +145,7 @@ namespace CynoRen.MemGuard
                 BatteryText.TileHint(critical, 20).Contains("подключите зарядку") &&
                 BatteryText.TileHint(null, 20) == "Проверяем батарею" &&
                 BatteryText.TileHint(Snap(true, false, null, null), 20) == "Заряд неизвестен");
-            // 0.23: плитка входит в индикаторную строку целиком
+            // плитка входит в индикаторную строку целиком
             using (var bitmap = new Bitmap(1, 1))
             using (var g = Graphics.FromImage(bitmap))
             using (var fonts = new FontKit(1f))
@@ -183,7 +183,7 @@ namespace CynoRen.MemGuard
                 }
             };
             Func<BatterySnapshot, string[]> texts = b => textsAt(b, null, 900);
-            // 0.23: износ 12 % — второй уровень 0.12 и строка с указанием
+            // износ 12 % — второй уровень 0.12 и строка с указанием
             var wear = Snap(true, false, 63, 7200, Unit(100000, 88000, 10, -9000, BatteryPowerState.Discharging));
             // Design 100000 and full 88000 give 12 % wear, which the tile carries as the number
             // 12. If the design capacity or the units are missing, wear must be null and the hint
@@ -254,7 +254,7 @@ namespace CynoRen.MemGuard
             // Reads back the "minWidth=" entry that textsAt appends as its last text.
             Func<string[], int> minWidth = t =>
                 int.Parse(t.Last().Substring("minWidth=".Length), CultureInfo.InvariantCulture);
-            // 0.25: кольца переносятся рядами и не выходят за край при любом окне и масштабе
+            // кольца переносятся рядами и не выходят за край при любом окне и масштабе
             bool rings = true;
             using (var bitmap = new Bitmap(1, 1))
             using (var g = Graphics.FromImage(bitmap))
@@ -334,7 +334,7 @@ namespace CynoRen.MemGuard
                 check.Invoke("0.23 battery tile: в одном окне — «проверяем», есть, вынули (нет), вставили (есть), сбой вызова (плитка остаётся «—»)",
                     checking && present && !removed && inserted && failedShown);
             }
-            // 0.23: лёгкий опрос поверх прежнего снимка
+            // лёгкий опрос поверх прежнего снимка
             Func<bool, bool, bool, bool, int?, BatterySnapshot> snapAt = (has, unknown, ac, flag, pct) =>
             {
                 // A light poll snapshot: on mains it has no time left, on battery it has one hour
@@ -393,7 +393,7 @@ namespace CynoRen.MemGuard
                 BatteryText.TileShown(dashboard(failedFirst, true)) &&
                 !BatteryText.TileShown(dashboard(failedFirst, false)) &&
                 BatteryText.TileShown(dashboard(failedKnown, false)));
-            // 0.23: устройство сообщает «заряжается», а сети нет — всё равно «батарея»
+            // устройство сообщает «заряжается», а сети нет — всё равно «батарея»
             var external = Snap(true, false, 60, 3000, new BatteryUnit { Power = BatteryPowerState.Charging });
             // The expanded laptop panel is 560 plus the system vertical scrollbar width, so the
             // seven rings still fit when the vertical bar appears.
@@ -401,7 +401,7 @@ namespace CynoRen.MemGuard
                 BatteryText.TileHint(external, 20).StartsWith("Работает от батареи", StringComparison.Ordinal) &&
                 IndicatorView.RowClientWidth(true, 1f) == 560 + SystemInformation.VerticalScrollBarWidth &&
                 IndicatorView.RowClientWidth(false, 1f) == 560);
-            // 0.23: ноутбук во всех масштабах 1–3 — семь кругов целиком, вертикальная полоса есть,
+            // ноутбук во всех масштабах 1–3 — семь кругов целиком, вертикальная полоса есть,
             // горизонтальной нет
             bool scaleColumns = true;
             // Collects a description of every failing scale, so one check message shows all of
@@ -445,7 +445,7 @@ namespace CynoRen.MemGuard
                 }
             }
             check.Invoke("0.23 battery tile: ноутбук, масштабы 1–3, низкое окно — вертикальная полоса есть, горизонтальной нет, семь кругов целиком" + scaleState, scaleColumns);
-            // 0.23 mini: размеры плашек ноутбука и настольного, батарея в описании
+            // mini: размеры плашек ноутбука и настольного, батарея в описании
             check.Invoke("0.23 mini battery: плашка ноутбука 545×48, настольного 449×48; описание — «Батарея: 63% — Работает от батареи…», без батареи — нет",
                 MiniForm.SummarySize(1f, true) == new Size(545, 48) &&
                 MiniForm.SummarySize(1f) == new Size(449, 48) &&
@@ -533,7 +533,7 @@ namespace CynoRen.MemGuard
             check.Invoke("0.15 battery: паспортной ёмкости нет — износ не считается, без выдуманного процента",
                 design.Contains("паспортная ёмкость: не предоставлено производителем") &&
                 design.Contains("Износ: нельзя посчитать") && design.Contains("от сети, не заряжается"));
-            // пороги износа по 0.15: границы точные
+            // пороги износа: границы точные
             Func<int, BatteryLine> wear = full2 =>
             {
                 var lines2 = BatteryText.Lines(Snap(true, true, 90, null,
@@ -815,7 +815,7 @@ namespace CynoRen.MemGuard
                 calm && culprits.Count == 1 && culprits[0].Family == "Chrome" && System.Math.Abs(culprits[0].Share - 0.25) < 0.01);
         }
 
-        // ── патч 0.20.1 ───────────────────────────────────────────────────
+        // ── патч ──────────────────────────────────────────────────────────
         private static void Patch(Action<string, bool> check)
         {
             // список производителя — точным совпадением, виртуальную машину Microsoft к Surface не причислять
@@ -910,14 +910,14 @@ namespace CynoRen.MemGuard
                         check.Invoke("0.15 battery: " + lang + " scale=" + scale.ToString(CultureInfo.InvariantCulture) +
                             " без батареи раздел не открывается; с батареей — открыт, текст целиком, без наложений",
                             noSection && host.Open == SectionId.Battery && body.Visible && some && inside && !overlap && cut);
-                        // 0.17 battery saver: бережный режим в разделе — строка и кнопка до списка
+                        // battery saver: бережный режим в разделе — строка и кнопка до списка
                         BatterySaver.Known = true; BatterySaver.HasBattery = true; BatterySaver.Active = true;
                         host.Apply(on);
                         bool saverShown = body.SaverShown && body.SaverText.Length > 0;
                         body.SaverStart = (f, a) => false;
                         body.ClickSaver();
                         bool openErrorShown = body.SaverText.Contains(UiText.T("не удалось открыть настройки питания Windows", "could not open Windows power settings"));
-                        // 0.18 battery alerts: выбор порога пишет профиль в UserState; отказ записи — строка, отметка прежняя
+                        // battery alerts: выбор порога пишет профиль в UserState; отказ записи — строка, отметка прежняя
                         body.NotifySave = null;
                         body.SetNotify("10");
                         bool notifyOk = body.NotifySelected == "10" && body.NotifyErrorText.Length == 0 &&
@@ -940,7 +940,7 @@ namespace CynoRen.MemGuard
                         check.Invoke("0.18 battery alerts: " + lang + " scale=" + scale.ToString(CultureInfo.InvariantCulture) +
                             " выбор порога отмечается именно выбранным; отказ записи — строка, отметка прежняя; раскладка со строкой ошибки без наложений; en — «10%»",
                             notifyOk && notifyOff && notifyRefused && notifyFits && notifyShows);
-                        // 0.19: совет — общий, затем утилита производителя
+                        // совет — общий, затем утилита производителя
                         BatteryLife.SetForSelfTest(null);
                         host.Apply(on);
                         bool lifeFixed = body.LifeText.Contains(UiText.T("если оно есть в программе производителя",
@@ -949,7 +949,7 @@ namespace CynoRen.MemGuard
                         host.Apply(on);
                         bool lifeVendor = body.LifeText.Contains("MyASUS");
                         BatteryLife.SetForSelfTest(null);
-                        // 0.20: блок «что нагружает» — строки, кнопка «почему?» и смена по питанию, без наложений
+                        // блок «что нагружает» — строки, кнопка «почему?» и смена по питанию, без наложений
                         BatterySaver.Known = true; BatterySaver.HasBattery = true; BatterySaver.OnAc = false;
                         // Two families on battery give a header plus two rows, three texts in all,
                         // with the why button shown.
@@ -990,7 +990,7 @@ namespace CynoRen.MemGuard
                 }
         }
 
-        // ── 0.16: история батареи ─────────────────────────────────────────
+        // ── история батареи ───────────────────────────────────────────────
         private static void History(Action<string, bool> check)
         {
             // The age, size and lock folders share this name as a prefix, so a single finally can
@@ -1104,7 +1104,7 @@ namespace CynoRen.MemGuard
             // временный файл после записи не остаётся
             check.Invoke("0.16 battery history: после ротации временного файла не остаётся",
                 Directory.GetFiles(big, "*.tmp*").Length == 0 && Directory.GetFiles(old90, "*.tmp*").Length == 0);
-            // 0.21: файл занят — сбой чтения при ротации не перезаписывает историю пустотой и не оставляет tmp
+            // файл занят — сбой чтения при ротации не перезаписывает историю пустотой и не оставляет tmp
             string lockDir = dir + "-lock"; Directory.CreateDirectory(lockDir);
             var locky = new BatteryHistory(lockDir)
             {
