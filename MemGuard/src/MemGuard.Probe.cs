@@ -39,7 +39,7 @@ internal static class Probe {
         int psz = IntPtr.Size * 22; // 21 ULONG_PTR + SYSTEM_PAGECOUNT_GRAPH_INFORMATION хвост, с запасом
         IntPtr buf = Marshal.AllocHGlobal(psz);
         try {
-            int ret = Native.NtQuerySystemInformation(80, buf, psz, out int _);
+            int ret = Native.NtQuerySystemInformation(Native.SystemMemoryListInformation, buf, psz, out int _);
             // On a non-zero status the three list fields stay at -1 and ListsKnown stays false.
             // Readers must check the flag rather than treat -1 as a size.
             if (ret == 0) {
