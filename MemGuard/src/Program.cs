@@ -304,7 +304,7 @@ namespace CynoRen.MemGuard
                         ",\"modified_gib\":" + (s.ListsKnown ? Json.N(s.ModifiedGiB) : "null") +
                         ",\"free_gib\":" + (s.ListsKnown ? Json.N(s.FreeGiB) : "null") +
                         ",\"version\":" + Json.S(Program.Version) +
-                        ",\"visible_gib\":" + Json.N(f.VisibleBytes / 1_073_741_824.0) +
+                        ",\"visible_gib\":" + Json.N(f.VisibleBytes / Probe.GiB) +
                         ",\"system_other_gib\":" + Json.N(f.SystemGiB) +
                         ",\"processes\":" + f.Total + ",\"denied\":" + f.Denied + ",\"ms\":" + f.ElapsedMs +
                         ",\"families\":" + Json.Families(f, 15) + "}");
@@ -494,7 +494,7 @@ namespace CynoRen.MemGuard
             // The tray size is at least 16 px. There are two rows, light and dark background, each
             // holding three levels at system size and then three at 16 px, with a 16 px gutter; a
             // 16 px system size gives a 208 by 64 strip.
-            int trSize = Math.Max(16, Native.GetSystemMetrics(49));
+            int trSize = Math.Max(16, Native.GetSystemMetrics(Native.SM_CXSMICON));
             var trStates = new[] { Tuple.Create(72, Theme.Green), Tuple.Create(87, Theme.Amber),
                 Tuple.Create(95, Theme.Red) };
             using (Bitmap trBmp = new Bitmap((trSize + 16) * 6 + 16, (trSize + 16) * 2, PixelFormat.Format32bppArgb))
