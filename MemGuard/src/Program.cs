@@ -146,10 +146,9 @@ namespace CynoRen.MemGuard
                 Native.MakeDpiAware();
                 return FixtureRender.Run(args);
             }
-            String outDir = dir;
             // A failure to create the data folder is ignored here. Config.Load below reports any
             // real problem.
-            if (UpdateEffects.MayWrite) { try { CreateDataDir(outDir); } catch { } }
+            if (UpdateEffects.MayWrite) { try { CreateDataDir(dir); } catch { } }
             String mode = args.Length > 0 && args[0].StartsWith("/", StringComparison.Ordinal) ? args[0].ToLowerInvariant() : "";
 
             String outPath = null; uint selectPid = 0;
