@@ -108,8 +108,7 @@ namespace CynoRen.MemGuard
         internal bool StartAutomaticForGui(string dataDirectory)
         {
             Func<bool> eligible = () => EligibleCurrentGui(dataDirectory);
-            bool eligibleNow = eligible();
-            if (!eligibleNow) return false;
+            if (!eligible()) return false;
             return StartAutomatic(store.Source == "" ?
                 new UpdateTransport("https://updates.example/",
                     new HttpUpdateChannelFetch()) : null, eligible);
