@@ -18,8 +18,7 @@ internal sealed class TemperatureBody : BodyPanel {
       lines[i].Foreign = true; // температуры текут под открытым листом
     }
     for (int i = 0; i < cooling.Length; i++) {
-      int n = i;
-      cooling[i] = Label("temperature-cooling-" + n, f => f.Body,
+      cooling[i] = Label("temperature-cooling-" + i, f => f.Body,
         t => coolingStale ? t.Muted : t.Text, false);
       cooling[i].Foreign = true; // вентиляторы текут под открытым листом
     }
