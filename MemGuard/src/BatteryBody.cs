@@ -136,7 +136,7 @@ namespace CynoRen.MemGuard
             // chart adds no height.
             bool trend = day.Points.Count >= 2, extended = week.Points.Count >= 2;
             if (place) { day.Visible = dayTitle.Visible = trend; week.Visible = weekTitle.Visible = extended; }
-            int inset = D(16), trueWidth = Math.Max(1, width - inset * 2), chartHeight = D(64);
+            int inset = D(16), chartWidth = Math.Max(1, width - inset * 2), chartHeight = D(64);
             foreach (Tuple<DLabel, DPart, bool> chart in new[]
                      { Tuple.Create(dayTitle, (DPart)day, trend), Tuple.Create(weekTitle, (DPart)week, extended) })
             {
@@ -145,7 +145,7 @@ namespace CynoRen.MemGuard
                 // Each chart then takes a fixed 64 plus a 10 gap, e.g. both visible adds 2 × 74
                 // plus the titles.
                 y = PlaceText(g, chart.Item1, width, y, place) - D(4);
-                if (place) chart.Item2.Bounds = new Rectangle(inset, y, trueWidth, chartHeight);
+                if (place) chart.Item2.Bounds = new Rectangle(inset, y, chartWidth, chartHeight);
                 y += chartHeight + D(10);
             }
             foreach (DLabel line in history)
