@@ -134,11 +134,11 @@ namespace CynoRen.MemGuard
             // A chart needs at least two points to draw a trend, so each chart and its title are
             // shown only from two points on. The measuring pass uses the same test, so a hidden
             // chart adds no height.
-            bool trend = day.Points.Count >= 2, extended = week.Points.Count >= 2;
-            if (place) { day.Visible = dayTitle.Visible = trend; week.Visible = weekTitle.Visible = extended; }
+            bool dayShown = day.Points.Count >= 2, weekShown = week.Points.Count >= 2;
+            if (place) { day.Visible = dayTitle.Visible = dayShown; week.Visible = weekTitle.Visible = weekShown; }
             int inset = D(16), chartWidth = Math.Max(1, width - inset * 2), chartHeight = D(64);
             foreach (Tuple<DLabel, DPart, bool> chart in new[]
-                     { Tuple.Create(dayTitle, (DPart)day, trend), Tuple.Create(weekTitle, (DPart)week, extended) })
+                     { Tuple.Create(dayTitle, (DPart)day, dayShown), Tuple.Create(weekTitle, (DPart)week, weekShown) })
             {
                 if (!chart.Item3) continue;
                 // The title's bottom is pulled up by 4 so the chart sits tight under its caption.
