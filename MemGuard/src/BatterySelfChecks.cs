@@ -168,18 +168,18 @@ namespace CynoRen.MemGuard
             // for sideways scrolling. The view is disposed after every call.
             Func<BatterySnapshot, bool?, int, string[]> textsAt = (b, expected, width) =>
             {
-                using (var api = new IndicatorView(Theme.Make(false), 1f) { Size = new Size(width, 640), TooltipsEnabled = false })
+                using (var view = new IndicatorView(Theme.Make(false), 1f) { Size = new Size(width, 640), TooltipsEnabled = false })
                 {
                     // Starts from the shared render fixture so that only the battery fields differ
                     // between calls.
                     var fixture = P3SelfChecks.RenderListFixture();
                     fixture.Battery = b;
                     fixture.BatteryExpected = expected;
-                    api.Apply(fixture);
+                    view.Apply(fixture);
                     // The control is created after Apply so that layout runs on real handles
                     // before the texts are read.
-                    api.CreateControl();
-                    return api.VisibleTexts().Concat(new[] { "minWidth=" + api.AutoScrollMinSize.Width.ToString(CultureInfo.InvariantCulture) }).ToArray();
+                    view.CreateControl();
+                    return view.VisibleTexts().Concat(new[] { "minWidth=" + view.AutoScrollMinSize.Width.ToString(CultureInfo.InvariantCulture) }).ToArray();
                 }
             };
             Func<BatterySnapshot, string[]> texts = b => textsAt(b, null, 900);
