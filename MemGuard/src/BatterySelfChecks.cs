@@ -1075,12 +1075,12 @@ namespace CynoRen.MemGuard
             }
             File.WriteAllText(third.Path, sb.ToString());
             third.Tick(t0);
-            var five = new FileInfo(third.Path);
+            var trimmedFile = new FileInfo(third.Path);
             var trimmed = BatteryHistory.ReadPoints(third.Path, out problem);
             // After trimming, the file is at most 1.5 MiB (plus slack for one line), and the
             // newest point (91) is last.
             check.Invoke("0.16 battery history: файл больше 2 МБ ужимается, последняя точка на месте",
-                five.Length <= 1536 * 1024 + 200 && trimmed.Count > 0 && trimmed[trimmed.Count - 1].Pct == 91);
+                trimmedFile.Length <= 1536 * 1024 + 200 && trimmed.Count > 0 && trimmed[trimmed.Count - 1].Pct == 91);
             // сутки/неделя/месяц; пустая и повреждённая история
             var day = BatteryHistory.Summarize(new List<BatteryPoint>
             {
