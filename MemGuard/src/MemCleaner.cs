@@ -261,7 +261,7 @@ namespace CynoRen.MemGuard {
             // entry the user is acting on.
             if (Selected == null) {
                 // At most twelve families are offered for picking.
-                List<DFamily> unique = families.Take(12).ToList();
+                List<DFamily> offered = families.Take(12).ToList();
                 // Suppresses SelectedIndexChanged while items are cleared and re-added, so
                 // clearing the list does not send an empty selection to the flow.
                 updating = true;
@@ -269,14 +269,14 @@ namespace CynoRen.MemGuard {
                     // The list is rebuilt only when the visible names or their order change;
                     // otherwise only the backing entries are swapped, which keeps scroll position
                     // and avoids flicker on every snapshot.
-                    if (!unique.Select(f => f.Name).SequenceEqual(shown.Select(f => f.Name))) {
-                        shown = unique;
+                    if (!offered.Select(f => f.Name).SequenceEqual(shown.Select(f => f.Name))) {
+                        shown = offered;
                         list.BeginUpdate();
                         list.Items.Clear();
                         foreach (DFamily f in shown) list.Items.Add(f.Name + " " + Units.WithUnit(f.Bytes));
                         list.EndUpdate();
                         list.ClearSelected();
-                    } else shown = unique;
+                    } else shown = offered;
                 } finally { updating = false; }
             }
             ApplyFlow();
