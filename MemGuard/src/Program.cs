@@ -429,9 +429,9 @@ namespace CynoRen.MemGuard
 
             // The render mode uses its own temp state folder, so rendering never reads or changes
             // the user's real state.
-            String sleepingState = Path.Combine(ToolProfile.Root, "memguard-render-state");
-            Directory.CreateDirectory(sleepingState);
-            UserState.Load(sleepingState);
+            String renderState = Path.Combine(ToolProfile.Root, "memguard-render-state");
+            Directory.CreateDirectory(renderState);
+            UserState.Load(renderState);
             Sample s = Probe.Take();
             FamilyReport f = Probe.Families(s);
             Snapshot snap = new Snapshot { S = s, R = f,
