@@ -13,12 +13,12 @@ using System.Windows.Forms;
 
 namespace CynoRen.MemGuard
 {
-    /// <summary>Канареечные тесты пунктов 13 и 14.
+    /// <summary>Канареечные тесты «не отвечает».
     ///
     /// Запускает собственную утилиту с ключом /dummy-hang. После показа её окно на 90 с перестаёт
     /// обрабатывать сообщения, и Windows помечает его «не отвечает».
-    /// Пункт 13: пустышка видна в разделе «Задачи» среди не отвечающих строк, кнопка «Закрыть, через 10 с снять» доступна.
-    /// Пункт 14: пустышку закрывают по-хорошему и через 10 с снимают, затем вторую пустышку снимают по плану «Снять».
+    /// Сначала: пустышка видна в разделе «Задачи» среди не отвечающих строк, кнопка «Закрыть, через 10 с снять» доступна.
+    /// Затем: пустышку закрывают по-хорошему и через 10 с снимают, затем вторую пустышку снимают по плану «Снять».
     /// Действия выполняются только над экземплярами, владение которыми подтверждено признаком запуска
     /// в командной строке и в заголовке окна.</summary>
     internal static class HungScenario
@@ -166,7 +166,7 @@ namespace CynoRen.MemGuard
             bool verdict = false;
             try
             {
-            // Пункт 13 признаётся по рукам и глазам: строка с «не отвечает» сверху и кнопка «Закрыть, через 10 с снять».
+            // Проверка по рукам и глазам: строка с «не отвечает» сверху и кнопка «Закрыть, через 10 с снять».
             string token = "mg-dummy-" + Guid.NewGuid().ToString("N");
             uint pid = StartDummy(o, token, out long created);
             Ownership own = null;
@@ -201,7 +201,7 @@ namespace CynoRen.MemGuard
             List<TaskRow> viewRows = TasksView.Sort(rowsView ?? new List<TaskRow>(), 2, true);
             int victimIndex = viewRows.FindIndex(x => x.Pid == pid);
             int hungCount = viewRows.Count(x => x.Hung);
-            // Point 13 requires the dummy to sit inside the hung block at the top of the sorted
+            // The dummy must sit inside the hung block at the top of the sorted
             // list. For example, with hungCount 3, victimIndex must be 0, 1 or 2.
             bool line13 = hungApi && victimIndex >= 0 && victimIndex < hungCount;
             string block = victimFlag == null ? "нет строки" : TasksView.KillBlockOf(victimFlag, (uint)Process.GetCurrentProcess().Id, rowsView, ProcQuery.CommandLine);
@@ -242,7 +242,7 @@ namespace CynoRen.MemGuard
                 o.WriteLine("снимок раздела «Задачи» с пустышкой: " + renderOut);
             }
 
-            // Пункт 14: «Закрыть, через 10 с снять» — пустышка сама не закрывается, после ожидания её снимают.
+            // «Закрыть, через 10 с снять» — пустышка сама не закрывается, после ожидания её снимают.
             TimeSpan closeStart = clock.Elapsed;
 
             bool closed; int closeSent; string closeError;
