@@ -203,7 +203,7 @@ namespace CynoRen.MemGuard
             int hungCount = viewRows.Count(x => x.Hung);
             // The dummy must sit inside the hung block at the top of the sorted
             // list. For example, with hungCount 3, victimIndex must be 0, 1 or 2.
-            bool line13 = hungApi && victimIndex >= 0 && victimIndex < hungCount;
+            bool hungOnTop = hungApi && victimIndex >= 0 && victimIndex < hungCount;
             string block = victimFlag == null ? "нет строки" : TasksView.KillBlockOf(victimFlag, (uint)Process.GetCurrentProcess().Id, rowsView, ProcQuery.CommandLine);
             o.WriteLine("семья пустышки: «" + (victimFlag == null ? "?" : victimFlag.Family) + "»; кнопка «Закрыть, через 10 с снять»: " + (block == null && victimFlag != null && victimFlag.Windows > 0 ? "активна" : "неактивна — " + block));
             o.WriteLine("в списке «Задач» (сортировка по памяти): строка " + (victimIndex + 1) + " из " + viewRows.Count + ", не отвечающих сверху " + hungCount + "; первые строки: " +
@@ -258,7 +258,7 @@ namespace CynoRen.MemGuard
             // The dummy ignores the close request, so a pass needs at least one command sent, no
             // voluntary close, and the kill arriving after the 10 s wait. The 9.5 s floor allows
             // for timer slack.
-            bool firstPass = windowShown && hungApi && line13 && block == null && closeSent >= 1 && !closed && status == 0 && waited >= 9.5 && selfExited;
+            bool firstPass = windowShown && hungApi && hungOnTop && block == null && closeSent >= 1 && !closed && status == 0 && waited >= 9.5 && selfExited;
 
             // Второй проход: план «Снять» для второй пустышки и его выполнение.
             string token2 = "mg-dummy-" + Guid.NewGuid().ToString("N");
