@@ -184,18 +184,18 @@ namespace CynoRen.MemGuard
             if (!own.Ok) throw new InvalidOperationException("владение пустышкой не подтверждено — сценарий остановлен без действий");
             o.WriteLine(string.Format(CultureInfo.InvariantCulture, "окно появилось: {0} ({1:0.0} с)", windowShown, clock.Elapsed.TotalSeconds));
 
-            List<TaskRow> rowsView = null; TaskRow victimFlag = null;
+            List<TaskRow> rowsView = null; TaskRow victimRow = null;
             // Up to 60 scans 500 ms apart gives roughly 30 s for Windows to mark the window as
             // hung.
             using (TaskScanner scanner = new TaskScanner())
                 for (int i = 0; i < 60; i++)
                 {
                     rowsView = scanner.Scan();
-                    victimFlag = rowsView.FirstOrDefault(x => x.Pid == pid && x.Created == created);
-                    if (victimFlag != null && victimFlag.Hung) break;
+                    victimRow = rowsView.FirstOrDefault(x => x.Pid == pid && x.Created == created);
+                    if (victimRow != null && victimRow.Hung) break;
                     Thread.Sleep(500);
                 }
-            bool hungApi = victimFlag != null && victimFlag.Hung;
+            bool hungApi = victimRow != null && victimRow.Hung;
             o.WriteLine(string.Format(CultureInfo.InvariantCulture, "Windows отметила «не отвечает» (IsHungAppWindow): {0} ({1:0.0} с)", hungApi, clock.Elapsed.TotalSeconds));
 
             List<TaskRow> viewRows = TasksView.Sort(rowsView ?? new List<TaskRow>(), 2, true);
@@ -204,8 +204,8 @@ namespace CynoRen.MemGuard
             // The dummy must sit inside the hung block at the top of the sorted
             // list. For example, with hungCount 3, victimIndex must be 0, 1 or 2.
             bool hungOnTop = hungApi && victimIndex >= 0 && victimIndex < hungCount;
-            string block = victimFlag == null ? "нет строки" : TasksView.KillBlockOf(victimFlag, (uint)Process.GetCurrentProcess().Id, rowsView, ProcQuery.CommandLine);
-            o.WriteLine("семья пустышки: «" + (victimFlag == null ? "?" : victimFlag.Family) + "»; кнопка «Закрыть, через 10 с снять»: " + (block == null && victimFlag != null && victimFlag.Windows > 0 ? "активна" : "неактивна — " + block));
+            string block = victimRow == null ? "нет строки" : TasksView.KillBlockOf(victimRow, (uint)Process.GetCurrentProcess().Id, rowsView, ProcQuery.CommandLine);
+            o.WriteLine("семья пустышки: «" + (victimRow == null ? "?" : victimRow.Family) + "»; кнопка «Закрыть, через 10 с снять»: " + (block == null && victimRow != null && victimRow.Windows > 0 ? "активна" : "неактивна — " + block));
             o.WriteLine("в списке «Задач» (сортировка по памяти): строка " + (victimIndex + 1) + " из " + viewRows.Count + ", не отвечающих сверху " + hungCount + "; первые строки: " +
                 string.Join(", ", viewRows.Take(Math.Max(1, hungCount)).Select(x => x.Name + ":" + x.Pid + (x.Hung ? " (Не отвечает)" : ""))));
 
@@ -253,7 +253,7 @@ namespace CynoRen.MemGuard
             bool selfExited = Exited(own, 3000);
             o.WriteLine(string.Format(CultureInfo.InvariantCulture, "закрыть по-хорошему → через 10 с снять: исход {0}, команд окнам {1}, закрылась сама {2}, прошло {3:0.0} с, процесс завершён {4}{5}",
                 TaskActions.Result(status), closeSent, closed, waited, selfExited, closeError.Length > 0 ? ", " + closeError : ""));
-            o.WriteLine("сообщение окна: " + TaskActions.CloseKillMessage(status, victimFlag ?? new TaskRow { Name = "пустышка", Pid = pid }, closed, closeSent, closeError, 10));
+            o.WriteLine("сообщение окна: " + TaskActions.CloseKillMessage(status, victimRow ?? new TaskRow { Name = "пустышка", Pid = pid }, closed, closeSent, closeError, 10));
 
             // The dummy ignores the close request, so a pass needs at least one command sent, no
             // voluntary close, and the kill arriving after the 10 s wait. The 9.5 s floor allows
