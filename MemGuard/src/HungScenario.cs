@@ -283,9 +283,9 @@ namespace CynoRen.MemGuard
             KillOutcome outcome2 = null; double removeSeconds = 0;
             if (prepared)
             {
-                TimeSpan elevateStart = clock.Elapsed;
+                TimeSpan removeStart = clock.Elapsed;
                 outcome2 = FamilyKill.Execute(ProcApi.Real, plan2, 3000, Thread.Sleep);
-                removeSeconds = (clock.Elapsed - elevateStart).TotalSeconds;
+                removeSeconds = (clock.Elapsed - removeStart).TotalSeconds;
             }
             bool gone2 = own2.Ok && Exited(own2, 3000);
             if (outcome2 != null)
