@@ -44,7 +44,7 @@ namespace CynoRen.MemGuard {
             var f = new ConfirmForm();
             var ru = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
             string started = r.Created == 0 ? "неизвестно"
-                : DateTime.FromFileTimeUtc((long)r.Created).ToLocalTime().ToString("dd.MM HH:mm", ru);
+                : DateTime.FromFileTimeUtc(r.Created).ToLocalTime().ToString("dd.MM HH:mm", ru);
             f.Info = string.Format(ru, "PID {0} · память {1} · запущен {2} · окон {3}{4}",
                 r.Pid, TaskActions.Mb(r.Private), started, r.Windows, r.Hung ? " · не отвечает" : "");
             f.PathText = r.Path ?? "путь не виден";
