@@ -95,7 +95,7 @@ namespace CynoRen.MemGuard {
         public static ConfirmForm ForPlan(KillPlan plan) {
             var f = new ConfirmForm { WidthDip = 560 };
             var ru = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
-            var dable = plan.Doable.ToList();
+            var doable = plan.Doable.ToList();
             if (plan.SingleProcess) {
                 var item = plan.Items[0];
                 f.Head = "Снять «" + item.Name + "» (PID " + item.Pid + ")?";
@@ -115,9 +115,9 @@ namespace CynoRen.MemGuard {
                 else
                     f.Lines.Add(line);
             }
-            f.Warning = dable.Select(i => TaskGuard.Warning(i.Name, i.Family)).Where(w => w != null)
+            f.Warning = doable.Select(i => TaskGuard.Warning(i.Name, i.Family)).Where(w => w != null)
                 .FirstOrDefault() ?? "";
-            f.ConfirmLabel = dable.Count == 1 ? "Снять" : string.Format(ru, "Снять {0} проц.", dable.Count);
+            f.ConfirmLabel = doable.Count == 1 ? "Снять" : string.Format(ru, "Снять {0} проц.", doable.Count);
             f.Danger = true;
             return f;
         }
