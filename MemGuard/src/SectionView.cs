@@ -413,7 +413,7 @@ namespace CynoRen.MemGuard
         }
 
         private static string Freed(double? v)
-        { return !v.HasValue || double.IsNaN(v.Value) ? UiText.T("измерения пока нет", "no measurement yet") : (v.Value >= 0 ? "+" : "−") + Units.WithUnit(Math.Abs(v.Value) * 1073741824.0); }
+        { return !v.HasValue || double.IsNaN(v.Value) ? UiText.T("измерения пока нет", "no measurement yet") : (v.Value >= 0 ? "+" : "−") + Units.WithUnit(Math.Abs(v.Value) * Units.Gb); }
 
         internal static string ReceiptLine(ReceiptView r)
         {
