@@ -434,15 +434,15 @@ internal static class DiskHealthReader {
             && NvmeLogFrom(shortLength, shortLength.Length) == null
             && NvmeLogFrom(null, 0) == null && NvmeLogFrom(parsed, parsed.Length + 1) == null);
         Func<int, bool, KeyValuePair<int, bool>> card = (sev, fresh) => new KeyValuePair<int, bool>(sev, fresh);
-        int staleSingleLevel, cleanLevel, bothFreshLevel, staleLevel, emptyLevel;
+        int staleSingleLevel, staleAlarmLevel, bothFreshLevel, staleLevel, emptyLevel;
         // A single stale healthy disk must not read as normal.
         string staleSingle = CardVerdict(new[] { card(0, false) }, out staleSingleLevel);
-        string one = CardVerdict(new[] { card(1, false), card(0, true) }, out cleanLevel);
+        string staleAlarm = CardVerdict(new[] { card(1, false), card(0, true) }, out staleAlarmLevel);
         string two = CardVerdict(new[] { card(0, true), card(0, true) }, out bothFreshLevel);
         string stale = CardVerdict(new[] { card(0, true), card(0, false) }, out staleLevel);
         string empty = CardVerdict(new KeyValuePair<int, bool>[0], out emptyLevel);
         check("диски: застывший здоровый журнал не даёт карточке зелёную «Норма» («застыло»); застывшая тревога остаётся «Внимание»; «Норма» — только по свежим замерам",
-            staleSingle == "застыло" && staleSingleLevel == -2 && one == "Внимание" && cleanLevel == 1
+            staleSingle == "застыло" && staleSingleLevel == -2 && staleAlarm == "Внимание" && staleAlarmLevel == 1
             && two == "Норма" && bothFreshLevel == 0 && stale == "застыло" && staleLevel == -2 && empty == null);
     }
 }
