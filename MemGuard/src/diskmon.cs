@@ -438,12 +438,12 @@ internal static class DiskHealthReader {
         // A single stale healthy disk must not read as normal.
         string staleSingle = CardVerdict(new[] { card(0, false) }, out staleSingleLevel);
         string staleAlarm = CardVerdict(new[] { card(1, false), card(0, true) }, out staleAlarmLevel);
-        string two = CardVerdict(new[] { card(0, true), card(0, true) }, out bothFreshLevel);
+        string bothFresh = CardVerdict(new[] { card(0, true), card(0, true) }, out bothFreshLevel);
         string stale = CardVerdict(new[] { card(0, true), card(0, false) }, out staleLevel);
         string empty = CardVerdict(new KeyValuePair<int, bool>[0], out emptyLevel);
         check("диски: застывший здоровый журнал не даёт карточке зелёную «Норма» («застыло»); застывшая тревога остаётся «Внимание»; «Норма» — только по свежим замерам",
             staleSingle == "застыло" && staleSingleLevel == -2 && staleAlarm == "Внимание" && staleAlarmLevel == 1
-            && two == "Норма" && bothFreshLevel == 0 && stale == "застыло" && staleLevel == -2 && empty == null);
+            && bothFresh == "Норма" && bothFreshLevel == 0 && stale == "застыло" && staleLevel == -2 && empty == null);
     }
 }
 
