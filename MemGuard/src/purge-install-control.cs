@@ -192,11 +192,11 @@ namespace CynoRen.MemGuard
                 Point oldScroll = AutoScrollPosition;
                 // The scrollbar width is added back to get the full width. A second measurement
                 // then decides whether the bar is needed.
-                int vertical = ClientSize.Width + (VerticalScroll.Visible ? SystemInformation.VerticalScrollBarWidth : 0);
-                int rawHeight = ArrangeAtWidth(vertical, false);
+                int fullWidth = ClientSize.Width + (VerticalScroll.Visible ? SystemInformation.VerticalScrollBarWidth : 0);
+                int rawHeight = ArrangeAtWidth(fullWidth, false);
                 // Width is reserved for the scrollbar only when the content measured at full width
                 // is taller than the client area.
-                int contentWidth = vertical - (rawHeight > ClientSize.Height ? SystemInformation.VerticalScrollBarWidth : 0);
+                int contentWidth = fullWidth - (rawHeight > ClientSize.Height ? SystemInformation.VerticalScrollBarWidth : 0);
                 SuspendLayout();
                 // Scroll is reset to zero so the bounds are set in content coordinates. The getter
                 // returns negative offsets, so -oldScroll.Y restores the previous position.
