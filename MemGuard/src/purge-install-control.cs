@@ -107,8 +107,8 @@ namespace CynoRen.MemGuard
                 // The summary identifies the explanation, falling back to the full copy when there
                 // is no summary. When it changes, the section expands again even if the user chose
                 // "Later".
-                string recovery = value.CopySummary.Length == 0 ? value.Copy : value.CopySummary;
-                if (copyIdentity != recovery) { expanded = true; copyIdentity = recovery; layoutChanged = true; }
+                string identity = value.CopySummary.Length == 0 ? value.Copy : value.CopySummary;
+                if (copyIdentity != identity) { expanded = true; copyIdentity = identity; layoutChanged = true; }
                 view = value;
                 layoutChanged |= SetText(title, value.Title); layoutChanged |= SetText(copy, CopyText()); layoutChanged |= SetText(task, value.Task); layoutChanged |= SetText(outcome, value.Outcome); layoutChanged |= SetText(warning, value.Warning); layoutChanged |= SetText(install, value.ActionText); layoutChanged |= SetText(check, english ? "Check status" : "Проверить состояние"); layoutChanged |= SetText(later, english ? "Later" : "Позже");
                 // "Later" counts as shown only while expanded. After it collapses the copy it
