@@ -13,12 +13,12 @@ using System.Windows.Forms;
 
 namespace CynoRen.MemGuard
 {
-    /// <summary>Канареечные тесты пунктов 13 и 14.
+    /// <summary>Канареечные тесты «не отвечает».
     ///
     /// Запускает собственную утилиту с ключом /dummy-hang. После показа её окно на 90 с перестаёт
     /// обрабатывать сообщения, и Windows помечает его «не отвечает».
-    /// Пункт 13: пустышка видна в разделе «Задачи» среди не отвечающих строк, кнопка «Закрыть, через 10 с снять» доступна.
-    /// Пункт 14: пустышку закрывают по-хорошему и через 10 с снимают, затем вторую пустышку снимают по плану «Снять».
+    /// Сначала: пустышка видна в разделе «Задачи» среди не отвечающих строк, кнопка «Закрыть, через 10 с снять» доступна.
+    /// Затем: пустышку закрывают по-хорошему и через 10 с снимают, затем вторую пустышку снимают по плану «Снять».
     /// Действия выполняются только над экземплярами, владение которыми подтверждено признаком запуска
     /// в командной строке и в заголовке окна.</summary>
     internal static class HungScenario
@@ -166,7 +166,7 @@ namespace CynoRen.MemGuard
             bool verdict = false;
             try
             {
-            // Пункт 13 признаётся по рукам и глазам: строка с «не отвечает» сверху и кнопка «Закрыть, через 10 с снять».
+            // Проверка по рукам и глазам: строка с «не отвечает» сверху и кнопка «Закрыть, через 10 с снять».
             string token = "mg-dummy-" + Guid.NewGuid().ToString("N");
             uint pid = StartDummy(o, token, out long created);
             Ownership own = null;
@@ -184,28 +184,28 @@ namespace CynoRen.MemGuard
             if (!own.Ok) throw new InvalidOperationException("владение пустышкой не подтверждено — сценарий остановлен без действий");
             o.WriteLine(string.Format(CultureInfo.InvariantCulture, "окно появилось: {0} ({1:0.0} с)", windowShown, clock.Elapsed.TotalSeconds));
 
-            List<TaskRow> rowsView = null; TaskRow victimFlag = null;
+            List<TaskRow> rowsView = null; TaskRow victimRow = null;
             // Up to 60 scans 500 ms apart gives roughly 30 s for Windows to mark the window as
             // hung.
             using (TaskScanner scanner = new TaskScanner())
                 for (int i = 0; i < 60; i++)
                 {
                     rowsView = scanner.Scan();
-                    victimFlag = rowsView.FirstOrDefault(x => x.Pid == pid && x.Created == created);
-                    if (victimFlag != null && victimFlag.Hung) break;
+                    victimRow = rowsView.FirstOrDefault(x => x.Pid == pid && x.Created == created);
+                    if (victimRow != null && victimRow.Hung) break;
                     Thread.Sleep(500);
                 }
-            bool hungApi = victimFlag != null && victimFlag.Hung;
+            bool hungApi = victimRow != null && victimRow.Hung;
             o.WriteLine(string.Format(CultureInfo.InvariantCulture, "Windows отметила «не отвечает» (IsHungAppWindow): {0} ({1:0.0} с)", hungApi, clock.Elapsed.TotalSeconds));
 
             List<TaskRow> viewRows = TasksView.Sort(rowsView ?? new List<TaskRow>(), 2, true);
             int victimIndex = viewRows.FindIndex(x => x.Pid == pid);
             int hungCount = viewRows.Count(x => x.Hung);
-            // Point 13 requires the dummy to sit inside the hung block at the top of the sorted
+            // The dummy must sit inside the hung block at the top of the sorted
             // list. For example, with hungCount 3, victimIndex must be 0, 1 or 2.
-            bool line13 = hungApi && victimIndex >= 0 && victimIndex < hungCount;
-            string block = victimFlag == null ? "нет строки" : TasksView.KillBlockOf(victimFlag, (uint)Process.GetCurrentProcess().Id, rowsView, ProcQuery.CommandLine);
-            o.WriteLine("семья пустышки: «" + (victimFlag == null ? "?" : victimFlag.Family) + "»; кнопка «Закрыть, через 10 с снять»: " + (block == null && victimFlag != null && victimFlag.Windows > 0 ? "активна" : "неактивна — " + block));
+            bool hungOnTop = hungApi && victimIndex >= 0 && victimIndex < hungCount;
+            string block = victimRow == null ? "нет строки" : TasksView.KillBlockOf(victimRow, (uint)Process.GetCurrentProcess().Id, rowsView, ProcQuery.CommandLine);
+            o.WriteLine("семья пустышки: «" + (victimRow == null ? "?" : victimRow.Family) + "»; кнопка «Закрыть, через 10 с снять»: " + (block == null && victimRow != null && victimRow.Windows > 0 ? "активна" : "неактивна — " + block));
             o.WriteLine("в списке «Задач» (сортировка по памяти): строка " + (victimIndex + 1) + " из " + viewRows.Count + ", не отвечающих сверху " + hungCount + "; первые строки: " +
                 string.Join(", ", viewRows.Take(Math.Max(1, hungCount)).Select(x => x.Name + ":" + x.Pid + (x.Hung ? " (Не отвечает)" : ""))));
 
@@ -242,7 +242,7 @@ namespace CynoRen.MemGuard
                 o.WriteLine("снимок раздела «Задачи» с пустышкой: " + renderOut);
             }
 
-            // Пункт 14: «Закрыть, через 10 с снять» — пустышка сама не закрывается, после ожидания её снимают.
+            // «Закрыть, через 10 с снять» — пустышка сама не закрывается, после ожидания её снимают.
             TimeSpan closeStart = clock.Elapsed;
 
             bool closed; int closeSent; string closeError;
@@ -253,12 +253,12 @@ namespace CynoRen.MemGuard
             bool selfExited = Exited(own, 3000);
             o.WriteLine(string.Format(CultureInfo.InvariantCulture, "закрыть по-хорошему → через 10 с снять: исход {0}, команд окнам {1}, закрылась сама {2}, прошло {3:0.0} с, процесс завершён {4}{5}",
                 TaskActions.Result(status), closeSent, closed, waited, selfExited, closeError.Length > 0 ? ", " + closeError : ""));
-            o.WriteLine("сообщение окна: " + TaskActions.CloseKillMessage(status, victimFlag ?? new TaskRow { Name = "пустышка", Pid = pid }, closed, closeSent, closeError, 10));
+            o.WriteLine("сообщение окна: " + TaskActions.CloseKillMessage(status, victimRow ?? new TaskRow { Name = "пустышка", Pid = pid }, closed, closeSent, closeError, 10));
 
             // The dummy ignores the close request, so a pass needs at least one command sent, no
             // voluntary close, and the kill arriving after the 10 s wait. The 9.5 s floor allows
             // for timer slack.
-            bool firstPass = windowShown && hungApi && line13 && block == null && closeSent >= 1 && !closed && status == 0 && waited >= 9.5 && selfExited;
+            bool firstPass = windowShown && hungApi && hungOnTop && block == null && closeSent >= 1 && !closed && status == 0 && waited >= 9.5 && selfExited;
 
             // Второй проход: план «Снять» для второй пустышки и его выполнение.
             string token2 = "mg-dummy-" + Guid.NewGuid().ToString("N");
@@ -283,9 +283,9 @@ namespace CynoRen.MemGuard
             KillOutcome outcome2 = null; double removeSeconds = 0;
             if (prepared)
             {
-                TimeSpan elevateStart = clock.Elapsed;
+                TimeSpan removeStart = clock.Elapsed;
                 outcome2 = FamilyKill.Execute(ProcApi.Real, plan2, 3000, Thread.Sleep);
-                removeSeconds = (clock.Elapsed - elevateStart).TotalSeconds;
+                removeSeconds = (clock.Elapsed - removeStart).TotalSeconds;
             }
             bool gone2 = own2.Ok && Exited(own2, 3000);
             if (outcome2 != null)
