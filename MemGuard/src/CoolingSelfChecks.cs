@@ -6,7 +6,7 @@ using System.Text;
 
 namespace CynoRen.MemGuard
 {
-    // The cooling block (0.22): the guard's log, the window's own readings.
+    // The cooling block: the guard's log, the window's own readings.
     static class CoolingSelfChecks
     {
         public static void Run(Action<string, bool> check)
@@ -97,7 +97,7 @@ namespace CynoRen.MemGuard
             // A stopped service is said plainly.
             check("0.22 cooling " + tag + ": остановленная служба — «служба охлаждения остановлена»",
                 s[1].Contains(ru ? "служба охлаждения остановлена" : "cooling service is stopped"));
-            // No sensor: ACPI thermal zones can be absent (§1.3) — «не читается», no zero.
+            // No sensor: ACPI thermal zones can be absent — «не читается», no zero.
             var none = CoolingText.Lines(new CoolingView { Sample = Sample(now.AddSeconds(-10), null, "none", "running", "running") }, now);
             check("0.22 cooling " + tag + ": датчика нет — «не читается на этой модели», без нуля",
                 none[0].Contains(ru ? "не читается на этой модели" : "not readable on this model") && !none[0].Any(char.IsDigit));
@@ -119,7 +119,7 @@ namespace CynoRen.MemGuard
             check("0.22 cooling " + tag + ": устарело и датчика нет — строка зоны тоже с «данные устарели»",
                 both[0].Contains(ru ? "не читается на этой модели" : "not readable on this model") &&
                 both[0].Contains(ru ? "данные устарели" : "data is out of date"));
-            // Clock correction: the guard may have written with a wrong clock and the user set it right (§0.4.3) —
+            // Clock correction: the guard may have written with a wrong clock and the user set it right —
             // the journal's date is in the future then. Not "0 s ago": data no newer than now is stale.
             check("0.22 cooling " + tag + ": снимок из будущего (часы сдвинуты) — устарел, а не «0 с назад»",
                 CoolingText.Stale(Sample(now.AddMinutes(5), 70, "ok", "running", "running"), now) &&
@@ -209,7 +209,7 @@ namespace CynoRen.MemGuard
             // tile and an empty report section, which is different from ReadFailed, which still
             // shows one line.
             check("0.22 cooling " + tag + ": плитки нет без журнала сторожа", !CoolingView.None.Visible);
-            // Chapter 21: the support copy gains the «Охлаждение» section — the same lines, one language, or nothing.
+            // The support copy gains the «Охлаждение» section — the same lines, one language, or nothing.
             var bg = new CoolingView { Sample = Sample(now.AddSeconds(-40), 77.1, "ok", "none", "running"), AtUtc = now, Frozen = true };
             // The view is Frozen at now, and the section is still expected to say "40 s ago" when
             // asked five hours later. A frozen view keeps its own AtUtc instead of the time passed
@@ -260,13 +260,13 @@ namespace CynoRen.MemGuard
         /// </summary>
         static string LogF(double? temp, string state, Dictionary<string, string> svc)
         {
-            // One run's sample, the way the guard writes it (§18.3/§18.4): every probe and its own time.
+            // One run's sample, the way the guard writes it: every probe and its own time.
             return Cooling.LogFields(temp, state, DateTime.MinValue, svc, DateTime.MinValue);
         }
 
         static void Journal(Action<string, bool> check)
         {
-            // The alarm policy (§1.4): a row only after two running runs in a row with the service stopped.
+            // The alarm policy: a row only after two running runs in a row with the service stopped.
             var alarms = new Dictionary<string, DateTime>();
             var t0 = new DateTime(2026, 11, 13, 4, 0, 0, DateTimeKind.Utc);
             // Alarm rule checked here: the second consecutive "stopped" run alarms; "running"
@@ -301,7 +301,7 @@ namespace CynoRen.MemGuard
             var none = Cooling.Parse("{\"t\":\"2026-11-13T03:57:01Z\",\"v\":\"0.22.0\"," + LogF(null, "none", null) + "}");
             check("0.22 cooling: без температуры — null, не 0; служб нет в пробе — «не удалось прочитать»",
                 none != null && none.TempC == null && none.TempState == "none" && none.Services["GCUBridge"] == "error");
-            // Each probe keeps its own time in the sample (§13.2/§21.1): ACPI from run start, services measured after.
+            // Each probe keeps its own time in the sample: ACPI from run start, services measured after.
             var n2 = new DateTime(2026, 11, 13, 3, 57, 3, DateTimeKind.Utc);
             var t2 = new DateTime(2026, 11, 13, 3, 57, 5, DateTimeKind.Utc);
             // The probe times are 2 s and 4 s after the run time, so the check can tell each
@@ -310,7 +310,7 @@ namespace CynoRen.MemGuard
             check("0.22 cooling: у каждой пробы своё время (temp_t, svc_t), а не время начала прогона",
                 both != null && CoolingText.TempAt(both) == n2 && CoolingText.SvcAt(both) == t2 &&
                 both.AtUtc == new DateTime(2026, 11, 13, 3, 57, 1, DateTimeKind.Utc));
-            // A 0.22.0 record without a probe time: the run's time stands for both (§24.2).
+            // A 0.22.0 record without a probe time: the run's time stands for both.
             var legacy = Cooling.Parse("{\"t\":\"2026-11-13T03:57:01Z\",\"v\":\"0.22.0\",\"k\":\"cooling\",\"temp_c\":77.1," +
                 "\"temp_state\":\"ok\",\"svc_GCUService\":\"none\",\"svc_GCUBridge\":\"running\"}");
             check("0.22.1 cooling: запись без temp_t и svc_t — время каждой пробы = время прогона",
@@ -342,8 +342,8 @@ namespace CynoRen.MemGuard
                 check("0.22 cooling: из журнала берётся последний целый снимок, оборванная строка пропускается",
                     found != null && found.TempC == 77.1 &&
                     found.AtUtc == new DateTime(2026, 11, 13, 3, 57, 1, DateTimeKind.Utc));
-                // Month boundary (§0.4.3): at the start of a month the guard has written nothing yet — the last snapshot
-                // of the month before must still show, with its true age and greyed if those runs never came (§21.2.3).
+                // Month boundary: at the start of a month the guard has written nothing yet — the last snapshot
+                // of the month before must still show, with its true age and greyed if those runs never came.
                 var prev = Path.Combine(dir, "prev");
                 Directory.CreateDirectory(prev);
                 File.WriteAllText(Path.Combine(prev, "guard-2026-10.jsonl"),
@@ -357,7 +357,7 @@ namespace CynoRen.MemGuard
                     lastMonth.TempC == 60 && !CoolingText.Stale(lastMonth, newMonth));
                 // Clean up the previous month's journal.
                 try { File.Delete(Path.Combine(prev, "guard-2026-10.jsonl")); Directory.Delete(prev); } catch { }
-                // A journal that exists but does not read must not become "the guard wrote nothing" (§1.4).
+                // A journal that exists but does not read must not become "the guard wrote nothing".
                 // Probed on a file we hold exclusive (a credential-free way to get one access denial), never a real locked file.
                 bool unreadable = false, absent = false;
                 // FileShare.None on our own handle makes Load's open fail with a sharing error.
@@ -370,7 +370,7 @@ namespace CynoRen.MemGuard
                     catch (UnauthorizedAccessException) { unreadable = true; }
                 }
                 check("0.22 cooling: журнал есть, но не читается — ошибка чтения, а не «журнала нет»", unreadable && !absent);
-                // GuardLogDir (0.22.1, §0.3): the ini readout, and the fallback to LogDir when the key is absent.
+                // GuardLogDir: the ini readout, and the fallback to LogDir when the key is absent.
                 string iniPath = Path.Combine(dir, "memguard-test.ini");
                 // With GuardLogDir set to an absolute path, Abs returns it unchanged. With the key
                 // removed, the expected value is an empty string, which makes the window fall back
