@@ -244,8 +244,7 @@ namespace CynoRen.MemGuard
         {
             using (var palette = new CommandPalette(host))
             {
-                var size = palette.ClientSize;
-                using (var bitmap = new System.Drawing.Bitmap(size.Width, palette.ClientSize.Height))
+                using (var bitmap = new System.Drawing.Bitmap(palette.ClientSize.Width, palette.ClientSize.Height))
                 using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
                 {
                     // The palette is never shown here, so the content panel is sized by hand to
