@@ -108,10 +108,10 @@ namespace CynoRen.MemGuard {
             check("Insight: контракт явно помечает неполный вывод", full.Known && full.Partial && full.Reason.Contains("1 из 4"));
             // MaxValue as the clock must not overflow when the window is computed.
             check("Insight: край диапазона часов не вызывает исключение", !InsightCore.Why(all, DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc)).Known);
-            var two = InsightCore.Health(Series("gpu", 0, "A", .2), Now); var three = InsightCore.Health(Series("gpu", 1, "A", .2), Now);
+            var calm = InsightCore.Health(Series("gpu", 0, "A", .2), Now); var pressed = InsightCore.Health(Series("gpu", 1, "A", .2), Now);
             // Four parts of 25 points each make up 100. Index 3 is the gpu part, which goes from
             // 25 at no pressure to 0 at full pressure.
-            check("Insight: балл монотонен по давлению и ограничен", two.Score == 100 && three.Score == 0 && two.Parts[3].Points == 25 && three.Parts[3].Points == 0);
+            check("Insight: балл монотонен по давлению и ограничен", calm.Score == 100 && pressed.Score == 0 && calm.Parts[3].Points == 25 && pressed.Parts[3].Points == 0);
             RunAdapters(check);
         }
 
