@@ -105,7 +105,7 @@ namespace CynoRen.MemGuard
 
         private int D(float value) { return (int)Math.Round(value * k); }
 
-        // render-fix 0.23.0 (latent-3): re-measure the cached fonts to the new scale.
+        // Re-measure the cached fonts to the new scale.
         public void InitScale(float scale)
         {
             // The old font kit is disposed before being replaced, so repeated DPI changes do not
@@ -115,7 +115,7 @@ namespace CynoRen.MemGuard
             if (flyout != null) flyout.SetScale(scale);
         }
 
-        // ---- position, per monitor (render-fix 0.18.2) -----------------------
+        // ---- position, per monitor ------------------------------------------
 
         // Token = the first 4 bytes of the SHA-1 of the UTF-8 device name, as lower-case hex.
         internal static string PositionKey(string deviceName)
@@ -156,7 +156,7 @@ namespace CynoRen.MemGuard
             return UserState.TrySetMany(new Dictionary<string, string> { { PositionKey(deviceName), at.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + at.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) }, { "WindowViewV2.BarLastScreen", ScreenToken(deviceName) } });
         }
 
-        // render-fix 0.18.2: the monitor's own working area, not the primary's.
+        // The monitor's own working area, not the primary's.
         internal static Point ClampTo(Point at, Size size, Rectangle work)
         {
             // When the size exceeds the work area, the Max wins and the point snaps to the left or
@@ -319,7 +319,7 @@ namespace CynoRen.MemGuard
         {
             // The monitor is the one under the collapsed top-left point, so the panel expands
             // within the bar's own screen.
-            var work = Screen.FromPoint(collapsedAt).WorkingArea;   // device-pixel monitor metric (render-fix 0.18.2)
+            var work = Screen.FromPoint(collapsedAt).WorkingArea;   // device-pixel monitor metric
             Size summary = Summary;
             collapsedAt = ClampTo(collapsedAt, summary, work);
             if (!expanded) return new Rectangle(collapsedAt, summary);
@@ -346,7 +346,7 @@ namespace CynoRen.MemGuard
             // panel grew upwards or was shifted left or clamped. BarRectangle, BodyRectangle and
             // the hit tests all depend on it, so it must be refreshed after every Bounds change.
             barOffset = new Point(collapsedAt.X - destination.X, collapsedAt.Y - destination.Y);
-            // render-fix 0.19.0: the expanded panel is squarer, the bar stays a pill.
+            // The expanded panel is squarer, the bar stays a pill.
             using (var path = PaintedForm.Round(ClientRectangle, expanded ? D(8) : D(24)))
             { var old = Region; Region = new Region(path); old?.Dispose(); }
             // The flyout is laid out after Bounds and Region, because BodyRectangle reads the
@@ -397,7 +397,7 @@ namespace CynoRen.MemGuard
             }
             if (!expanded)
             {
-                if (PointerInside()) Expand();   // hover opens (option b); leave closes
+                if (PointerInside()) Expand();   // hover opens; leave closes
                 return;
             }
             // An unpinned panel closes as soon as a tick finds the cursor outside. While the
@@ -471,7 +471,7 @@ namespace CynoRen.MemGuard
             var source = Screen.FromPoint(collapsedAt);
             // A failed save leaves the notice in the tooltip until the next drag succeeds.
             notice = SaveBarPosition(source.DeviceName, collapsedAt) ? "" : UiText.Unsaved;
-            // render-fix 0.25.2: a pinned flyout must survive a drag end.
+            // A pinned flyout must survive a drag end.
             if (pinned) Expand();
             Present();
         }
@@ -480,7 +480,7 @@ namespace CynoRen.MemGuard
 
         internal static ResourceKey? ZoneFor(float xDip)
         {
-            // render-fix 0.25.19: one left press -> that card of the expanded window.
+            // One left press -> that card of the expanded window.
             if (xDip >= 48 && xDip < 181) return ResourceKey.Memory;
             if (xDip >= 181 && xDip < 343) return ResourceKey.Cpu;
             if (xDip >= 343 && xDip < 412) return ResourceKey.Temperature;
@@ -501,14 +501,14 @@ namespace CynoRen.MemGuard
             return zone;
         }
 
-        // Hover/left click: the matching tab (render-fix 0.25.19).
+        // Hover/left click: the matching tab.
         private void OpenAt(ResourceKey? resource)
         {
             var action = OpenResource;
             if (action != null) action(resource); else OpenMain();
         }
 
-        // Right press: built in code, no designer file (render-fix 0.25.19).
+        // Right press: built in code, no designer file.
         private ContextMenuStrip BuildContextMenu()
         {
             var menu = new ContextMenuStrip { Font = kit.Body };
@@ -531,7 +531,7 @@ namespace CynoRen.MemGuard
             menu.Items.Add(UiText.T("Скрыть плашку", "Hide bar"), null, (a, b) => { var kill = TurnOff; if (kill != null) kill(); });
             // Disposal is posted rather than done in Closed, because Closed fires before the
             // clicked item's handler runs. Disposing at once would drop that click.
-            menu.Closed += (a, b) => BeginInvoke((Action)menu.Dispose);   // after the item click handler (render-fix 0.25.19)
+            menu.Closed += (a, b) => BeginInvoke((Action)menu.Dispose);   // after the item click handler
             return menu;
         }
 
@@ -591,7 +591,7 @@ namespace CynoRen.MemGuard
             var cpu = ds == null ? null : ds.Get(ResourceKey.Cpu).Primary;
             var platform = PlatformValue(ds);
             string text = UiText.T("Память: ", "Memory: ") + Numeric(memory) + "% · " + UiText.T("Процессор: ", "CPU: ") + Numeric(cpu) + "% · " + (Value(platform) ? UiText.T("Платформа: ", "Platform: ") + Numeric(platform) + " °C" : UiText.T("датчика температуры нет", "no temperature sensor"));
-            if (BatteryText.TileShown(ds)) text += " · " + UiText.T("Батарея: ", "Battery: ") + BatteryNumber(ds.Battery) + "% — " + BatteryText.TileHint(ds.Battery, BatteryText.LowThreshold());   // render-fix 0.25.25
+            if (BatteryText.TileShown(ds)) text += " · " + UiText.T("Батарея: ", "Battery: ") + BatteryNumber(ds.Battery) + "% — " + BatteryText.TileHint(ds.Battery, BatteryText.LowThreshold());
             return text;
         }
 
@@ -642,7 +642,7 @@ namespace CynoRen.MemGuard
         }
 
         // The battery tile sits right of the platform column with the other tiles'
-        // typography (render-fix 0.25.25); the chevron moves right by the 96 dp block.
+        // typography; the chevron moves right by the 96 dp block.
         private static void DrawBattery(Graphics g, float x, float y, BatterySnapshot b, Theme theme, FontKit fonts, float scale)
         {
             int level = BatteryText.TileLevel(b, BatteryText.LowThreshold());
@@ -707,7 +707,7 @@ namespace CynoRen.MemGuard
             DrawBar(g, barRectangle, CurrentSnapshot, th, kit, k, upwards);        // the bar on top of the body host
         }
 
-        // The bar alone, rendered to a PNG (render-fix 0.19.0).
+        // The bar alone, rendered to a PNG.
         internal static void RenderSnapshot(string path, DashboardSnapshot snapshot, bool dark, float scale)
         {
             var size = SummarySize(scale, BatteryText.TileShown(snapshot));
@@ -836,7 +836,7 @@ namespace CynoRen.MemGuard
             Func<string, double> idle = key => m == null ? double.NaN : m.Fresh.Stale(key, now);
             double cpu = m == null ? double.NaN : m.CpuPct, ct = m == null ? double.NaN : m.CpuTempC;
             // The CPU temperature sub line warns from 85 °C and is bad from 95 °C.
-            int sub = SystemMonitor.Severity(ct, 85, 95);    // v0.26: one vocabulary for CPU temperature
+            int sub = SystemMonitor.Severity(ct, 85, 95);    // one vocabulary for CPU temperature
             tiles.Add(new Tile
             {
                 Label = "ПРОЦЕССОР", Value = Pct(cpu), Fraction = cpu / 100.0, Sev = cpu >= 95 ? 1 : 0,
@@ -868,7 +868,7 @@ namespace CynoRen.MemGuard
             tiles.Add(new Tile { Label = "ВИДЕОКАРТА", Value = Pct(gl), Fraction = gl / 100.0, Sev = 0,
                 // A shared-memory GPU without a temperature is reported as having no sensor.
                 Sub = !double.IsNaN(gt) ? "температура " + gt.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " °C" : (gp != null && gp.SharedMemory ? "встроенная, датчика нет" : "температура — нет данных"),
-                SubSev = SystemMonitor.Severity(gt, 80, 90),   // v0.26: shared vendor/driver vocabulary
+                SubSev = SystemMonitor.Severity(gt, 80, 90),   // shared vendor/driver vocabulary
                 Spark = withSpark && gp != null ? sp.GpuOf(gp.Key).Minute(now) : null,
                 Age = gp == null ? double.NaN : idle("gpu:" + gp.Key) });
             double busy = m == null ? double.NaN : m.DiskBusyMax;
@@ -887,12 +887,12 @@ namespace CynoRen.MemGuard
         {
             // A missing snapshot starts as -1 (unknown) rather than 0.
             int memSev = snap == null ? -1 : (snap.Lv == Level.Critical ? 2 : snap.Lv == Level.Warn ? 1 : 0);
-            string reasonMem = snap == null ? "" : MemoryText.Reason(snap.Lv, snap.Smooth, cfg);   // v0.28.4 #661
+            string reasonMem = snap == null ? "" : MemoryText.Reason(snap.Lv, snap.Smooth, cfg);
             double memAge = SnapAge(snap, cfg, now);
             bool memStale = !double.IsNaN(memAge);
             if (memStale)
             {
-                reasonMem = reasonMem + (reasonMem.Length > 0 ? " · " : "") + "память " + Tiers.StaleLabel(memAge);   // render-fix 0.27.9
+                reasonMem = reasonMem + (reasonMem.Length > 0 ? " · " : "") + "память " + Tiers.StaleLabel(memAge);
                 // A stale memory sample at normal level is shown as unknown, not OK.
                 if (memSev == 0) memSev = -1;
             }
@@ -930,7 +930,7 @@ namespace CynoRen.MemGuard
             return sev == 0 ? 0 : -1;
         }
 
-        // Staleness of the memory sample in seconds (render-fix 0.27.9); NaN when there
+        // Staleness of the memory sample in seconds; NaN when there
         // is no sample or it is fresh.
         internal static double SnapAge(Snapshot snap, Config cfg, DateTime now)
         {
@@ -938,7 +938,7 @@ namespace CynoRen.MemGuard
             return snap == null ? double.NaN : Tiers.StaleSeconds(snap.At, System.DateTime.MinValue, Math.Max(1, cfg.SampleSeconds), now);
         }
 
-        internal static int RenderCard = -1;   // B2 runtime-mode seam (render-fix 0.25.19)
+        internal static int RenderCard = -1;   // runtime-mode seam
         internal static ResourceKey? RenderTab;
         internal static bool RenderInfo;
         internal static bool RenderRows;
@@ -954,13 +954,13 @@ namespace CynoRen.MemGuard
                 // given memory snapshot.
                 mini.renderSnapshot = feed.Snapshot ?? new DSnapshotBuilder().Build(cfg, feed.Data, snap, DateTime.UtcNow, 0L);
                 var size = mini.SizeFor(exp);
-                if (exp && RenderTab != null)  // render-fix 0.25.15: --tab picks the indicator card
+                if (exp && RenderTab != null)  // --tab picks the indicator card
                 {
                     // The tab and card are picked after the snapshot is applied, because Apply
                     // would rebuild the lists and drop the choice.
                     mini.flyout.Apply(mini.renderSnapshot);
                     mini.flyout.Indicator.RestoreResource(RenderTab.Value);
-                    // B2 render seam: one card's frame file, the other lists (render-fix 0.25.19).
+                    // Render seam: one card's frame file, the other lists.
                     if (RenderCard >= 0) mini.flyout.Indicator.PickCardForRender(RenderCard);
                     // The row fixture replaces the snapshot, so the tab is restored again
                     // afterwards.
