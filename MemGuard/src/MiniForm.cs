@@ -315,7 +315,7 @@ namespace CynoRen.MemGuard
             return new Rectangle(ClampTo(new Point(x, y), popup, work), popup);
         }
 
-        private Rectangle Bounds2()
+        private Rectangle TargetBounds()
         {
             // The monitor is the one under the collapsed top-left point, so the panel expands
             // within the bar's own screen.
@@ -339,7 +339,7 @@ namespace CynoRen.MemGuard
             // Opacity is only set on a real change, to avoid redundant layered-window updates.
             double target = expanded ? 1.0 : BarOpacity;    // expanded always opaque
             if (Math.Abs(Opacity - target) > 0.001) Opacity = target;
-            Rectangle destination = Bounds2();
+            Rectangle destination = TargetBounds();
             Bounds = destination;
             barWidth = Summary.Width;
             // barOffset is where the bar sits inside the grown window. It is nonzero when the
