@@ -295,19 +295,19 @@ namespace CynoRen.MemGuard
             // The gap is a sixth of the bar height, at least 1 px. At 48 px that is 8 px, which
             // matches the 8 dp inset the body and bar use inside the panel.
             int gap = Math.Max(1, (int)Math.Round(bar.Height / 6.0));
-            int result = anchor.Y - gap;                       // panel top edge when opening down
+            int downTop = anchor.Y - gap;                      // panel top edge when opening down
             // The panel would run past the monitor bottom when opening down. It then grows up only
             // if the room from the bar's bottom to the work top is strictly larger than the room
             // from the anchor to the work bottom. On a tie it stays down and is shortened.
-            if (result + popup.Height > work.Bottom)          // device-px monitor metric
+            if (downTop + popup.Height > work.Bottom)          // device-px monitor metric
                 up = anchor.Y + bar.Height - work.Top > work.Bottom - anchor.Y;
             else up = false;
-            int available = up ? anchor.Y + bar.Height + gap - work.Top : work.Bottom - result;
+            int available = up ? anchor.Y + bar.Height + gap - work.Top : work.Bottom - downTop;
             // The panel is never cut below the bar height plus three gaps. That leaves room for
             // the bar and its inset even on a very short work area. ClampTo then pulls it back
             // inside.
             popup.Height = Math.Min(popup.Height, Math.Max(bar.Height + 3 * gap, available));
-            int y = up ? anchor.Y + bar.Height + gap - popup.Height : result;
+            int y = up ? anchor.Y + bar.Height + gap - popup.Height : downTop;
             // The panel opens rightwards from the bar's left edge when it fits. Otherwise its
             // right edge lines up with the bar's right edge plus the gap.
             int x = anchor.X - gap + popup.Width <= work.Right ? anchor.X - gap
