@@ -382,7 +382,7 @@ namespace CynoRen.MemGuard
             // still live, so a double free or a leaked handle shows up in the counters.
             HashSet<IntPtr> live = new HashSet<IntPtr>();
             List<string> trace = new List<string>();
-            Func<bool, int, Action<NvidiaGpu>, Api> drt = (absent, initRc, enumerate) => new Api
+            Func<bool, int, Action<NvidiaGpu>, Api> fakeApi = (absent, initRc, enumerate) => new Api
             {
                 Load = _ =>
                 {
@@ -415,7 +415,7 @@ namespace CynoRen.MemGuard
             bool works = true;
             for (int i = 0; i < 5; i++)
             {
-                var g = Open("nvml.dll", drt(false, 0, enumerateOne));
+                var g = Open("nvml.dll", fakeApi(false, 0, enumerateOne));
                 try { works = works && g.Ok && g.lib != IntPtr.Zero; } finally { g.Dispose(); }
             }
             // The ORDER matters: NVML is shut down before FreeLibrary takes the module away.
@@ -426,7 +426,7 @@ namespace CynoRen.MemGuard
             // object twice produces — does nothing. The fake refuses to free the same
             // handle twice, so a regression in the inited/lib handoff shows up here as
             // an honest failure.
-            var once = Open("nvml.dll", drt(false, 0, enumerateOne));
+            var once = Open("nvml.dll", fakeApi(false, 0, enumerateOne));
             once.Dispose();
             once.Dispose();
             check("показатели R3: повторный Dispose не освобождает библиотеку второй раз",
@@ -435,7 +435,7 @@ namespace CynoRen.MemGuard
             // (3) NVML refusing to start says why, and leaves nothing behind — in
             // particular no NvShutdown for an Init that never succeeded.
             int shutdownsBefore = shutdowns, initsBefore = initCalls;
-            var broken = Open("nvml.dll", drt(false, 999, enumerateOne));
+            var broken = Open("nvml.dll", fakeApi(false, 999, enumerateOne));
             // Measured before Dispose, to show that Open itself released everything on failure.
             bool nothingBehind = balanced() && broken.lib == IntPtr.Zero && shutdowns == shutdownsBefore && initCalls == initsBefore + 1;
             broken.Dispose();
@@ -445,15 +445,15 @@ namespace CynoRen.MemGuard
             // (4) No driver at all is the ordinary case: nothing loaded, nothing
             // initialised, nothing to release, and the reason says the driver is missing.
             int loadsBefore = loads, freesBefore = frees;
-            var absentDriver = Open("nvml.dll", drt(true, 0, enumerateOne));
+            var absentDriver = Open("nvml.dll", fakeApi(true, 0, enumerateOne));
             try { check("показатели R3: nvml.dll нет — причина «не найден», ни загрузок, ни освобождений", !absentDriver.Ok && absentDriver.Reason.Contains("не найден") && loads == loadsBefore && frees == freesBefore); }
             finally { absentDriver.Dispose(); }
 
             // (5) Two NVML builds that give no card — an old one without an expected
             // entry point and one that reports no cards. Both end with NVML shut down
             // and the library freed.
-            var oldNvml = Open("nvml.dll", drt(false, 0, notSupported));
-            var noCards = Open("nvml.dll", drt(false, 0, enumerateNone));
+            var oldNvml = Open("nvml.dll", fakeApi(false, 0, notSupported));
+            var noCards = Open("nvml.dll", fakeApi(false, 0, enumerateNone));
             // Checked before Dispose, so the release has to come from Open's own failure path.
             bool released = balanced();
             oldNvml.Dispose();
@@ -464,7 +464,7 @@ namespace CynoRen.MemGuard
             // (6) A library under another name — it loads and its Init would answer 0 —
             // must be refused without starting NVML, and its handle freed.
             int initCallsAtProbe = initCalls, loadsAtProbe = loads;
-            var foreign = Open("memguard-selftest-probe.dll", drt(false, 0, enumerateOne));
+            var foreign = Open("memguard-selftest-probe.dll", fakeApi(false, 0, enumerateOne));
             try { check("показатели R3: проверочная библиотека — загружена и освобождена, NVML не запускался", !foreign.Ok && foreign.Reason.Contains("проверочная") && loads == loadsAtProbe + 1 && initCalls == initCallsAtProbe && balanced()); }
             finally { foreign.Dispose(); }
 
