@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace CynoRen.MemGuard {
-  // «ПК» (0.26.0): одна страница с полными характеристиками ПК для поддержки.
+  // «ПК»: одна страница с полными характеристиками ПК для поддержки.
   internal sealed class PcBody : BodyPanel {
     /// <summary>
     /// Group order comes from PcGroups.Ids, so every per-group dictionary below is keyed by the
