@@ -73,7 +73,7 @@ namespace CynoRen.MemGuard {
       var post = Post ?? new Action<Action>(a => { try { if (host.IsHandleCreated && !host.IsDisposed) host.BeginInvoke(a); } catch (InvalidOperationException) { } });
       // The runner is made lazily on first use, so Reader, Post and the tests' hooks must be set
       // before the page is first shown or refreshed.
-      runner = new PcRunner(id => (Reader ?? PcReader.Read)(id), post, 15000);
+      runner = new PcRunner(id => (Reader ?? PcReader.Read)(id), post, PcRunner.GroupTimeoutMs);
       runner.Changed += delegate { Rebuild(); host.Relayout("pc:data"); };
       return runner;
     }
