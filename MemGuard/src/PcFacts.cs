@@ -10,7 +10,7 @@ using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 
-/// <summary>Нет данных и нет прав — разные исходы, разные подписи (AC-07).</summary>
+/// <summary>Нет данных и нет прав — разные исходы, разные подписи.</summary>
 internal sealed class PcField
 {
   public string Label = "", Value = "", Note = "";
@@ -440,7 +440,7 @@ internal static class PcText
 }
 
 /// <summary>Безопасная запись файла: временный в той же папке и замена только после успешного
-/// сохранения оставляют предыдущий паспорт целым при ошибке (AC-PC-15..17).</summary>
+/// сохранения оставляют предыдущий паспорт целым при ошибке.</summary>
 internal static class PcFile
 {
   /// <summary>null — записано; иначе причина ошибки человеческими словами.</summary>
