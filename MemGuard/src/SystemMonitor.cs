@@ -193,7 +193,7 @@ namespace CynoRen.MemGuard
             double? carried = BatteryText.TileWear(previous);
             // Fresh wear wins. Otherwise the previously carried value is kept, so wear survives
             // across several light steps.
-            fresh.CarriedWearPct = carried.HasValue ? (double?)carried : previous.CarriedWearPct;
+            fresh.CarriedWearPct = carried.HasValue ? carried : previous.CarriedWearPct;
             return fresh;
         }
 
