@@ -492,9 +492,9 @@ namespace CynoRen.MemGuard
                 if (double.IsNaN(g.MemTotalGiB)) g.MemTotalGiB = old.MemTotalGiB;
             }
             // Видеокарта, отлетевшая с машины, не висит со старыми данными.
-            HashSet<string> now3 = new HashSet<string>(gpus.Select(g => "gpu:" + g.Key), StringComparer.Ordinal);
+            HashSet<string> presentKeys = new HashSet<string>(gpus.Select(g => "gpu:" + g.Key), StringComparer.Ordinal);
             // Freshness points of keys no longer present are removed.
-            m.Fresh.Forget(k => k.StartsWith("gpu:", StringComparison.Ordinal) && !now3.Contains(k));
+            m.Fresh.Forget(k => k.StartsWith("gpu:", StringComparison.Ordinal) && !presentKeys.Contains(k));
             m.Gpus = gpus;
         }
 
