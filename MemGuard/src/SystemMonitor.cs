@@ -658,7 +658,7 @@ namespace CynoRen.MemGuard
                 bool complete;
                 // Members are built from the snapshot only when the scan was complete; otherwise
                 // they come from the report alone and are marked Disputed.
-                using (TaskScanner sessions = new TaskScanner()) complete = sessions.ReadSystemProcesses(identities);
+                using (TaskScanner scanner = new TaskScanner()) complete = scanner.ReadSystemProcesses(identities);
                 FamilyReport rep = Probe.Families(m.Mem);
                 ProcFacts facts = ProcFacts.Real();
                 Dictionary<uint, int> win = facts.Windows();
