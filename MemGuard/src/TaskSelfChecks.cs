@@ -102,7 +102,7 @@ internal static class TaskSelfChecks {
     /// does not stop the ones after it.
     /// </summary>
     public static void Run(Action<string, bool> check) {
-        string message, square;
+        string message, pendingMessage;
         int sentCount;
 
         // Действие допускается только к подтвержденной цели. Неизвестное время
@@ -200,7 +200,7 @@ internal static class TaskSelfChecks {
         Fake slow = new Fake { KillWait = 0x102 };
         // This call gets its own output variable so that the pending message survives when the
         // next Kill overwrites message.
-        int pending = TaskActions.Kill(slow.Api(), Fake.Pid, 1000, out square);
+        int pending = TaskActions.Kill(slow.Api(), Fake.Pid, 1000, out pendingMessage);
         // uint.MaxValue is WAIT_FAILED. The check expects its error code 6 in the text, and it
         // expects no second TerminateProcess.
         Fake failed = new Fake { KillWait = uint.MaxValue, WaitError = 6 };
@@ -209,8 +209,8 @@ internal static class TaskSelfChecks {
         check("задачи R2: ожидание после снятия — сигнал «снято», тайм-аут «ожидается», ошибка «ошибка» с кодом; повторного снятия нет",
             killed == 0 && done.Terminates == 1 && TaskActions.Result(killed) == "ok"
             && pending == 4 && slow.Terminates == 1 && TaskActions.Result(pending) == "pending"
-            && TaskActions.Message(pending, target, square).Contains("не подтвердила")
-            && !TaskActions.Message(pending, target, square).StartsWith("Снято", StringComparison.Ordinal)
+            && TaskActions.Message(pending, target, pendingMessage).Contains("не подтвердила")
+            && !TaskActions.Message(pending, target, pendingMessage).StartsWith("Снято", StringComparison.Ordinal)
             && waiting == 3 && failed.Terminates == 1 && TaskActions.Result(waiting) == "error"
             && message.Contains("код 6") && slow.Closes == 1 && failed.Closes == 1);
         // Access denied (5) from TerminateProcess maps to code 1. It is tried exactly once and the
