@@ -221,10 +221,10 @@ internal static class TaskSelfChecks {
             refusal == 1 && denied.Terminates == 1 && denied.Closes == 1);
         // Итоги снятия дерева: каждый исход считается отдельно, общий результат
         // и сообщение собираются из них.
-        TreeTally sections = new TreeTally();
+        TreeTally tally = new TreeTally();
         // Outcome codes as the checks use them: 0 killed, 1 denied, 2 gone, 3 failed, 4 pending, 5
         // refused. With one of each, 1 of 6 were killed and the result is "partial".
-        foreach (int part in new[] { 0, 2, 4, 1, 5, 3 }) sections.Add(part);
+        foreach (int part in new[] { 0, 2, 4, 1, 5, 3 }) tally.Add(part);
         TreeTally pendingOnly = new TreeTally();
         pendingOnly.Add(0);
         pendingOnly.Add(4);
@@ -239,13 +239,13 @@ internal static class TaskSelfChecks {
         TreeTally refused1 = new TreeTally();
         refused1.Add(3);
         refused1.Add(1);
-        string treeMessage = sections.Message("x.exe");
+        string treeMessage = tally.Message("x.exe");
         check("задачи R2: дерево — снято, уже завершились, ожидается, отказано, нет прав и ошибка считаются отдельно",
-            sections.Killed == 1 && sections.Gone == 1 && sections.Pending == 1 && sections.Denied == 1
-            && sections.Refused == 1 && sections.Failed == 1 && sections.Count == 6
-            && sections.Result == "partial" && treeMessage.StartsWith("Снято 1 из 6", StringComparison.Ordinal)
-            && treeMessage.Contains("не подтверждён: 1") && sections.LogFields().Contains("\"pending\":1")
-            && sections.LogFields().Contains("\"gone\":1")
+            tally.Killed == 1 && tally.Gone == 1 && tally.Pending == 1 && tally.Denied == 1
+            && tally.Refused == 1 && tally.Failed == 1 && tally.Count == 6
+            && tally.Result == "partial" && treeMessage.StartsWith("Снято 1 из 6", StringComparison.Ordinal)
+            && treeMessage.Contains("не подтверждён: 1") && tally.LogFields().Contains("\"pending\":1")
+            && tally.LogFields().Contains("\"gone\":1")
             && pendingOnly.Result == "pending" && pendingOnly.Message("x.exe").StartsWith("Снято 1 из 2", StringComparison.Ordinal)
             && mixed.Result == "ok" && denied1.Result == "denied" && refused1.Result == "error");
         // «Закрыть, через 10 с снять»: закрылся сам — TerminateProcess не вызван;
