@@ -14,11 +14,10 @@ namespace CynoRen.MemGuard
 
         internal byte[] Encode()
         {
-            System.Text.UTF8Encoding encoding = UpdateManifest.Utf8;
             string terminator = "\n";
             // The trailing empty string makes the text end with a newline, so splitting it yields
             // 12 fields, the last one empty.
-            return encoding.GetBytes(string.Join(terminator,
+            return UpdateManifest.Utf8.GetBytes(string.Join(terminator,
                 "MEMGUARD-STATE-2", Phase, Current, CurrentDigest, Previous, PreviousDigest,
                 Pending, PendingDigest, Token, MaxSequence.ToString(CultureInfo.InvariantCulture), Reason, ""));
         }
