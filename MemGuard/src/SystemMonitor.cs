@@ -193,7 +193,7 @@ namespace CynoRen.MemGuard
             double? carried = BatteryText.TileWear(previous);
             // Fresh wear wins. Otherwise the previously carried value is kept, so wear survives
             // across several light steps.
-            fresh.CarriedWearPct = carried.HasValue ? (double?)carried : previous.CarriedWearPct;
+            fresh.CarriedWearPct = carried.HasValue ? carried : previous.CarriedWearPct;
             return fresh;
         }
 
@@ -492,9 +492,9 @@ namespace CynoRen.MemGuard
                 if (double.IsNaN(g.MemTotalGiB)) g.MemTotalGiB = old.MemTotalGiB;
             }
             // Видеокарта, отлетевшая с машины, не висит со старыми данными.
-            HashSet<string> now3 = new HashSet<string>(gpus.Select(g => "gpu:" + g.Key), StringComparer.Ordinal);
+            HashSet<string> presentKeys = new HashSet<string>(gpus.Select(g => "gpu:" + g.Key), StringComparer.Ordinal);
             // Freshness points of keys no longer present are removed.
-            m.Fresh.Forget(k => k.StartsWith("gpu:", StringComparison.Ordinal) && !now3.Contains(k));
+            m.Fresh.Forget(k => k.StartsWith("gpu:", StringComparison.Ordinal) && !presentKeys.Contains(k));
             m.Gpus = gpus;
         }
 
@@ -658,7 +658,7 @@ namespace CynoRen.MemGuard
                 bool complete;
                 // Members are built from the snapshot only when the scan was complete; otherwise
                 // they come from the report alone and are marked Disputed.
-                using (TaskScanner sessions = new TaskScanner()) complete = sessions.ReadSystemProcesses(identities);
+                using (TaskScanner scanner = new TaskScanner()) complete = scanner.ReadSystemProcesses(identities);
                 FamilyReport rep = Probe.Families(m.Mem);
                 ProcFacts facts = ProcFacts.Real();
                 Dictionary<uint, int> win = facts.Windows();

@@ -102,7 +102,7 @@ internal static class TaskSelfChecks {
     /// does not stop the ones after it.
     /// </summary>
     public static void Run(Action<string, bool> check) {
-        string message, square;
+        string message, pendingMessage;
         int sentCount;
 
         // Действие допускается только к подтвержденной цели. Неизвестное время
@@ -200,7 +200,7 @@ internal static class TaskSelfChecks {
         Fake slow = new Fake { KillWait = 0x102 };
         // This call gets its own output variable so that the pending message survives when the
         // next Kill overwrites message.
-        int pending = TaskActions.Kill(slow.Api(), Fake.Pid, 1000, out square);
+        int pending = TaskActions.Kill(slow.Api(), Fake.Pid, 1000, out pendingMessage);
         // uint.MaxValue is WAIT_FAILED. The check expects its error code 6 in the text, and it
         // expects no second TerminateProcess.
         Fake failed = new Fake { KillWait = uint.MaxValue, WaitError = 6 };
@@ -209,8 +209,8 @@ internal static class TaskSelfChecks {
         check("задачи R2: ожидание после снятия — сигнал «снято», тайм-аут «ожидается», ошибка «ошибка» с кодом; повторного снятия нет",
             killed == 0 && done.Terminates == 1 && TaskActions.Result(killed) == "ok"
             && pending == 4 && slow.Terminates == 1 && TaskActions.Result(pending) == "pending"
-            && TaskActions.Message(pending, target, square).Contains("не подтвердила")
-            && !TaskActions.Message(pending, target, square).StartsWith("Снято", StringComparison.Ordinal)
+            && TaskActions.Message(pending, target, pendingMessage).Contains("не подтвердила")
+            && !TaskActions.Message(pending, target, pendingMessage).StartsWith("Снято", StringComparison.Ordinal)
             && waiting == 3 && failed.Terminates == 1 && TaskActions.Result(waiting) == "error"
             && message.Contains("код 6") && slow.Closes == 1 && failed.Closes == 1);
         // Access denied (5) from TerminateProcess maps to code 1. It is tried exactly once and the
@@ -221,10 +221,10 @@ internal static class TaskSelfChecks {
             refusal == 1 && denied.Terminates == 1 && denied.Closes == 1);
         // Итоги снятия дерева: каждый исход считается отдельно, общий результат
         // и сообщение собираются из них.
-        TreeTally sections = new TreeTally();
+        TreeTally tally = new TreeTally();
         // Outcome codes as the checks use them: 0 killed, 1 denied, 2 gone, 3 failed, 4 pending, 5
         // refused. With one of each, 1 of 6 were killed and the result is "partial".
-        foreach (int part in new[] { 0, 2, 4, 1, 5, 3 }) sections.Add(part);
+        foreach (int part in new[] { 0, 2, 4, 1, 5, 3 }) tally.Add(part);
         TreeTally pendingOnly = new TreeTally();
         pendingOnly.Add(0);
         pendingOnly.Add(4);
@@ -239,13 +239,13 @@ internal static class TaskSelfChecks {
         TreeTally refused1 = new TreeTally();
         refused1.Add(3);
         refused1.Add(1);
-        string treeMessage = sections.Message("x.exe");
+        string treeMessage = tally.Message("x.exe");
         check("задачи R2: дерево — снято, уже завершились, ожидается, отказано, нет прав и ошибка считаются отдельно",
-            sections.Killed == 1 && sections.Gone == 1 && sections.Pending == 1 && sections.Denied == 1
-            && sections.Refused == 1 && sections.Failed == 1 && sections.Count == 6
-            && sections.Result == "partial" && treeMessage.StartsWith("Снято 1 из 6", StringComparison.Ordinal)
-            && treeMessage.Contains("не подтверждён: 1") && sections.LogFields().Contains("\"pending\":1")
-            && sections.LogFields().Contains("\"gone\":1")
+            tally.Killed == 1 && tally.Gone == 1 && tally.Pending == 1 && tally.Denied == 1
+            && tally.Refused == 1 && tally.Failed == 1 && tally.Count == 6
+            && tally.Result == "partial" && treeMessage.StartsWith("Снято 1 из 6", StringComparison.Ordinal)
+            && treeMessage.Contains("не подтверждён: 1") && tally.LogFields().Contains("\"pending\":1")
+            && tally.LogFields().Contains("\"gone\":1")
             && pendingOnly.Result == "pending" && pendingOnly.Message("x.exe").StartsWith("Снято 1 из 2", StringComparison.Ordinal)
             && mixed.Result == "ok" && denied1.Result == "denied" && refused1.Result == "error");
         // «Закрыть, через 10 с снять»: закрылся сам — TerminateProcess не вызван;
