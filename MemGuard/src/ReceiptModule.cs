@@ -358,10 +358,10 @@ namespace CynoRen.MemGuard
                             row.Data, "finished"), out finish) &&
                         finish >= started && finish <= now;
                     e.Finished = finish;
-                    double now30 = TimelineLogs.Num(row.Data, "now");
+                    double freedNow = TimelineLogs.Num(row.Data, "now");
                     double s30 = TimelineLogs.Num(row.Data, "s30");
                     double m5 = TimelineLogs.Num(row.Data, "m5");
-                    e.View.FreedNowGiB = Finite(now30) ? now30 : new double?();
+                    e.View.FreedNowGiB = Finite(freedNow) ? freedNow : new double?();
                     e.View.Freed30sGiB = Finite(s30) ? s30 : new double?();
                     e.View.Freed5mGiB = Finite(m5) ? m5 : new double?();
                     // A restored receipt is trusted as done only if it was fully done, ended,
