@@ -245,7 +245,7 @@ namespace CynoRen.MemGuard
                     : "99999999-8888-7777-6666-555555555555";
                 var u = new UsageDays(d, use, "0.9.1");
                 u.Load();
-                bool grw = !u.Observe(new DateTime(2026, 10, 3, 10, 0, 0,
+                bool noneWritten = !u.Observe(new DateTime(2026, 10, 3, 10, 0, 0,
                     DateTimeKind.Utc)) && !u.Observe(new DateTime(2026, 10, 4,
                     10, 0, 0, DateTimeKind.Utc));
                 UsageDays.Health want2 = mode == "id-unknown"
@@ -253,7 +253,7 @@ namespace CynoRen.MemGuard
                     : UsageDays.Health.IdentityMismatch;
                 // Any failing mode is recorded with the state it reached, so the message shows
                 // which binding rule broke.
-                if (!grw || u.State != want2 || Sha(f) != fa
+                if (!noneWritten || u.State != want2 || Sha(f) != fa
                     || Sha(b) != fb || Directory.GetFiles(d).Length != 2)
                     bad2.Add(mode + ":" + u.State);
             }
