@@ -219,7 +219,7 @@ namespace CynoRen.MemGuard
                 && Directory.GetFiles(four, "usage-days.v1.json.bak.corrupt-*")
                     .Length == 1);
 
-            // ---- R1. Спуск и привязка: номер, запись, новый номер --------
+            // ---- Спуск и привязка: номер, запись, новый номер --------
             var bad2 = new List<string>();
             // Each mode blocks writing: an unknown install id (empty string), a record with an
             // empty id while an id is known, or a changed id.
@@ -263,7 +263,7 @@ namespace CynoRen.MemGuard
                 + "прежние" + (bad2.Count > 0 ? " · " + string.Join(", ", bad2)
                     : ""), bad2.Count == 0);
 
-            // ---- R2. Чтение ≠ отсутствию: ReadError/неизвестно, не 0 ----
+            // ---- Чтение ≠ отсутствию: ReadError/неизвестно, не 0 ----
             string r2 = Path.Combine(dir, "r2-locked");
             Directory.CreateDirectory(r2);
             string fr2 = Path.Combine(r2, "usage-days.v1.json");
@@ -322,7 +322,7 @@ namespace CynoRen.MemGuard
                 + "будущая схема — «—»; Off только при bool false",
                 locked && absent && future && qual);
 
-            // ---- R3. Обычный путь: день = записать + перечитать ----------
+            // ---- Обычный путь: день = записать + перечитать ----------
             string n = Path.Combine(dir, "normal");
             Directory.CreateDirectory(n);
             string fn = Path.Combine(n, "usage-days.v1.json");
