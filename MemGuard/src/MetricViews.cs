@@ -222,16 +222,16 @@ namespace CynoRen.MemGuard
                 // lists are known. The system cache needs only a sample time other than MinValue.
                 bool known = ms != null && ms.Value.ListsKnown;
                 Add(b, T("Кэш Windows (standby)", "Windows cache (standby)"),
-                    known ? B(ms.Value.StandbyGiB * 1073741824.0) : No);
+                    known ? B(ms.Value.StandbyGiB * Probe.GiB) : No);
                 Add(b, T("Системный кэш", "System cache"),
                     ms != null && ms.Value.Utc != DateTime.MinValue
-                    ? B(ms.Value.CacheGiB * 1073741824.0) : No);
+                    ? B(ms.Value.CacheGiB * Probe.GiB) : No);
                 Add(b, T("Время исходного замера памяти", "Memory source sample time"),
                     ms == null ? No : Time(ms.Value.Utc));
                 Add(b, T("Изменённые страницы", "Modified pages"),
-                    known ? B(ms.Value.ModifiedGiB * 1073741824.0) : No);
+                    known ? B(ms.Value.ModifiedGiB * Probe.GiB) : No);
                 Add(b, T("Свободные страницы", "Free pages"),
-                    known ? B(ms.Value.FreeGiB * 1073741824.0) : No);
+                    known ? B(ms.Value.FreeGiB * Probe.GiB) : No);
                 b.AppendLine(T(
                     "Физическая память — память компьютера. Выделенная программам — обязательства Windows перед программами.",
                     "Physical memory is the computer’s RAM. Committed memory is the memory Windows has promised to programs."));
@@ -262,8 +262,8 @@ namespace CynoRen.MemGuard
                         "Shared GPU memory, used / total")
                     : T("Выделенная видеопамять, занято / всего",
                         "Dedicated GPU memory, used / total"),
-                    nv == null ? No : B(nv.MemUsedGiB * 1073741824.0) + " / "
-                        + B(nv.MemTotalGiB * 1073741824.0));
+                    nv == null ? No : B(nv.MemUsedGiB * Probe.GiB) + " / "
+                        + B(nv.MemTotalGiB * Probe.GiB));
                 Add(b, T("Мощность", "Power"),
                     nv == null ? No : N(nv.PowerW, " W"));
                 Add(b, T("Вентилятор", "Fan"), nv == null ? No
@@ -346,8 +346,8 @@ namespace CynoRen.MemGuard
                 if (m != null && m.Fresh.Known("diskspace"))
                     foreach (var d in m.Disks)
                         Add(b, d.Name + " " + d.Label,
-                            B(d.FreeGiB * 1073741824.0) + " / "
-                            + B(d.TotalGiB * 1073741824.0)
+                            B(d.FreeGiB * Probe.GiB) + " / "
+                            + B(d.TotalGiB * Probe.GiB)
                             + T(" · активность ", " · activity ") + N(d.ActivityPct, "%"));
                 Add(b, T("Чтение активности", "Activity reading"),
                     Quality(m, "diskact", s.ObservedUtc));
