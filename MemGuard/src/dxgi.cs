@@ -148,8 +148,8 @@ namespace CynoRen.MemGuard
                     Name = (desc.Description ?? "").Trim(),
                     Vendor = desc.VendorId,
                     Luid = LuidKey(desc.LuidHigh, desc.LuidLow),
-                    DedicatedGiB = desc.DedicatedVideoMemory.ToUInt64() / 1073741824.0,
-                    SharedGiB = desc.SharedSystemMemory.ToUInt64() / 1073741824.0,
+                    DedicatedGiB = desc.DedicatedVideoMemory.ToUInt64() / Probe.GiB,
+                    SharedGiB = desc.SharedSystemMemory.ToUInt64() / Probe.GiB,
                     // DXGI_ADAPTER_FLAG_SOFTWARE, or Microsoft's own render driver (vendor 0x1414)
                     Software = (desc.Flags & 2u) != 0 || desc.VendorId == 0x1414
                 };
