@@ -219,7 +219,7 @@ namespace CynoRen.MemGuard
                 && Directory.GetFiles(four, "usage-days.v1.json.bak.corrupt-*")
                     .Length == 1);
 
-            // ---- R1. Спуск и привязка: номер, запись, новый номер --------
+            // ---- Спуск и привязка: номер, запись, новый номер --------
             var bad2 = new List<string>();
             // Each mode blocks writing: an unknown install id (empty string), a record with an
             // empty id while an id is known, or a changed id.
@@ -245,7 +245,7 @@ namespace CynoRen.MemGuard
                     : "99999999-8888-7777-6666-555555555555";
                 var u = new UsageDays(d, use, "0.9.1");
                 u.Load();
-                bool grw = !u.Observe(new DateTime(2026, 10, 3, 10, 0, 0,
+                bool noneWritten = !u.Observe(new DateTime(2026, 10, 3, 10, 0, 0,
                     DateTimeKind.Utc)) && !u.Observe(new DateTime(2026, 10, 4,
                     10, 0, 0, DateTimeKind.Utc));
                 UsageDays.Health want2 = mode == "id-unknown"
@@ -253,7 +253,7 @@ namespace CynoRen.MemGuard
                     : UsageDays.Health.IdentityMismatch;
                 // Any failing mode is recorded with the state it reached, so the message shows
                 // which binding rule broke.
-                if (!grw || u.State != want2 || Sha(f) != fa
+                if (!noneWritten || u.State != want2 || Sha(f) != fa
                     || Sha(b) != fb || Directory.GetFiles(d).Length != 2)
                     bad2.Add(mode + ":" + u.State);
             }
@@ -263,7 +263,7 @@ namespace CynoRen.MemGuard
                 + "прежние" + (bad2.Count > 0 ? " · " + string.Join(", ", bad2)
                     : ""), bad2.Count == 0);
 
-            // ---- R2. Чтение ≠ отсутствию: ReadError/неизвестно, не 0 ----
+            // ---- Чтение ≠ отсутствию: ReadError/неизвестно, не 0 ----
             string r2 = Path.Combine(dir, "r2-locked");
             Directory.CreateDirectory(r2);
             string fr2 = Path.Combine(r2, "usage-days.v1.json");
@@ -322,7 +322,7 @@ namespace CynoRen.MemGuard
                 + "будущая схема — «—»; Off только при bool false",
                 locked && absent && future && qual);
 
-            // ---- R3. Обычный путь: день = записать + перечитать ----------
+            // ---- Обычный путь: день = записать + перечитать ----------
             string n = Path.Combine(dir, "normal");
             Directory.CreateDirectory(n);
             string fn = Path.Combine(n, "usage-days.v1.json");
