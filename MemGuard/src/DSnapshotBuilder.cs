@@ -187,7 +187,7 @@ namespace CynoRen.MemGuard
             if (m == null || m.WhoReport == null || m.WhoPlan == null) return rows;
             // Rows built from a who-report older than DiskStaleSeconds are all marked Stale and
             // are never closable.
-            var chartSource = (s.ObservedUtc - at).TotalSeconds > DiskStaleSeconds;
+            var stale = (s.ObservedUtc - at).TotalSeconds > DiskStaleSeconds;
             // Groups are ranked by the summed value of their distinct measured processes, with
             // ties broken by family name. Only the top ten are kept.
             foreach (var group in m.WhoReport.All.GroupBy(x => x.Family)
@@ -200,11 +200,11 @@ namespace CynoRen.MemGuard
                 if (measured.Length == 0) continue;
                 // Partial means some processes of the family have no value, so the sum is a lower
                 // bound.
-                DataQuality quality = chartSource ? DataQuality.Stale : measured.Length == identities.Length ? DataQuality.Known : DataQuality.Partial;
+                DataQuality quality = stale ? DataQuality.Stale : measured.Length == identities.Length ? DataQuality.Known : DataQuality.Partial;
                 var rowMetrics = new List<MetricReading> { new MetricReading(metric, measured.Sum(k => values[k]), quality, at, s.CollectorGeneration, source, group.Key, "") };
                 if (secondary != null) {
                     var secondaryMeasured = identities.Where(secondary.ContainsKey).ToArray();
-                    rowMetrics.Add(new MetricReading("process_gpu_pct", secondaryMeasured.Length == 0 ? (double?)null : secondaryMeasured.Sum(k => secondary[k]), secondaryMeasured.Length == 0 ? DataQuality.Unavailable : chartSource ? DataQuality.Stale : secondaryMeasured.Length == identities.Length ? DataQuality.Known : DataQuality.Partial, at, s.CollectorGeneration, "gpu-engine", group.Key, ""));
+                    rowMetrics.Add(new MetricReading("process_gpu_pct", secondaryMeasured.Length == 0 ? (double?)null : secondaryMeasured.Sum(k => secondary[k]), secondaryMeasured.Length == 0 ? DataQuality.Unavailable : stale ? DataQuality.Stale : secondaryMeasured.Length == identities.Length ? DataQuality.Known : DataQuality.Partial, at, s.CollectorGeneration, "gpu-engine", group.Key, ""));
                 }
                 // A process with no plan item maps to null, which CurrentReason reports as an
                 // unknown start time and so blocks closing.
@@ -216,12 +216,12 @@ namespace CynoRen.MemGuard
                 bool userKept = FamilyMarks.User(group.Key) == "keep" || (FamilyMarks.User(group.Key) == null && FamilyMarks.DefaultKept(group.Key));
                 bool builtin = FamilyMarks.Builtin(group.Key) || items.Any(x => x != null && KillPlanner.RefusalShort(x.Name, x.Pid, 0) != null);
                 bool admin = items.Any(x => x != null && x.Admin);
-                bool closable = richReason == null && !rightsUnknown && !chartSource && items.Any(x => x != null && x.Windows > 0);
+                bool closable = richReason == null && !rightsUnknown && !stale && items.Any(x => x != null && x.Windows > 0);
                 // Eligibility precedence is admin, then protected, then closable with a window,
                 // then no visible window.
                 rows.Add(new WhoRow("family:" + group.Key, group.Key, group.Key, identities, rowMetrics, quality, at, s.CollectorGeneration,
                     admin ? ActionEligibility.NeedsAdmin : richReason != null ? ActionEligibility.Protected : closable ? ActionEligibility.AllowedSoft : ActionEligibility.NoVisibleWindow,
-                    userKept, builtin, ownerBlocked, closable, richReason, richReason == null && !rightsUnknown && !chartSource && !admin && items.Any(x => x != null && x.Skip == null)));
+                    userKept, builtin, ownerBlocked, closable, richReason, richReason == null && !rightsUnknown && !stale && !admin && items.Any(x => x != null && x.Skip == null)));
             }
             // Rows with no value sort last because they use double.MinValue.
             return rows.OrderByDescending(x => x.Metrics[0].Value ?? double.MinValue).ThenBy(x => x.RowKey, StringComparer.Ordinal).ToList();
