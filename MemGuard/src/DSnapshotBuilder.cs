@@ -340,8 +340,8 @@ namespace CynoRen.MemGuard
                 if (m != null && m.GpuProcs != null && m.GpuProcs.Utc.Year >= 1601 && m.WhoReport != null && m.Fresh.LastOk("gpuproc") != DateTime.MinValue &&
                     (now - m.Fresh.LastOk("gpuproc")).TotalSeconds <= DiskStaleSeconds)
                     foreach (var x in m.WhoReport.All)
-                        if (x.Created > 0 && x.Created <= m.GpuProcs.Utc.ToFileTimeUtc() && m.GpuProcs.All.TryGetValue(x.Pid, out var pid) && !double.IsNaN(pid.Pct) && !double.IsInfinity(pid.Pct))
-                            gpuValues[new ProcessKey(x.Pid, x.Created)] = pid.Pct;
+                        if (x.Created > 0 && x.Created <= m.GpuProcs.Utc.ToFileTimeUtc() && m.GpuProcs.All.TryGetValue(x.Pid, out var use) && !double.IsNaN(use.Pct) && !double.IsInfinity(use.Pct))
+                            gpuValues[new ProcessKey(x.Pid, x.Created)] = use.Pct;
                 var privateValues = m == null || m.WhoReport == null ? new Dictionary<ProcessKey, double>() : m.WhoReport.All.Where(x => x.Created > 0).GroupBy(x => new ProcessKey(x.Pid, x.Created)).ToDictionary(x => x.Key, x => (double)x.First().Private);
                 memoryRowsCache = SnapshotValues.Freeze(Rows(s, "private_commit_bytes", privateValues, whoChecked, "PrivateUsage"));
                 cpuRowsCache = SnapshotValues.Freeze(Rows(s, "process_cpu_pct", processCpu, whoChecked, "process-times/monotonic/logical-cores"));
