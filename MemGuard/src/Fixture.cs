@@ -8,7 +8,7 @@ using System.Text;
 using System.Web.Script.Serialization;
 
 namespace CynoRen.MemGuard {
-/// Byte-pinned UI fixture (SPEC 5.12).
+/// Byte-pinned UI fixture.
 internal sealed class Fixture {
     public string Name = "";
     public string Path = "";
