@@ -192,11 +192,11 @@ internal sealed class Fixture {
             (int)clearMinutes : -1;
         // All five declared numbers must be present and ordered clear < warn < crit <= 100, for
         // example 60 < 80 < 95; otherwise none are copied and the thresholds are reported unknown.
-        bool values = !double.IsNaN(warn) && !double.IsNaN(crit) && !double.IsNaN(clear) &&
+        bool thresholdsKnown = !double.IsNaN(warn) && !double.IsNaN(crit) && !double.IsNaN(clear) &&
             clear >= 0 && clear < warn && warn < crit && crit <= 100 && minutes > 0 &&
             !double.IsNaN(sample) && !double.IsInfinity(sample) && sample > 0;
-        s.Memory.FixtureThresholdsUnknown = !values;
-        if (values) {
+        s.Memory.FixtureThresholdsUnknown = !thresholdsKnown;
+        if (thresholdsKnown) {
             s.Memory.WarnPct = warn;
             s.Memory.CritPct = crit;
             s.Memory.ClearPct = clear;
@@ -210,14 +210,14 @@ internal sealed class Fixture {
         // spellings, signal and smoothed value lie in 0..100 and the signal is no older than
         // max(8, 3 × sample) seconds. With sample = 2 the limit is 8 seconds; with sample = 5 it
         // is 15.
-        s.Memory.CommitAlarmKnown = values &&
+        s.Memory.CommitAlarmKnown = thresholdsKnown &&
             (lvl == "normal" || lvl == "warn" || lvl == "critical") &&
             s.Memory.CommitSignal.State == MetricState.Valid && s.Memory.CommitSignal.Value >= 0 &&
             s.Memory.CommitSignal.Value <= 100 &&
             s.Memory.Smooth >= 0 && s.Memory.Smooth <= 100 && alarmAge >= 0 &&
             alarmAge <= Math.Max(8, 3 * sample);
         if (s.Memory.CommitSignal.State == MetricState.Valid) {
-            if (values && alarmAge > Math.Max(8, 3 * sample)) {
+            if (thresholdsKnown && alarmAge > Math.Max(8, 3 * sample)) {
                 s.Memory.CommitSignal.State = MetricState.Stale;
             }
         }
