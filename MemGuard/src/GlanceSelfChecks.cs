@@ -19,7 +19,7 @@ namespace CynoRen.MemGuard {
       // Russian.
       CultureInfo.GetCultureInfo("ru-RU");
 
-      // --- Пункт 5: мини-графики ---
+      // --- Мини-графики ---
       var sp = new Spark();
       var t0 = new DateTime(2026, 11, 1, 12, 0, 0, DateTimeKind.Utc);
       // Thirty points two seconds apart cover exactly t0 to t0+58 s, so one minute window holds
@@ -40,7 +40,7 @@ namespace CynoRen.MemGuard {
         && sp.Hour(t0.AddSeconds(58)).Take(59).All(double.IsNaN)
         && sp.Minute(t0.AddMinutes(5)).All(double.IsNaN));
 
-      // --- Пункт 6: история температур ---
+      // --- История температур ---
       var log = Path.Combine(dir, "logs");
       Directory.CreateDirectory(log);
       var now = new DateTime(2026, 1, 2, 12, 0, 0, DateTimeKind.Utc);
@@ -77,7 +77,7 @@ namespace CynoRen.MemGuard {
           && hs.PeakTop.Count == 2 && hs.PeakTop[0].Key == "Codex" && Math.Abs(hs.PeakTop[0].Value - 35.2) < 0.01
           && (pm.Samples == 0));
 
-      // --- Пункт 11: горячая клавиша ---
+      // --- Горячая клавиша ---
       uint hm, hk, am, ak, xm, xk; string hms;
       // Expected masks are the Win32 modifier flags: Alt = 1, Ctrl = 2, Shift = 4. F12 is virtual
       // key 0x7B. A bare key, modifiers with no key, and two keys must all be rejected. Both "off"
@@ -142,7 +142,7 @@ namespace CynoRen.MemGuard {
       check("окно: сырой WM_CLOSE от другой программы прячет окно MemGuard, а не уничтожает его (иначе /stop и значок остаются без окна)", closeHides);
       check("пункт 11: разбор горячей клавиши (Ctrl+Shift+M, Alt+F12; без модификатора — нет)", parsed);
 
-      // --- Пункт 13: значок отражает состояние ---
+      // --- Значок отражает состояние ---
       var sample = new Sample { Pct = 87, CommitGiB = 56, LimitGiB = 64, AvailGiB = 4.2, TotalGiB = 32,
         StandbyGiB = 2.5, ListsKnown = true, Utc = DateTime.UtcNow };
       // 87% is over the 85% warning threshold. At 82% the level is still Warn because it clears
@@ -156,7 +156,7 @@ namespace CynoRen.MemGuard {
         && warnTip.Contains("Внимание: выделено 87% > 85%") && waitTip.Contains("ждёт < 80%") && normalTip.Contains("Норма")
         && warnTip.Length <= 63 && waitTip.Length <= 63 && normalTip.Length <= 63);
 
-      // --- Пункты 4 и 9: причина рядом с плашкой ---
+      // --- Причина рядом с плашкой ---
       var monitor = new MonitorReading();
       var stamp = DateTime.UtcNow;
       // Freshness is opened and each reading class marked at the same stamp, so nothing here
@@ -179,7 +179,7 @@ namespace CynoRen.MemGuard {
         && MemoryText.Reason(Level.Normal, 50, cfg) == ""
         && PlatformText.Severity(monitor.Platform) == 0);
 
-      // --- Пункты 7–9 и 14: навигация и очистка ---
+      // --- Навигация и очистка ---
       var report = new FamilyReport { CommitBytes = 60129542144UL, VisibleBytes = 42949672960UL, Total = 300 };
       report.Rows.Add(new FamilyRow { Name = "Chrome", Bytes = 6442450944UL, Count = 40,
         Top = { new ProcItem { Name = "chrome.exe", Pid = 9001, Bytes = 1073741824UL, Created = 5 } } });
@@ -284,7 +284,7 @@ namespace CynoRen.MemGuard {
         && familyHits.Contains("famkill:Chrome") && !hitsB.Contains("famkill:Codex") && hitsB.Contains("fam:Codex")
         && cleanupAdmission);
 
-      // --- Пункт 12: предложение снять ---
+      // --- Предложение снять ---
       var offer = TrayApp.OfferFor(report, cfg);
       var nothingToOffer = new FamilyReport();
       // Claude is 9 GiB and svchost.exe is 3 GiB. Neither may be offered for closing, so the offer
@@ -294,7 +294,7 @@ namespace CynoRen.MemGuard {
       check("пункт 12: уведомление предлагает снять Chrome, а не Codex; если снимать нечего — без предложения",
         offer != null && offer.Name == "Chrome" && TrayApp.OfferFor(nothingToOffer, cfg) == null);
 
-      // --- Пункт 8: версия копии очистки ---
+      // --- Версия копии очистки ---
       var pdir = Path.Combine(dir, "purge"); Directory.CreateDirectory(Path.Combine(pdir, "logs"));
       var cfgP = new Config { PurgeDir = pdir, BaseDir = dir };
       // The state file is rewritten between the two reads. A copy at 0.4.1 differs from the
