@@ -134,7 +134,7 @@ namespace CynoRen.MemGuard {
         var d2Handle = d2.Handle;
         // WM_CLOSE (0x0010) is posted as another program would send it, bypassing the form's own
         // close path.
-        HotkeySpec.PostMessage(d2Handle, 0x0010, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE
+        HotkeySpec.PostMessage(d2Handle, Native.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
         for (var i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(5); }
         // The window passes only if it is hidden while its object and handle both survive.
         closeHides = !d2.IsDisposed && d2.IsHandleCreated && !d2.Visible;
