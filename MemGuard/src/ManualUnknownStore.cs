@@ -165,7 +165,7 @@ namespace CynoRen.MemGuard {
             }
         }
         static ProcessKey Key(KillItem item) {
-            return new ProcessKey((uint)item.Pid,
+            return new ProcessKey(item.Pid,
                 item.Created);
         }
         internal static bool Begin(string directory, ManualPlan plan,
