@@ -299,7 +299,7 @@ namespace CynoRen.MemGuard
                 if (f.Alignment == StringAlignment.Far) x = Math.Max(r.X, r.Right - whole); else if (f.Alignment == StringAlignment.Center) x = Math.Max(r.X, r.X + (r.Width - whole) / 2);
                 if (f.LineAlignment == StringAlignment.Center) y = r.Y + (r.Height - bh) / 2;
             }
-            float lineX = x, penX = x; var ellipsisSize = g.MeasureString("…", brand, PointF.Empty, typo); float ellipsis = ellipsisSize.Width;
+            float lineX = x, penX = x; float ellipsis = g.MeasureString("…", brand, PointF.Empty, typo).Width;
             var widths = pieces.Select(p => p.Text.Length == 0 ? 0f : g.MeasureString(p.Text, p.Font, PointF.Empty, typo).Width).ToList();
             // A trailing space is left out of the fit test and the pen position but kept in the
             // advance, so a word may end exactly at the right edge.
