@@ -177,8 +177,8 @@ namespace CynoRen.MemGuard
                 foreach (string state in states) yield return new DTile { Caption = cap, Number = index == 5 ? "9999999999 GB" : "100%", StateText = state, Sub = (index == 1 || index == 5) ? (en ? "999999 of 999999 GB" : "999999 из 999999 ГБ") : "Full device name", ForeignSub = index != 1 && index != 5, Sev = 0 };
                 if (index == 1)
                 {
-                    string[] sf = { en ? "Committed-memory warning still active" : "Предупреждение по выделенной памяти ещё действует", en ? "Committed to programs 100%" : "Выделено программам 100 %", en ? "Physical memory in use 100%" : "Занята физическая память 100%" };
-                    foreach (string reason in sf)
+                    string[] reasons = { en ? "Committed-memory warning still active" : "Предупреждение по выделенной памяти ещё действует", en ? "Committed to programs 100%" : "Выделено программам 100 %", en ? "Physical memory in use 100%" : "Занята физическая память 100%" };
+                    foreach (string reason in reasons)
                     {
                         yield return new DTile { Caption = cap, Number = "100%", StateText = en ? "Critical" : "Критично", Sub = en ? "999999 of 999999 GB" : "999999 из 999999 ГБ", Reason = reason, Sev = 2 };
                         yield return new DTile { Caption = cap, Number = "—", StateText = en ? "Critical" : "Критично", Reason = reason, QualityText = en ? "Physical memory: no data" : "Физическая память: нет данных", Sev = 2 };
