@@ -281,10 +281,10 @@ namespace CynoRen.MemGuard
             // the separator space a second time and makes words such as "is not" wrap apart.
             foreach (var run in runs)
             {
-                string step = run.Shown; Font font = FontOf(run, brand);
-                if (!wrap) { pieces.Add(new Piece { Text = step, Font = font, Escape = run.Unsupported }); continue; }
+                string shown = run.Shown; Font font = FontOf(run, brand);
+                if (!wrap) { pieces.Add(new Piece { Text = shown, Font = font, Escape = run.Unsupported }); continue; }
                 int start = 0;
-                for (int i = 1; i <= step.Length; i++) if (i == step.Length || step[i - 1] == ' ') { pieces.Add(new Piece { Text = step.Substring(start, i - start), Font = font, Escape = run.Unsupported }); start = i; }
+                for (int i = 1; i <= shown.Length; i++) if (i == shown.Length || shown[i - 1] == ' ') { pieces.Add(new Piece { Text = shown.Substring(start, i - start), Font = font, Escape = run.Unsupported }); start = i; }
                 // The line height grows to the tallest font used by any non-empty piece, so mixed
                 // fonts never overlap between lines.
                 foreach (Piece p in pieces.Where(p => p.Text.Length > 0)) bh = Math.Max(bh, p.Font.GetHeight(g));
