@@ -263,7 +263,7 @@ namespace CynoRen.MemGuard
                 staleAfter = Math.Max(FastStaleSeconds, 3d * (cfg == null ? 2 : Math.Max(1, cfg.SampleSeconds)));
             }
             if (have) {
-                double total = raw.TotalGiB * 1073741824d, avail = raw.AvailGiB * 1073741824d;
+                double total = raw.TotalGiB * Units.Gb, avail = raw.AvailGiB * Units.Gb;
                 s.Memory.TotalBytes = total; s.Memory.AvailBytes = avail;
                 // Totals that are impossible, such as zero, non-finite, or available memory
                 // greater than the total, give Unavailable with the code ram-range rather than a
@@ -271,7 +271,7 @@ namespace CynoRen.MemGuard
                 if (total <= 0 || double.IsNaN(total) || double.IsInfinity(total) || double.IsNaN(avail) || double.IsInfinity(avail) || avail < 0 || avail > total)
                     s.Memory.UsedPct = new MetricValue { State = MetricState.Unavailable, ErrorCode = "ram-range", ObservedUtc = basis, Source = "GlobalMemoryStatusEx" };
                 else s.Memory.UsedPct = Fast(100 * (total - avail) / total, basis, activeSince, now, "GlobalMemoryStatusEx", staleAfter);
-                s.Memory.CommitPct = raw.Pct; s.Memory.CommitBytes = raw.CommitGiB * 1073741824d; s.Memory.LimitBytes = raw.LimitGiB * 1073741824d;
+                s.Memory.CommitPct = raw.Pct; s.Memory.CommitBytes = raw.CommitGiB * Units.Gb; s.Memory.LimitBytes = raw.LimitGiB * Units.Gb;
                 s.Memory.CurrentCommit = raw.LimitGiB > 0 && !double.IsInfinity(raw.LimitGiB) && raw.CommitGiB >= 0 && raw.CommitGiB <= raw.LimitGiB && raw.Pct >= 0 && raw.Pct <= 100
                     ? Fast(raw.Pct, basis, activeSince, now, "published:raw-commit", staleAfter) : new MetricValue { State = MetricState.Unavailable, ErrorCode = "commit-range" };
             } else s.Memory.UsedPct = new MetricValue { State = MetricState.Collecting };
@@ -412,8 +412,8 @@ namespace CynoRen.MemGuard
             var gpu = m == null || card == null ? null : m.Gpus.FirstOrDefault(x => x.Luid == card.AdapterKey);
             var gpuCounters = new[] {
                 load,
-                Counter("gpu_dedicated_used_bytes", gpu == null || gpu.SharedMemory ? double.NaN : gpu.MemUsedGiB * 1.073741824e9, card == null ? null : card.Load, gen, load.ScopeKey),
-                Counter("gpu_dedicated_total_bytes", gpu == null || gpu.SharedMemory ? double.NaN : gpu.MemTotalGiB * 1.073741824e9, card == null ? null : card.Load, gen, load.ScopeKey),
+                Counter("gpu_dedicated_used_bytes", gpu == null || gpu.SharedMemory ? double.NaN : gpu.MemUsedGiB * Units.Gb, card == null ? null : card.Load, gen, load.ScopeKey),
+                Counter("gpu_dedicated_total_bytes", gpu == null || gpu.SharedMemory ? double.NaN : gpu.MemTotalGiB * Units.Gb, card == null ? null : card.Load, gen, load.ScopeKey),
                 ReadMetric("gpu_temp_c", card == null ? null : card.Temperature, gen, load.ScopeKey)
             };
             int graphicsLevel = load.Quality == DataQuality.Known ? 0 : -1; MetricReading hotGpu = null;
@@ -476,7 +476,7 @@ namespace CynoRen.MemGuard
                 case "platform_hot": return UiText.T("Платформа горячая: ", "The platform is hot: ") + value + " °C";
                 case "gpu_hot": return UiText.T("Видеокарта горячая: ", "The graphics card is hot: ") + value + " °C";
                 // The free bytes are shown in GiB. Example: 5368709120 bytes shows as 5.0.
-                case "disk_free": return UiText.T("На диске мало места: свободно ", "Low disk space: ") + (cause.LiveValue.Value.Value / 1073741824.0).ToString("0.0", CultureInfo.CurrentCulture) + UiText.T(" ГБ", " GB free");
+                case "disk_free": return UiText.T("На диске мало места: свободно ", "Low disk space: ") + (cause.LiveValue.Value.Value / Units.Gb).ToString("0.0", CultureInfo.CurrentCulture) + UiText.T(" ГБ", " GB free");
                 default: return "";
             }
         }
@@ -518,7 +518,7 @@ namespace CynoRen.MemGuard
                 bool tempFresh = !double.IsNaN(reading.TempC) && m.Fresh.LastOk("gpu:" + reading.Key) == m.Utc;
                 if (tempFresh) lastTemp[a.Luid] = new KeyValuePair<double, DateTime>(reading.TempC, m.Utc);
                 g.ProcessCoverageKnown = m.GpuTop != null && m.GpuTop.ContainsKey(reading.Key);
-                if (!reading.SharedMemory) { g.DedicatedUsedBytes = reading.MemUsedGiB * 1073741824d; g.DedicatedTotalBytes = reading.MemTotalGiB * 1073741824d; }
+                if (!reading.SharedMemory) { g.DedicatedUsedBytes = reading.MemUsedGiB * Units.Gb; g.DedicatedTotalBytes = reading.MemTotalGiB * Units.Gb; }
             }
             g.Load = Remembered(lastLoad, a.Luid, now, since); g.Load.Source = reading != null && reading.Nvidia ? "nvml/pdh" : "pdh:gpu3d";
             g.Temperature = Remembered(lastTemp, a.Luid, now, since); g.Temperature.Source = "nvml";
