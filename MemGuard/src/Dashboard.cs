@@ -987,8 +987,8 @@ internal sealed class Dashboard : ToolForm {
             text.AppendFormat(Ru, ", кэш Windows {0:0.0} ГиБ", s.StandbyGiB);
         }
         text.Append(". Больше всех: ");
-        // 1.073741824e+09 is 2^30, so bytes are shown in GiB.
-        text.Append(string.Join("; ", report.Rows.Take(6).Select(x => string.Format(Ru, "{0} {1:0.0} ГиБ ({2} проц.)", x.Name, x.Bytes / 1.073741824e+09, x.Count))));
+        // Units.Gb is 2^30, so bytes are shown in GiB.
+        text.Append(string.Join("; ", report.Rows.Take(6).Select(x => string.Format(Ru, "{0} {1:0.0} ГиБ ({2} проц.)", x.Name, x.Bytes / Units.Gb, x.Count))));
         text.AppendFormat(Ru, ". Система и закрытые процессы: {0:0.0} ГиБ.", report.SystemGiB);
         if (hist != null && !double.IsNaN(hist.PeakPct)) {
             text.AppendFormat(Ru, " Пик за {0}: {1:0}% в {2:HH:mm}.", HistoryStore.Labels[hist.Period].ToLowerInvariant(), hist.PeakPct, hist.PeakUtc.ToLocalTime());
@@ -1032,7 +1032,7 @@ internal sealed class Dashboard : ToolForm {
         if (row == null || CloseRequested == null) {
             return;
         }
-        string question = string.Format(Ru, "Закрыть все окна «{0}»?\n\nЭто как нажать крестик в каждом окне: программа завершится штатно и сохранит, что умеет (браузер обычно восстанавливает вкладки). Несохранённые формы и черновики могут потеряться.\n\nОсвободится около {1:0.0} ГиБ выделенной памяти ({2} проц.). Здесь окна только закрываются; снять семью целиком — кнопка «Снять» в списке ниже.", family, row.Bytes / 1.073741824e+09, row.Count);
+        string question = string.Format(Ru, "Закрыть все окна «{0}»?\n\nЭто как нажать крестик в каждом окне: программа завершится штатно и сохранит, что умеет (браузер обычно восстанавливает вкладки). Несохранённые формы и черновики могут потеряться.\n\nОсвободится около {1:0.0} ГиБ выделенной памяти ({2} проц.). Здесь окна только закрываются; снять семью целиком — кнопка «Снять» в списке ниже.", family, row.Bytes / Units.Gb, row.Count);
         if (MessageBox.Show(this, question, "MemGuard — закрыть «" + family + "»", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes) {
             CloseRequested(family);
         }
@@ -1564,7 +1564,7 @@ internal sealed class Dashboard : ToolForm {
         }
         // System memory is shown as a GiB value converted back to bytes. Its count is the number
         // of processes that could not be read.
-        y = DrawFamily(g, new FamilyRow { Name = "Система и закрытые процессы", Bytes = (ulong)(report.SystemGiB * 1.073741824e+09), Count = report.Denied }, Theme.SystemGrey, x, y, w, commitBytes, false);
+        y = DrawFamily(g, new FamilyRow { Name = "Система и закрытые процессы", Bytes = (ulong)(report.SystemGiB * Units.Gb), Count = report.Denied }, Theme.SystemGrey, x, y, w, commitBytes, false);
         y += PaintedForm.DrawWrapped(g, "ядро, WSL/Docker и службы: без прав администратора видна только их сумма", fSmall, th.Muted, x + D(18f), y - D(2f), w - D(18f)) + D(20f);
         // Total height in unscrolled coordinates, used for scroll limits and the scrollbar.
         contentHeight = y + scrollY + pad - area.Top;
@@ -1798,7 +1798,7 @@ internal sealed class Dashboard : ToolForm {
         y += noteHeight + D(8f);
         foreach (FamilyRow row in snap.Close) {
             PaintedForm.DrawText(g, row.Name, fBold, th.Text, x + D(14f), y + D(2f));
-            PaintedForm.DrawText(g, string.Format(Ru, "около {0:0.0} ГиБ · {1} проц.", row.Bytes / 1.073741824e+09, row.Count), fSmall, th.Muted, x + D(14f), y + D(20f));
+            PaintedForm.DrawText(g, string.Format(Ru, "около {0:0.0} ГиБ · {1} проц.", row.Bytes / Units.Gb, row.Count), fSmall, th.Muted, x + D(14f), y + D(20f));
             string label = "Закрыть";
             Size labelSize = PaintedForm.Measure(g, label, fText);
             Rectangle pill = Pill(g, label, x + w - labelSize.Width - D(30f), y + D(4f), false, hover == "close:" + row.Name);
@@ -1871,7 +1871,7 @@ internal sealed class Dashboard : ToolForm {
         // Share of total commit. The bar clamps it at 1 in case the parts add up to more than the
         // total.
         double share = row.Bytes / commitBytes;
-        string size = string.Format(Ru, "{0:0.0} ГиБ", row.Bytes / 1.073741824e+09);
+        string size = string.Format(Ru, "{0:0.0} ГиБ", row.Bytes / Units.Gb);
         Size sizeSize = PaintedForm.Measure(g, size, fBold);
         PaintedForm.DrawText(g, size, fBold, th.Text, x + w - sizeSize.Width, y + D(4f));
         string details = string.Format(Ru, "{0} проц. · {1:0}% выделенного", row.Count, share * 100d);
@@ -1922,7 +1922,7 @@ internal sealed class Dashboard : ToolForm {
                     g.FillPath(BrushOf(th.Hover), path);
                 }
             }
-            string size = string.Format(Ru, "{0:0.00} ГиБ", item.Bytes / 1.073741824e+09);
+            string size = string.Format(Ru, "{0:0.00} ГиБ", item.Bytes / Units.Gb);
             int sizeWidth = PaintedForm.Measure(g, size, fSmall).Width;
             TextRenderer.DrawText(g, item.Name, fSmall, new Rectangle(x + D(30f), y, Math.Max(0, pidX - x - D(38f)), D(18f)), th.Text, OneLine);
             PaintedForm.DrawText(g, "PID " + item.Pid.ToString(CultureInfo.InvariantCulture), fSmall, th.Muted, pidX, y);
@@ -1964,7 +1964,7 @@ internal sealed class Dashboard : ToolForm {
                     g.FillPath(BrushOf(th.Hover), path);
                 }
             }
-            string size = string.Format(Ru, "{0:0.00} ГиБ", group.Bytes / 1.073741824e+09);
+            string size = string.Format(Ru, "{0:0.00} ГиБ", group.Bytes / Units.Gb);
             int sizeWidth = PaintedForm.Measure(g, size, fSmall).Width;
             string ownerText = group.Owner.Length > 0 ? "для " + group.Owner : "владелец не определён";
             TextRenderer.DrawText(g, ownerText, fSmall, new Rectangle(x + D(30f), y, Math.Max(0, countX - x - D(38f)), D(18f)), th.Text, OneLine);
