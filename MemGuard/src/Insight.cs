@@ -154,7 +154,7 @@ namespace CynoRen.MemGuard {
        if (row == null || string.IsNullOrWhiteSpace(row.Name)) continue;
        // Family memory share is bytes over commit charge, so shares of one family are summed
        // across rows.
-       double v = row.Bytes / 1073741824.0 / s.CommitGiB;
+       double v = row.Bytes / Units.Gb / s.CommitGiB;
        double old; shares[row.Name] = (shares.TryGetValue(row.Name, out old) ? old : 0.0) + v;
       }
       foreach (var p in report.All.ToArray()) {
