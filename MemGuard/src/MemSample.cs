@@ -21,7 +21,7 @@ namespace CynoRen.MemGuard
         /// Commit not seen in any process, in GiB; 0 when visible bytes reach or pass commit, so
         /// the unsigned subtraction never wraps.
         /// </summary>
-        public double SystemGiB { get { return CommitBytes > VisibleBytes ? (CommitBytes - VisibleBytes) / (1073741824.0) : 0.0; } }
+        public double SystemGiB { get { return CommitBytes > VisibleBytes ? (CommitBytes - VisibleBytes) / Units.Gb : 0.0; } }
     }
 
 }
