@@ -187,7 +187,7 @@ namespace CynoRen.MemGuard
             if (m == null || m.WhoReport == null || m.WhoPlan == null) return rows;
             // Rows built from a who-report older than DiskStaleSeconds are all marked Stale and
             // are never closable.
-            var chartSource = (s.ObservedUtc - at).TotalSeconds > DiskStaleSeconds;
+            var stale = (s.ObservedUtc - at).TotalSeconds > DiskStaleSeconds;
             // Groups are ranked by the summed value of their distinct measured processes, with
             // ties broken by family name. Only the top ten are kept.
             foreach (var group in m.WhoReport.All.GroupBy(x => x.Family)
@@ -200,11 +200,11 @@ namespace CynoRen.MemGuard
                 if (measured.Length == 0) continue;
                 // Partial means some processes of the family have no value, so the sum is a lower
                 // bound.
-                DataQuality quality = chartSource ? DataQuality.Stale : measured.Length == identities.Length ? DataQuality.Known : DataQuality.Partial;
+                DataQuality quality = stale ? DataQuality.Stale : measured.Length == identities.Length ? DataQuality.Known : DataQuality.Partial;
                 var rowMetrics = new List<MetricReading> { new MetricReading(metric, measured.Sum(k => values[k]), quality, at, s.CollectorGeneration, source, group.Key, "") };
                 if (secondary != null) {
                     var secondaryMeasured = identities.Where(secondary.ContainsKey).ToArray();
-                    rowMetrics.Add(new MetricReading("process_gpu_pct", secondaryMeasured.Length == 0 ? (double?)null : secondaryMeasured.Sum(k => secondary[k]), secondaryMeasured.Length == 0 ? DataQuality.Unavailable : chartSource ? DataQuality.Stale : secondaryMeasured.Length == identities.Length ? DataQuality.Known : DataQuality.Partial, at, s.CollectorGeneration, "gpu-engine", group.Key, ""));
+                    rowMetrics.Add(new MetricReading("process_gpu_pct", secondaryMeasured.Length == 0 ? (double?)null : secondaryMeasured.Sum(k => secondary[k]), secondaryMeasured.Length == 0 ? DataQuality.Unavailable : stale ? DataQuality.Stale : secondaryMeasured.Length == identities.Length ? DataQuality.Known : DataQuality.Partial, at, s.CollectorGeneration, "gpu-engine", group.Key, ""));
                 }
                 // A process with no plan item maps to null, which CurrentReason reports as an
                 // unknown start time and so blocks closing.
@@ -216,12 +216,12 @@ namespace CynoRen.MemGuard
                 bool userKept = FamilyMarks.User(group.Key) == "keep" || (FamilyMarks.User(group.Key) == null && FamilyMarks.DefaultKept(group.Key));
                 bool builtin = FamilyMarks.Builtin(group.Key) || items.Any(x => x != null && KillPlanner.RefusalShort(x.Name, x.Pid, 0) != null);
                 bool admin = items.Any(x => x != null && x.Admin);
-                bool closable = richReason == null && !rightsUnknown && !chartSource && items.Any(x => x != null && x.Windows > 0);
+                bool closable = richReason == null && !rightsUnknown && !stale && items.Any(x => x != null && x.Windows > 0);
                 // Eligibility precedence is admin, then protected, then closable with a window,
                 // then no visible window.
                 rows.Add(new WhoRow("family:" + group.Key, group.Key, group.Key, identities, rowMetrics, quality, at, s.CollectorGeneration,
                     admin ? ActionEligibility.NeedsAdmin : richReason != null ? ActionEligibility.Protected : closable ? ActionEligibility.AllowedSoft : ActionEligibility.NoVisibleWindow,
-                    userKept, builtin, ownerBlocked, closable, richReason, richReason == null && !rightsUnknown && !chartSource && !admin && items.Any(x => x != null && x.Skip == null)));
+                    userKept, builtin, ownerBlocked, closable, richReason, richReason == null && !rightsUnknown && !stale && !admin && items.Any(x => x != null && x.Skip == null)));
             }
             // Rows with no value sort last because they use double.MinValue.
             return rows.OrderByDescending(x => x.Metrics[0].Value ?? double.MinValue).ThenBy(x => x.RowKey, StringComparer.Ordinal).ToList();
@@ -263,7 +263,7 @@ namespace CynoRen.MemGuard
                 staleAfter = Math.Max(FastStaleSeconds, 3d * (cfg == null ? 2 : Math.Max(1, cfg.SampleSeconds)));
             }
             if (have) {
-                double total = raw.TotalGiB * 1073741824d, avail = raw.AvailGiB * 1073741824d;
+                double total = raw.TotalGiB * Units.Gb, avail = raw.AvailGiB * Units.Gb;
                 s.Memory.TotalBytes = total; s.Memory.AvailBytes = avail;
                 // Totals that are impossible, such as zero, non-finite, or available memory
                 // greater than the total, give Unavailable with the code ram-range rather than a
@@ -271,7 +271,7 @@ namespace CynoRen.MemGuard
                 if (total <= 0 || double.IsNaN(total) || double.IsInfinity(total) || double.IsNaN(avail) || double.IsInfinity(avail) || avail < 0 || avail > total)
                     s.Memory.UsedPct = new MetricValue { State = MetricState.Unavailable, ErrorCode = "ram-range", ObservedUtc = basis, Source = "GlobalMemoryStatusEx" };
                 else s.Memory.UsedPct = Fast(100 * (total - avail) / total, basis, activeSince, now, "GlobalMemoryStatusEx", staleAfter);
-                s.Memory.CommitPct = raw.Pct; s.Memory.CommitBytes = raw.CommitGiB * 1073741824d; s.Memory.LimitBytes = raw.LimitGiB * 1073741824d;
+                s.Memory.CommitPct = raw.Pct; s.Memory.CommitBytes = raw.CommitGiB * Units.Gb; s.Memory.LimitBytes = raw.LimitGiB * Units.Gb;
                 s.Memory.CurrentCommit = raw.LimitGiB > 0 && !double.IsInfinity(raw.LimitGiB) && raw.CommitGiB >= 0 && raw.CommitGiB <= raw.LimitGiB && raw.Pct >= 0 && raw.Pct <= 100
                     ? Fast(raw.Pct, basis, activeSince, now, "published:raw-commit", staleAfter) : new MetricValue { State = MetricState.Unavailable, ErrorCode = "commit-range" };
             } else s.Memory.UsedPct = new MetricValue { State = MetricState.Collecting };
@@ -340,8 +340,8 @@ namespace CynoRen.MemGuard
                 if (m != null && m.GpuProcs != null && m.GpuProcs.Utc.Year >= 1601 && m.WhoReport != null && m.Fresh.LastOk("gpuproc") != DateTime.MinValue &&
                     (now - m.Fresh.LastOk("gpuproc")).TotalSeconds <= DiskStaleSeconds)
                     foreach (var x in m.WhoReport.All)
-                        if (x.Created > 0 && x.Created <= m.GpuProcs.Utc.ToFileTimeUtc() && m.GpuProcs.All.TryGetValue(x.Pid, out var pid) && !double.IsNaN(pid.Pct) && !double.IsInfinity(pid.Pct))
-                            gpuValues[new ProcessKey(x.Pid, x.Created)] = pid.Pct;
+                        if (x.Created > 0 && x.Created <= m.GpuProcs.Utc.ToFileTimeUtc() && m.GpuProcs.All.TryGetValue(x.Pid, out var use) && !double.IsNaN(use.Pct) && !double.IsInfinity(use.Pct))
+                            gpuValues[new ProcessKey(x.Pid, x.Created)] = use.Pct;
                 var privateValues = m == null || m.WhoReport == null ? new Dictionary<ProcessKey, double>() : m.WhoReport.All.Where(x => x.Created > 0).GroupBy(x => new ProcessKey(x.Pid, x.Created)).ToDictionary(x => x.Key, x => (double)x.First().Private);
                 memoryRowsCache = SnapshotValues.Freeze(Rows(s, "private_commit_bytes", privateValues, whoChecked, "PrivateUsage"));
                 cpuRowsCache = SnapshotValues.Freeze(Rows(s, "process_cpu_pct", processCpu, whoChecked, "process-times/monotonic/logical-cores"));
@@ -412,8 +412,8 @@ namespace CynoRen.MemGuard
             var gpu = m == null || card == null ? null : m.Gpus.FirstOrDefault(x => x.Luid == card.AdapterKey);
             var gpuCounters = new[] {
                 load,
-                Counter("gpu_dedicated_used_bytes", gpu == null || gpu.SharedMemory ? double.NaN : gpu.MemUsedGiB * 1.073741824e9, card == null ? null : card.Load, gen, load.ScopeKey),
-                Counter("gpu_dedicated_total_bytes", gpu == null || gpu.SharedMemory ? double.NaN : gpu.MemTotalGiB * 1.073741824e9, card == null ? null : card.Load, gen, load.ScopeKey),
+                Counter("gpu_dedicated_used_bytes", gpu == null || gpu.SharedMemory ? double.NaN : gpu.MemUsedGiB * Units.Gb, card == null ? null : card.Load, gen, load.ScopeKey),
+                Counter("gpu_dedicated_total_bytes", gpu == null || gpu.SharedMemory ? double.NaN : gpu.MemTotalGiB * Units.Gb, card == null ? null : card.Load, gen, load.ScopeKey),
                 ReadMetric("gpu_temp_c", card == null ? null : card.Temperature, gen, load.ScopeKey)
             };
             int graphicsLevel = load.Quality == DataQuality.Known ? 0 : -1; MetricReading hotGpu = null;
@@ -476,7 +476,7 @@ namespace CynoRen.MemGuard
                 case "platform_hot": return UiText.T("Платформа горячая: ", "The platform is hot: ") + value + " °C";
                 case "gpu_hot": return UiText.T("Видеокарта горячая: ", "The graphics card is hot: ") + value + " °C";
                 // The free bytes are shown in GiB. Example: 5368709120 bytes shows as 5.0.
-                case "disk_free": return UiText.T("На диске мало места: свободно ", "Low disk space: ") + (cause.LiveValue.Value.Value / 1073741824.0).ToString("0.0", CultureInfo.CurrentCulture) + UiText.T(" ГБ", " GB free");
+                case "disk_free": return UiText.T("На диске мало места: свободно ", "Low disk space: ") + (cause.LiveValue.Value.Value / Units.Gb).ToString("0.0", CultureInfo.CurrentCulture) + UiText.T(" ГБ", " GB free");
                 default: return "";
             }
         }
@@ -518,7 +518,7 @@ namespace CynoRen.MemGuard
                 bool tempFresh = !double.IsNaN(reading.TempC) && m.Fresh.LastOk("gpu:" + reading.Key) == m.Utc;
                 if (tempFresh) lastTemp[a.Luid] = new KeyValuePair<double, DateTime>(reading.TempC, m.Utc);
                 g.ProcessCoverageKnown = m.GpuTop != null && m.GpuTop.ContainsKey(reading.Key);
-                if (!reading.SharedMemory) { g.DedicatedUsedBytes = reading.MemUsedGiB * 1073741824d; g.DedicatedTotalBytes = reading.MemTotalGiB * 1073741824d; }
+                if (!reading.SharedMemory) { g.DedicatedUsedBytes = reading.MemUsedGiB * Units.Gb; g.DedicatedTotalBytes = reading.MemTotalGiB * Units.Gb; }
             }
             g.Load = Remembered(lastLoad, a.Luid, now, since); g.Load.Source = reading != null && reading.Nvidia ? "nvml/pdh" : "pdh:gpu3d";
             g.Temperature = Remembered(lastTemp, a.Luid, now, since); g.Temperature.Source = "nvml";

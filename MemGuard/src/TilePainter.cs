@@ -177,8 +177,8 @@ namespace CynoRen.MemGuard
                 foreach (string state in states) yield return new DTile { Caption = cap, Number = index == 5 ? "9999999999 GB" : "100%", StateText = state, Sub = (index == 1 || index == 5) ? (en ? "999999 of 999999 GB" : "999999 из 999999 ГБ") : "Full device name", ForeignSub = index != 1 && index != 5, Sev = 0 };
                 if (index == 1)
                 {
-                    string[] sf = { en ? "Committed-memory warning still active" : "Предупреждение по выделенной памяти ещё действует", en ? "Committed to programs 100%" : "Выделено программам 100 %", en ? "Physical memory in use 100%" : "Занята физическая память 100%" };
-                    foreach (string reason in sf)
+                    string[] reasons = { en ? "Committed-memory warning still active" : "Предупреждение по выделенной памяти ещё действует", en ? "Committed to programs 100%" : "Выделено программам 100 %", en ? "Physical memory in use 100%" : "Занята физическая память 100%" };
+                    foreach (string reason in reasons)
                     {
                         yield return new DTile { Caption = cap, Number = "100%", StateText = en ? "Critical" : "Критично", Sub = en ? "999999 of 999999 GB" : "999999 из 999999 ГБ", Reason = reason, Sev = 2 };
                         yield return new DTile { Caption = cap, Number = "—", StateText = en ? "Critical" : "Критично", Reason = reason, QualityText = en ? "Physical memory: no data" : "Физическая память: нет данных", Sev = 2 };
@@ -281,10 +281,10 @@ namespace CynoRen.MemGuard
             // the separator space a second time and makes words such as "is not" wrap apart.
             foreach (var run in runs)
             {
-                string step = run.Shown; Font font = FontOf(run, brand);
-                if (!wrap) { pieces.Add(new Piece { Text = step, Font = font, Escape = run.Unsupported }); continue; }
+                string shown = run.Shown; Font font = FontOf(run, brand);
+                if (!wrap) { pieces.Add(new Piece { Text = shown, Font = font, Escape = run.Unsupported }); continue; }
                 int start = 0;
-                for (int i = 1; i <= step.Length; i++) if (i == step.Length || step[i - 1] == ' ') { pieces.Add(new Piece { Text = step.Substring(start, i - start), Font = font, Escape = run.Unsupported }); start = i; }
+                for (int i = 1; i <= shown.Length; i++) if (i == shown.Length || shown[i - 1] == ' ') { pieces.Add(new Piece { Text = shown.Substring(start, i - start), Font = font, Escape = run.Unsupported }); start = i; }
                 // The line height grows to the tallest font used by any non-empty piece, so mixed
                 // fonts never overlap between lines.
                 foreach (Piece p in pieces.Where(p => p.Text.Length > 0)) bh = Math.Max(bh, p.Font.GetHeight(g));
@@ -299,7 +299,7 @@ namespace CynoRen.MemGuard
                 if (f.Alignment == StringAlignment.Far) x = Math.Max(r.X, r.Right - whole); else if (f.Alignment == StringAlignment.Center) x = Math.Max(r.X, r.X + (r.Width - whole) / 2);
                 if (f.LineAlignment == StringAlignment.Center) y = r.Y + (r.Height - bh) / 2;
             }
-            float lineX = x, penX = x; var ellipsisSize = g.MeasureString("…", brand, PointF.Empty, typo); float ellipsis = ellipsisSize.Width;
+            float lineX = x, penX = x; float ellipsis = g.MeasureString("…", brand, PointF.Empty, typo).Width;
             var widths = pieces.Select(p => p.Text.Length == 0 ? 0f : g.MeasureString(p.Text, p.Font, PointF.Empty, typo).Width).ToList();
             // A trailing space is left out of the fit test and the pen position but kept in the
             // advance, so a word may end exactly at the right edge.
