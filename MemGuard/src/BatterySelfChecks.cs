@@ -172,7 +172,7 @@ namespace CynoRen.MemGuard
                 {
                     // Starts from the shared render fixture so that only the battery fields differ
                     // between calls.
-                    var fixture = P3SelfChecks.RenderListFixture();
+                    var fixture = DashboardFixtures.RenderListFixture();
                     fixture.Battery = b;
                     fixture.BatteryExpected = expected;
                     view.Apply(fixture);
@@ -316,7 +316,7 @@ namespace CynoRen.MemGuard
                 // without a fresh control.
                 Func<BatterySnapshot, bool> shows = b =>
                 {
-                    var fixture = P3SelfChecks.RenderListFixture();
+                    var fixture = DashboardFixtures.RenderListFixture();
                     fixture.Battery = b;
                     fixture.BatteryExpected = true;
                     view.Apply(fixture);
@@ -413,7 +413,7 @@ namespace CynoRen.MemGuard
                 // above.
                 using (var host = new DHost(Theme.Make(false), scale, new FixtureActions()))
                 {
-                    var snapshot = P3SelfChecks.RenderListFixture();
+                    var snapshot = DashboardFixtures.RenderListFixture();
                     snapshot.Battery = Snap(true, false, 63, 7200, Unit(100000, 88000, 10, -9000, BatteryPowerState.Discharging));
                     snapshot.BatteryExpected = true;
                     // специально низкое окно — содержимое не влезает, нужна именно вертикальная полоса

@@ -237,7 +237,7 @@ namespace CynoRen.MemGuard
                 using (var v = new IndicatorView(Theme.Make(false), 1f)
                 { Size = new System.Drawing.Size(900, 640), TooltipsEnabled = false, Cooling = () => cv })
                 {
-                    v.Apply(P3SelfChecks.RenderListFixture());
+                    v.Apply(DashboardFixtures.RenderListFixture());
                     v.CreateControl();
                     v.RestoreResource(ResourceKey.Temperature);
                     return v.VisibleTexts().ToArray();

@@ -964,7 +964,7 @@ namespace CynoRen.MemGuard
                     if (RenderCard >= 0) mini.flyout.Indicator.PickCardForRender(RenderCard);
                     // The row fixture replaces the snapshot, so the tab is restored again
                     // afterwards.
-                    if (RenderRows) { mini.renderSnapshot = P3SelfChecks.RenderListFixture(); mini.flyout.Apply(mini.renderSnapshot); mini.flyout.Indicator.RestoreResource(RenderTab.Value); }
+                    if (RenderRows) { mini.renderSnapshot = DashboardFixtures.RenderListFixture(); mini.flyout.Apply(mini.renderSnapshot); mini.flyout.Indicator.RestoreResource(RenderTab.Value); }
                     if (RenderCardOpen) mini.flyout.Indicator.OpenFirstCardForRender();
                     if (RenderInfo) mini.flyout.OpenInfoForRender();
                     // The size is measured again, because opening a card or the info panel can

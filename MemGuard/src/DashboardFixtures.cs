@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace CynoRen.MemGuard
 {
-    internal static class P3SelfChecks
+    internal static class DashboardFixtures
     {
         private static readonly DateTime At = new DateTime(2026, 11, 4, 10, 0, 0, DateTimeKind.Utc);
 
