@@ -69,7 +69,7 @@ namespace CynoRen.MemGuard
             suite("Timeline", d => counted(() => TimelineSelfChecks.Run(w, d)));
             suite("TimelineUpdateEvents", d => counted(() => TimelineModule.CheckUpdateEvents(w, d)));
             suite("ManualBatch", d => counted(() => ManualBatchSelfChecks.Run(w, d)));
-            suite("Contract010", d => counted(() => Contract010SelfChecks.Run(w)));
+            suite("Contract010", d => counted(() => DomainSelfChecks.Run(w)));
             Console.SetOut(console);
             w.WriteLine("selftest: " + t.Passed + " passed, " + t.Failed + " failed, " + t.Skipped + " skipped");
             w.Flush();

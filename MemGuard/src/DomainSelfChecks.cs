@@ -7,7 +7,7 @@ using System.Reflection;
 using CynoRen.MemGuard;
 
 namespace CynoRen.MemGuard {
-    internal static class Contract010SelfChecks {
+    internal static class DomainSelfChecks {
         private static readonly DateTime Epoch = new DateTime(2026, 11, 4, 0,
             0, 0, DateTimeKind.Utc);
 
